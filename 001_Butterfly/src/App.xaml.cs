@@ -113,6 +113,10 @@ namespace Butterfly
             {
                 UserId = e.InitParams["id"];
             }
+            if (e.InitParams.ContainsKey("http"))
+            {
+                HttpUrl = e.InitParams["http"];
+            }
 
             // Builds LocalUrl as host:port from the "port" init parameter, using 107 when it is
             // missing or empty. The probe must run after this because it uses LocalUrl.

@@ -140,7 +140,7 @@ namespace Butterfly
             {
                 this.Visibility = Visibility.Collapsed;
                 GetMainPage().CloseBook();
-                GetMainPage().bookrack.ShowBookrack(true);
+                GetMainPage().bookrack.ShowBookrack(true, false);
             }
         }
 

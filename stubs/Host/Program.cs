@@ -1,0 +1,89 @@
+// Stand-in of the web page that hosts the Silverlight plug-in: it creates the App as the plug-in does,
+// hands it the page's InitParams, gives relative URIs their origin (the book server), provides the
+// page's ExitWindow script object, runs the UI thread in real time, prints what the page would show
+// and takes a person's input from the terminal.
+using System;
+using System.Threading;
+using System.Windows;
+using System.Windows.Browser;
+using System.Windows.Controls;
+using System.Windows.Input;
+using Silverlight.StandIn;
+
+namespace Host
+{
+    public static class Program
+    {
+        const string Help = "commands: tree | click KEY [x,y] | enter KEY | leave | type KEY TEXT | key KEY Enter|Escape|... | wait SECONDS | quit\n"
+            + "KEY is an element's x:Name, its text or its Tag; KEY#n picks the n-th match.";
+
+        public static int Main(string[] args)
+        {
+            if (args.Length < 1 || args[0].StartsWith("-"))
+            {
+                Console.WriteLine("usage: Host \"port=LOCALPORT,http=http://127.0.0.1:HTTPPORT[,id=USERID]\"\n" + Help);
+                return 2;
+            }
+            string initParams = args[0];
+            bool quit = false;
+            foreach (string pair in initParams.Split(','))
+                if (pair.StartsWith("http=")) HostPage.Origin = new Uri(pair.Substring(5));
+            HostPage.Shown += line => Console.WriteLine("[page] " + line);
+            HostPage.WindowProperties["ExitWindow"] = new ScriptObject(a => { quit = true; return null; });
+
+            var app = new Butterfly.App();
+            HostPage.Start(app, initParams);
+            var input = new Thread(() =>
+            {
+                Console.WriteLine(Help);
+                string line;
+                while (!quit && (line = Console.ReadLine()) != null)
+                {
+                    line = line.Trim();
+                    if (line.StartsWith("wait "))
+                    {
+                        Thread.Sleep(TimeSpan.FromSeconds(double.Parse(line.Substring(5), System.Globalization.CultureInfo.InvariantCulture)));
+                        continue;
+                    }
+                    var done = new ManualResetEventSlim();
+                    Deployment.Current.Dispatcher.BeginInvoke(() => { Run(line, ref quit); done.Set(); });
+                    done.Wait();
+                }
+                quit = true;
+            }) { IsBackground = true };
+            input.Start();
+            System.Windows.Threading.Dispatcher.RunRealTime(() => quit);
+            return 0;
+        }
+
+        static void Run(string line, ref bool quit)
+        {
+            string[] w = line.Split(new[] { ' ' }, 3, StringSplitOptions.RemoveEmptyEntries);
+            if (w.Length == 0) return;
+            try
+            {
+                switch (w[0])
+                {
+                    case "quit": quit = true; return;
+                    case "tree": Console.Write(Tree.Dump()); return;
+                    case "leave": UserInput.Leave(); return;
+                }
+                UIElement e = w.Length > 1 ? Tree.Find(w[1]) : null;
+                if (e == null) { Console.WriteLine(w.Length > 1 ? "not on screen: " + w[1] : Help); return; }
+                switch (w[0])
+                {
+                    case "click":
+                        Point at = new Point();
+                        if (w.Length > 2) { string[] xy = w[2].Split(','); at = new Point(double.Parse(xy[0]), double.Parse(xy[1])); }
+                        Console.WriteLine(UserInput.Click(e, at) ? "ok" : "disabled");
+                        break;
+                    case "enter": UserInput.Hover(e); Console.WriteLine("ok"); break;
+                    case "type": UserInput.Type((TextBox)e, w.Length > 2 ? w[2] : ""); Console.WriteLine("ok"); break;
+                    case "key": UserInput.Press(e, (Key)Enum.Parse(typeof(Key), w[2], true)); Console.WriteLine("ok"); break;
+                    default: Console.WriteLine(Help); break;
+                }
+            }
+            catch (Exception ex) { Console.WriteLine("error: " + ex.Message); }
+        }
+    }
+}
