@@ -353,9 +353,13 @@ namespace ButterflyServer
         {
             if (data == "literacy01")
             {
-                // 20 characters: those answered wrong first, then ones not yet right, then the rest
+                // 20 characters: answered wrong first, then seen (visited) ones, then new ones, then known ones
                 return new XElement("xml", chars.Where(p => p.Element("other") != null)
-                    .OrderBy(p => { char c = ((string)p.Element("xchar"))[0]; return u.Wrong.Contains(c) ? 0 : u.Right.Contains(c) ? 2 : 1; })
+                    .OrderBy(p =>
+                    {
+                        char c = ((string)p.Element("xchar"))[0];
+                        return u.Wrong.Contains(c) ? 0 : u.Right.Contains(c) ? 3 : u.Visited.Contains(c) ? 1 : 2;
+                    })
                     .ThenBy(p => rnd.Next()).Take(20)
                     .Select(p => new XElement("item", new XAttribute("char", (string)p.Element("xchar")), new XAttribute("other", (string)p.Element("other")))));
             }
