@@ -346,6 +346,7 @@ namespace Butterfly
 
                 Storyboard sb = new Storyboard();
                 sb.Completed += new EventHandler(Card_Switch_Step2_Comleted);
+                sb.Completed += new EventHandler(Card_Switch_Step3_Comleted);
 
                 TransformGroup tg1 = (TransformGroup)this._Cards[0].RenderTransform;
 
