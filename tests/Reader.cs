@@ -21,7 +21,7 @@ namespace Tests
         public readonly StandInServer Server;
         public readonly App App;
 
-        public Reader(string userId = null, bool localServer = true)
+        public Reader(string userId = null, bool localServer = true, string dataDir = null)
         {
             HostPage.Reset();
             App.HttpUrl = "http://192.168.1.18";
@@ -38,7 +38,7 @@ namespace Tests
             foreach (string f in new[] { "strBorder", "strTitle" })
                 typeof(LivePage_Cognize).GetField(f, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
 
-            Server = StandInServer.Start(0, 0);
+            Server = StandInServer.Start(0, 0, dataDir);
             HostPage.Origin = new Uri(Server.HttpUrl);
             string port = localServer ? Server.LocalUrl.Substring(Server.LocalUrl.LastIndexOf(':') + 1) : "1";
             App = new App();
