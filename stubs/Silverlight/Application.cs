@@ -114,7 +114,13 @@ namespace System.Windows.Interop
         public bool IsFullScreen
         {
             get { return fullScreen; }
-            set { fullScreen = value; HostPage.Report("full screen: " + (value ? "on" : "off")); }
+            set
+            {
+                // Silverlight enters full screen only from a user-initiated action and ignores other requests.
+                if (value && !UserInput.Acting) return;
+                fullScreen = value;
+                HostPage.Report("full screen: " + (value ? "on" : "off"));
+            }
         }
     }
 }

@@ -103,6 +103,16 @@ namespace Silverlight.StandIn
             return path;
         }
 
+        /// <summary>True while a mouse button or key handler runs: what Silverlight calls a user-initiated action.</summary>
+        internal static bool Acting;
+
+        static void Act(Action a)
+        {
+            Acting = true;
+            try { Dispatcher.Invoke(a); }
+            finally { Acting = false; }
+        }
+
         static void Check(UIElement e)
         {
             if (!e.IsShown) throw new InvalidOperationException("The element is not on screen.");
@@ -123,17 +133,17 @@ namespace Silverlight.StandIn
             ButtonBase button = null;
             foreach (UIElement e in Path(element))
             {
-                Dispatcher.Invoke(() => e.RaiseMouseDown(new MouseButtonEventArgs { Position = at, OriginalSource = element }));
+                Act(() => e.RaiseMouseDown(new MouseButtonEventArgs { Position = at, OriginalSource = element }));
                 button = e as ButtonBase;
                 if (button != null) break;
             }
             UIElement up = Captured ?? element;
             foreach (UIElement e in Captured != null ? new List<UIElement> { Captured } : Path(element))
             {
-                Dispatcher.Invoke(() => e.RaiseMouseUp(new MouseButtonEventArgs { Position = at, OriginalSource = up }));
+                Act(() => e.RaiseMouseUp(new MouseButtonEventArgs { Position = at, OriginalSource = up }));
                 if (e is ButtonBase) break;
             }
-            if (button != null) Dispatcher.Invoke(button.PerformClick);
+            if (button != null) Act(button.PerformClick);
             Dispatcher.RunPending();
             return true;
         }
@@ -175,7 +185,7 @@ namespace Silverlight.StandIn
         {
             Check(element);
             foreach (UIElement e in Path(element))
-                Dispatcher.Invoke(() => e.RaiseKeyDown(new KeyEventArgs(key) { OriginalSource = element }));
+                Act(() => e.RaiseKeyDown(new KeyEventArgs(key) { OriginalSource = element }));
             Dispatcher.RunPending();
         }
     }
