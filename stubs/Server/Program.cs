@@ -31,11 +31,11 @@ namespace ButterflyServer
             using (StandInServer server = StandInServer.Start(local, http, data))
             {
                 Console.WriteLine("listening local=" + server.LocalUrl + " http=" + server.HttpUrl);
-                // Runs until killed or until stdin closes; a stdin of /dev/null (a background
-                // start) is not taken as "closed".
+                // Runs until killed or until a piped stdin closes; a terminal (read from the
+                // background, it would stop the process) or /dev/null stdin is not read.
                 string stdin = null;
                 try { stdin = new FileInfo("/proc/self/fd/0").LinkTarget; } catch (Exception) { }
-                if (stdin == "/dev/null") Thread.Sleep(Timeout.Infinite);
+                if (stdin == "/dev/null" || !Console.IsInputRedirected) Thread.Sleep(Timeout.Infinite);
                 while (Console.In.ReadLine() != null) { }
             }
             return 0;
