@@ -21,7 +21,7 @@ namespace Tests
         public readonly StandInServer Server;
         public readonly App App;
 
-        public Reader(string userId = null, bool localServer = true)
+        public Reader(string userId = null, bool localServer = true, bool bookServer = true)
         {
             HostPage.Reset();
             App.HttpUrl = "http://192.168.1.18";
@@ -42,7 +42,7 @@ namespace Tests
             HostPage.Origin = new Uri(Server.HttpUrl);
             string port = localServer ? Server.LocalUrl.Substring(Server.LocalUrl.LastIndexOf(':') + 1) : "1";
             App = new App();
-            HostPage.Start(App, "port=" + port + ",http=" + Server.HttpUrl + (userId != null ? ",id=" + userId : ""));
+            HostPage.Start(App, "port=" + port + ",http=" + (bookServer ? Server.HttpUrl : "http://127.0.0.1:1") + (userId != null ? ",id=" + userId : ""));
             Run(10);
         }
 
