@@ -269,7 +269,7 @@ namespace Butterfly
                         // reached.
                         if (GotoPage > animbook.CurrentSheetIndex * 2)
                             animbook.AnimateToNextPage
-                            (800 - 800 * (animbook.CurrentSheetIndex - 1) / animbook.CurrentSheetIndex);
+                            (800 - 800 * (animbook.CurrentSheetIndex - 1) / Math.Max(1, animbook.CurrentSheetIndex));
                         else if (GotoPage < animbook.CurrentSheetIndex * 2 - 1)
                             animbook.AnimateToPreviousPage
                             (800 - 800 * (animbook.CurrentSheetIndex - 1) / animbook.CurrentSheetIndex);

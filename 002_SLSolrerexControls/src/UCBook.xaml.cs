@@ -10,8 +10,9 @@ namespace SLSolrerexControls
     /// <summary>
     /// A two-page book. Sheet 0 is the closed book: item 0 (the cover) alone on the right. Sheet
     /// s of 1 or more shows item 2s-1 on the left and item 2s on the right. The last sheet is the
-    /// largest s with 2s-1 below the item count. Only the shown pages are children of the book,
-    /// so a page is removed when it goes out of view and gets Loaded again when it comes back.
+    /// largest s with 2s-1 below the item count. Only the shown and turning pages are children of
+    /// the book, so a page is removed when it goes out of view and gets Loaded again when it comes
+    /// back; the pages a turn uncovers join the book when the turn starts, under the turning sheet.
     /// </summary>
     public partial class UCBook : UserControl
     {
@@ -124,6 +125,7 @@ namespace SLSolrerexControls
             st.ScaleX = da.From.Value;
             Storyboard.SetTarget(da, st);
             Storyboard.SetTargetProperty(da, new PropertyPath(ScaleTransform.ScaleXProperty));
+            PutSheet(sheetIndex + step, nextLeftSlot, nextRightSlot);
 
             Storyboard sb = new Storyboard();
             sb.Children.Add(da);
@@ -159,16 +161,15 @@ namespace SLSolrerexControls
         /// </summary>
         private void ShowSheet()
         {
-            if (sheetIndex == 0)
-            {
-                PutPage(leftSlot, null);
-                PutPage(rightSlot, GetPage(0));
-            }
-            else
-            {
-                PutPage(leftSlot, GetPage(sheetIndex * 2 - 1));
-                PutPage(rightSlot, GetPage(sheetIndex * 2));
-            }
+            PutSheet(sheetIndex, leftSlot, rightSlot);
+            nextLeftSlot.Children.Clear();
+            nextRightSlot.Children.Clear();
+        }
+
+        private void PutSheet(int sheet, Canvas left, Canvas right)
+        {
+            PutPage(left, sheet == 0 ? null : GetPage(sheet * 2 - 1));
+            PutPage(right, GetPage(sheet * 2));
         }
 
         private UIElement GetPage(int index)
@@ -179,15 +180,15 @@ namespace SLSolrerexControls
 
         /// <summary>
         /// A page already in the slot stays, so it is not loaded again. An element has one
-        /// parent, so a page is taken out of the other slot before it is added here.
+        /// parent, so a page is taken out of any other slot before it is added here.
         /// </summary>
         private void PutPage(Canvas slot, UIElement page)
         {
             if (page != null && slot.Children.Count == 1 && slot.Children[0] == page) return;
             slot.Children.Clear();
             if (page == null) return;
-            if (leftSlot.Children.Contains(page)) leftSlot.Children.Remove(page);
-            if (rightSlot.Children.Contains(page)) rightSlot.Children.Remove(page);
+            foreach (Canvas c in new Canvas[] { leftSlot, rightSlot, nextLeftSlot, nextRightSlot })
+                if (c.Children.Contains(page)) c.Children.Remove(page);
             slot.Children.Add(page);
         }
 

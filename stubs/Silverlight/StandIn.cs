@@ -138,6 +138,20 @@ namespace Silverlight.StandIn
             return true;
         }
 
+        /// <summary>Left button down on element at from, the pointer moved to to, and the button released there.</summary>
+        public static void Drag(UIElement element, Point from, Point to)
+        {
+            Check(element);
+            Hover(element);
+            foreach (UIElement e in Path(element))
+                Dispatcher.Invoke(() => e.RaiseMouseDown(new MouseButtonEventArgs { Position = from, OriginalSource = element }));
+            Move(element, to);
+            UIElement up = Captured ?? element;
+            foreach (UIElement e in Captured != null ? new List<UIElement> { Captured } : Path(element))
+                Dispatcher.Invoke(() => e.RaiseMouseUp(new MouseButtonEventArgs { Position = to, OriginalSource = up }));
+            Dispatcher.RunPending();
+        }
+
         /// <summary>The pointer moves onto element: MouseLeave on what it left, MouseEnter on it and the ancestors it newly entered.</summary>
         public static void Hover(UIElement element)
         {
