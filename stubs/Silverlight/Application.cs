@@ -114,7 +114,13 @@ namespace System.Windows.Interop
         public bool IsFullScreen
         {
             get { return fullScreen; }
-            set { fullScreen = value; HostPage.Report("full screen: " + (value ? "on" : "off")); }
+            set
+            {
+                // Silverlight ignores a request for full screen that no click or key press made.
+                if (value && !UserInput.Acting) return;
+                fullScreen = value;
+                HostPage.Report("full screen: " + (value ? "on" : "off"));
+            }
         }
     }
 }

@@ -94,6 +94,8 @@ namespace Silverlight.StandIn
     {
         internal static UIElement Captured;
         internal static Control Focused;
+        /// <summary>True while a click or key press is being delivered: Silverlight grants full screen only then.</summary>
+        internal static bool Acting;
         static List<UIElement> hovered = new List<UIElement>();
 
         static List<UIElement> Path(UIElement e)
@@ -120,6 +122,7 @@ namespace Silverlight.StandIn
             Check(element);
             if (!Enabled(element)) return false;
             Hover(element);
+            Acting = true;
             ButtonBase button = null;
             foreach (UIElement e in Path(element))
             {
@@ -134,6 +137,7 @@ namespace Silverlight.StandIn
                 if (e is ButtonBase) break;
             }
             if (button != null) Dispatcher.Invoke(button.PerformClick);
+            Acting = false;
             Dispatcher.RunPending();
             return true;
         }
@@ -188,8 +192,10 @@ namespace Silverlight.StandIn
         public static void Press(UIElement element, Key key)
         {
             Check(element);
+            Acting = true;
             foreach (UIElement e in Path(element))
                 Dispatcher.Invoke(() => e.RaiseKeyDown(new KeyEventArgs(key) { OriginalSource = element }));
+            Acting = false;
             Dispatcher.RunPending();
         }
     }
