@@ -10,7 +10,7 @@ namespace Tests
 {
     public class ShelfTests
     {
-        // imgCover#n is the n-th cover's image; the shelf lists 示例书 (sel="1"), 古诗, 识字, 卡片, 游戏.
+        // imgCover#n is the n-th cover's image; the shelf lists 示例书 (sel="1"), 古诗, 识字, 卡片, 游戏, 故事.
         static int ZIndex(Reader r, int n) { return Canvas.GetZIndex((UIElement)VisualTreeHelper.GetParent(VisualTreeHelper.GetParent(r.Find("imgCover#" + n)))); }
 
         static double InfoY(Reader r, int n) { return ((TranslateTransform)r.Find("bkinfo1#" + n).RenderTransform).Y; }
@@ -23,7 +23,7 @@ namespace Tests
                 Assert.Single(r.Sent("func=bookrack"));
                 Assert.False(r.Shows("loadProgress"));
                 Assert.True(r.Shows("brCanvs"));
-                Assert.True(r.Shows("imgCover#5") && !r.Shows("imgCover#6"));
+                Assert.True(r.Shows("imgCover#6") && !r.Shows("imgCover#7"));
                 Assert.Equal("书名:古诗", Tree.TextOf(((Canvas)r.Find("bkinfo1#2")).Children[0]));
                 Assert.Equal("已访问:0次", Tree.TextOf(((Canvas)r.Find("bkinfo1#2")).Children[1]));
                 Assert.Equal("阅读时间:0分钟", Tree.TextOf(((Canvas)r.Find("bkinfo1#2")).Children[2]));
