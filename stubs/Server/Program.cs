@@ -31,12 +31,7 @@ namespace ButterflyServer
             using (StandInServer server = StandInServer.Start(local, http, data))
             {
                 Console.WriteLine("listening local=" + server.LocalUrl + " http=" + server.HttpUrl);
-                // Runs until killed or until a piped stdin closes; a terminal (read from the
-                // background, it would stop the process) or /dev/null stdin is not read.
-                string stdin = null;
-                try { stdin = new FileInfo("/proc/self/fd/0").LinkTarget; } catch (Exception) { }
-                if (stdin == "/dev/null" || !Console.IsInputRedirected) Thread.Sleep(Timeout.Infinite);
-                while (Console.In.ReadLine() != null) { }
+                Thread.Sleep(Timeout.Infinite); // runs until killed
             }
             return 0;
         }
