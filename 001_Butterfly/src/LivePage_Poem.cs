@@ -377,7 +377,7 @@ namespace Butterfly
                     // and resets btn2's label to "注解".
                     if (btn2.Text == "正文")
                     {
-                        tb.Text = "注解";
+                        btn2.Text = "注解";
                         ShowComment(false);
                     }
                 }

@@ -429,8 +429,6 @@ namespace Butterfly
         {
             if (e.Error == null)
             {
-                // Unlike the word, nPlayIndex is not set here. PlayPage's run sets it to 1 before
-                // calling PlaySentence.
                 streamSentence = e.Result;
                 mewav.SetSource(e.Result);
                 mewav.Stop();
@@ -444,8 +442,9 @@ namespace Butterfly
         void PlaySentence()
         {
             // The red border goes on at once, even while the audio is still downloading.
-            // Sound_MediaEnded removes it only when nPlayIndex is 1.
+            // Sound_MediaEnded removes it when nPlayIndex is 1.
             bdSEng.BorderBrush = new SolidColorBrush(Colors.Red);
+            nPlayIndex = 1;
 
             if (streamSentence == null)
             {
