@@ -24,7 +24,11 @@ namespace Tests
         }
 
         /// <summary>The open spread: each page's printed number, else its type; "-" for none.</summary>
-        static string Spread(Reader r) { return Page(r, "leftSlot") + " " + Page(r, "rightSlot"); }
+        static string Spread(Reader r)
+        {
+            string pair = r.Shows("leftSlot") ? "" : "2";
+            return Page(r, "leftSlot" + pair) + " " + Page(r, "rightSlot" + pair);
+        }
 
         static string Page(Reader r, string slot)
         {

@@ -35,11 +35,17 @@ namespace SLSolrerexControls
         // The running turn, null when the book stands still; turnStep is +1 or -1.
         private Storyboard turnStoryboard;
         private int turnStep;
+        // Two pairs of page slots take turns: the pages a turn uncovers go into the back pair when
+        // it starts, so they load while it runs, and that pair comes to the front when it ends. No
+        // page moves, so none is loaded twice. slots[front], slots[front + 1] show the sheet.
+        private Canvas[] slots;
+        private int front;
 
         public UCBook()
         {
             // Must run first so the markup and the page slots exist before use.
             InitializeComponent();
+            slots = new Canvas[] { leftSlot, rightSlot, leftSlot2, rightSlot2 };
         }
 
         /// <summary>
@@ -125,7 +131,7 @@ namespace SLSolrerexControls
             st.ScaleX = da.From.Value;
             Storyboard.SetTarget(da, st);
             Storyboard.SetTargetProperty(da, new PropertyPath(ScaleTransform.ScaleXProperty));
-            PutSheet(sheetIndex + step, nextLeftSlot, nextRightSlot);
+            PutSheet(sheetIndex + step, 2 - front);
 
             Storyboard sb = new Storyboard();
             sb.Children.Add(da);
@@ -143,6 +149,7 @@ namespace SLSolrerexControls
             turnStoryboard = null;
             turnSheet.Visibility = Visibility.Collapsed;
             sheetIndex = Clamp(sheetIndex + turnStep);
+            front = 2 - front;
             ShowSheet();
             if (OnPageTurned != null) OnPageTurned(sheetIndex * 2, sheetIndex * 2 + 1);
         }
@@ -157,19 +164,23 @@ namespace SLSolrerexControls
         }
 
         /// <summary>
-        /// Puts the pages of the current sheet into the slots, reading the provider again.
+        /// Puts the pages of the current sheet into the front slots, reading the provider again,
+        /// and empties and hides the back ones.
         /// </summary>
         private void ShowSheet()
         {
-            PutSheet(sheetIndex, leftSlot, rightSlot);
-            nextLeftSlot.Children.Clear();
-            nextRightSlot.Children.Clear();
+            PutSheet(sheetIndex, front);
+            int back = 2 - front;
+            slots[back].Children.Clear();
+            slots[back + 1].Children.Clear();
+            slots[back].Visibility = slots[back + 1].Visibility = Visibility.Collapsed;
         }
 
-        private void PutSheet(int sheet, Canvas left, Canvas right)
+        private void PutSheet(int sheet, int pair)
         {
-            PutPage(left, sheet == 0 ? null : GetPage(sheet * 2 - 1));
-            PutPage(right, GetPage(sheet * 2));
+            slots[pair].Visibility = slots[pair + 1].Visibility = Visibility.Visible;
+            PutPage(slots[pair], sheet == 0 ? null : GetPage(sheet * 2 - 1));
+            PutPage(slots[pair + 1], GetPage(sheet * 2));
         }
 
         private UIElement GetPage(int index)
@@ -187,7 +198,7 @@ namespace SLSolrerexControls
             if (page != null && slot.Children.Count == 1 && slot.Children[0] == page) return;
             slot.Children.Clear();
             if (page == null) return;
-            foreach (Canvas c in new Canvas[] { leftSlot, rightSlot, nextLeftSlot, nextRightSlot })
+            foreach (Canvas c in slots)
                 if (c.Children.Contains(page)) c.Children.Remove(page);
             slot.Children.Add(page);
         }
