@@ -128,8 +128,8 @@ namespace Tests
                 r.Hover("strokcanvas");
                 r.Click("跟写", then: 0.5);
                 var ink = (InkPresenter)r.Find("inkCanvas");
-                ink.MouseLeftButtonDown += (s, e) => UserInput.Move(ink, new Point(50, 60)); // the pen moves before it is lifted
-                r.Click("inkCanvas", 30, 40, then: 0.5);
+                UserInput.Drag(ink, new Point(30, 40), new Point(50, 60));
+                r.Run(0.5);
                 UserInput.Move(ink, new Point(90, 90));
                 var stroke = ink.Strokes.Single();
                 Assert.Equal(new[] { 30.0, 40, 50, 60 }, stroke.StylusPoints.SelectMany(p => new[] { p.X, p.Y }));

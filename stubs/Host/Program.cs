@@ -14,7 +14,7 @@ namespace Host
 {
     public static class Program
     {
-        const string Help = "commands: tree | click KEY [x,y] | enter KEY | leave | type KEY TEXT | key KEY Enter|Escape|... | wait SECONDS | quit\n"
+        const string Help = "commands: tree | click KEY [x,y] | drag KEY x,y x,y | enter KEY | leave | type KEY TEXT | key KEY Enter|Escape|... | wait SECONDS | quit\n"
             + "KEY is an element's x:Name, its text or its Tag; KEY#n picks the n-th match.";
 
         public static int Main(string[] args)
@@ -73,9 +73,12 @@ namespace Host
                 switch (w[0])
                 {
                     case "click":
-                        Point at = new Point();
-                        if (w.Length > 2) { string[] xy = w[2].Split(','); at = new Point(double.Parse(xy[0]), double.Parse(xy[1])); }
-                        Console.WriteLine(UserInput.Click(e, at) ? "ok" : "disabled");
+                        Console.WriteLine(UserInput.Click(e, w.Length > 2 ? At(w[2]) : new Point()) ? "ok" : "disabled");
+                        break;
+                    case "drag":
+                        string[] to = w[2].Split(' ');
+                        UserInput.Drag(e, At(to[0]), At(to[1]));
+                        Console.WriteLine("ok");
                         break;
                     case "enter": UserInput.Hover(e); Console.WriteLine("ok"); break;
                     case "type": UserInput.Type((TextBox)e, w.Length > 2 ? w[2] : ""); Console.WriteLine("ok"); break;
@@ -84,6 +87,12 @@ namespace Host
                 }
             }
             catch (Exception ex) { Console.WriteLine("error: " + ex.Message); }
+        }
+
+        static Point At(string xy)
+        {
+            string[] p = xy.Split(',');
+            return new Point(double.Parse(p[0], System.Globalization.CultureInfo.InvariantCulture), double.Parse(p[1], System.Globalization.CultureInfo.InvariantCulture));
         }
     }
 }

@@ -130,19 +130,8 @@ namespace Silverlight.StandIn
             Check(element);
             if (!Enabled(element)) return false;
             Hover(element);
-            ButtonBase button = null;
-            foreach (UIElement e in Path(element))
-            {
-                Act(() => e.RaiseMouseDown(new MouseButtonEventArgs { Position = at, OriginalSource = element }));
-                button = e as ButtonBase;
-                if (button != null) break;
-            }
-            UIElement up = Captured ?? element;
-            foreach (UIElement e in Captured != null ? new List<UIElement> { Captured } : Path(element))
-            {
-                Act(() => e.RaiseMouseUp(new MouseButtonEventArgs { Position = at, OriginalSource = up }));
-                if (e is ButtonBase) break;
-            }
+            ButtonBase button = Down(element, at);
+            Up(element, at);
             if (button != null) Act(button.PerformClick);
             Dispatcher.RunPending();
             return true;
@@ -153,13 +142,32 @@ namespace Silverlight.StandIn
         {
             Check(element);
             Hover(element);
-            foreach (UIElement e in Path(element))
-                Dispatcher.Invoke(() => e.RaiseMouseDown(new MouseButtonEventArgs { Position = from, OriginalSource = element }));
+            Down(element, from);
             Move(element, to);
+            Up(element, to);
+            Dispatcher.RunPending();
+        }
+
+        /// <summary>MouseLeftButtonDown on element and its ancestors, up to a button, which takes it (and is returned).</summary>
+        static ButtonBase Down(UIElement element, Point at)
+        {
+            foreach (UIElement e in Path(element))
+            {
+                Act(() => e.RaiseMouseDown(new MouseButtonEventArgs { Position = at, OriginalSource = element }));
+                if (e is ButtonBase) return (ButtonBase)e;
+            }
+            return null;
+        }
+
+        /// <summary>MouseLeftButtonUp on the element holding the capture, else on element and its ancestors up to a button.</summary>
+        static void Up(UIElement element, Point at)
+        {
             UIElement up = Captured ?? element;
             foreach (UIElement e in Captured != null ? new List<UIElement> { Captured } : Path(element))
-                Dispatcher.Invoke(() => e.RaiseMouseUp(new MouseButtonEventArgs { Position = to, OriginalSource = up }));
-            Dispatcher.RunPending();
+            {
+                Act(() => e.RaiseMouseUp(new MouseButtonEventArgs { Position = at, OriginalSource = up }));
+                if (e is ButtonBase) break;
+            }
         }
 
         /// <summary>The pointer moves onto element: MouseLeave on what it left, MouseEnter on it and the ancestors it newly entered.</summary>

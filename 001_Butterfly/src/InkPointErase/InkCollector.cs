@@ -31,13 +31,7 @@ namespace InkPointErase
             System.Windows.Point p = e.GetPosition(_presenter);
             points.Add(new StylusPoint(p.X, p.Y));
             _stroke = new Stroke(points);
-            // Each stroke gets its own copy, so a later change of the defaults leaves it as drawn.
-            DrawingAttributes da = new DrawingAttributes();
-            da.Color = DefaultDrawingAttributes.Color;
-            da.OutlineColor = DefaultDrawingAttributes.OutlineColor;
-            da.Width = DefaultDrawingAttributes.Width;
-            da.Height = DefaultDrawingAttributes.Height;
-            _stroke.DrawingAttributes = da;
+            _stroke.DrawingAttributes = DefaultDrawingAttributes;
             _presenter.Strokes.Add(_stroke);
         }
 
