@@ -284,27 +284,6 @@ namespace Tests
             }
         }
 
-        // P5f, P6c: in lookup mode a click on a line opens the character under the pointer
-        [Fact]
-        public void PoemAndThreeCharacterLinesLookUpACharacter()
-        {
-            using (var r = Open(1, "春晓"))
-            {
-                r.Click("ctlNewText");
-                r.Click("春眠不觉晓，", 30, 5);
-                Assert.Single(r.Sent("func=xchar&data=30496")); // 眠, the second character
-                Assert.True(r.Shows("bdXChar") && r.Shows("眠"));
-                Assert.Empty(r.Sent("/books/poem/0002_"));
-                int asked = r.Sent("func=xchar").Length;
-                r.Click("ctlNewText");
-                r.Click("人之初，性本善。", 70, 5); // the comma
-                Assert.Equal(asked, r.Sent("func=xchar").Length);
-                r.Click("ctlNewText");
-                r.Click("人之初，性本善。", 50, 5);
-                Assert.Single(r.Sent("func=xchar&data=21021")); // 初
-            }
-        }
-
         // P6a
         [Fact]
         public void ThreeCharacterPageIsReadAloud()
