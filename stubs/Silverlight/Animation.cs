@@ -49,7 +49,6 @@ namespace System.Windows.Media.Animation
         internal PropertyPath targetProperty;
         public Duration Duration { get; set; } = Duration.Automatic;
         public RepeatBehavior RepeatBehavior { get; set; }
-        public bool AutoReverse { get; set; }
         public event EventHandler Completed;
         internal void RaiseCompleted() { if (Completed != null) Completed(this, EventArgs.Empty); }
         internal abstract TimeSpan Length { get; }
@@ -61,7 +60,6 @@ namespace System.Windows.Media.Animation
     {
         public double? From { get; set; }
         public double? To { get; set; }
-        public double? By { get; set; }
         public IEasingFunction EasingFunction { get; set; }
         internal override TimeSpan Length { get { return Duration.HasTimeSpan ? Duration.TimeSpan : TimeSpan.FromSeconds(1); } }
     }
@@ -153,7 +151,7 @@ namespace System.Windows.Media.Animation
             double current = Convert.ToDouble(track.Property != null ? target.GetValue(track.Property) : track.Clr.GetValue(target));
             if (double.IsNaN(current)) current = 0;
             track.From = da.From ?? current;
-            track.To = da.To ?? (da.By.HasValue ? track.From + da.By.Value : current);
+            track.To = da.To ?? current;
             tracks.Add(track);
         }
 

@@ -62,7 +62,6 @@ namespace System.Windows.Controls
         internal Dictionary<string, object> templateScope;
 
         public bool IsEnabled { get; set; } = true;
-        public bool IsTabStop { get; set; } = true;
         public double FontSize { get; set; } = 11;
         public FontFamily FontFamily { get; set; }
         public FontWeight FontWeight { get; set; }
@@ -71,8 +70,6 @@ namespace System.Windows.Controls
         public Brush BorderBrush { get; set; }
         public Thickness BorderThickness { get; set; }
         public Thickness Padding { get; set; }
-        public HorizontalAlignment HorizontalContentAlignment { get; set; }
-        public VerticalAlignment VerticalContentAlignment { get; set; }
         public ControlTemplate Template
         {
             get { return template; }
@@ -184,11 +181,8 @@ namespace System.Windows.Controls
     {
         public RowDefinitionCollection RowDefinitions { get; } = new RowDefinitionCollection();
         public ColumnDefinitionCollection ColumnDefinitions { get; } = new ColumnDefinitionCollection();
-        public bool ShowGridLines { get; set; }
         public static void SetRow(FrameworkElement element, int value) { element.attached["Grid.Row"] = value; }
         public static void SetColumn(FrameworkElement element, int value) { element.attached["Grid.Column"] = value; }
-        public static void SetRowSpan(FrameworkElement element, int value) { element.attached["Grid.RowSpan"] = value; }
-        public static void SetColumnSpan(FrameworkElement element, int value) { element.attached["Grid.ColumnSpan"] = value; }
     }
 
     public enum Orientation { Vertical, Horizontal }
@@ -238,7 +232,6 @@ namespace System.Windows.Controls
         public TextWrapping TextWrapping { get; set; }
         public TextAlignment TextAlignment { get; set; } = TextAlignment.Left;
         public Thickness Padding { get; set; }
-        public double LineHeight { get; set; }
 
         /// <summary>A plain estimate: characters x FontSize wide, one line high.</summary>
         internal override Size MeasureSize()
@@ -251,9 +244,7 @@ namespace System.Windows.Controls
     {
         public string Text { get; set; } = "";
         public bool IsReadOnly { get; set; }
-        public int MaxLength { get; set; }
         public TextWrapping TextWrapping { get; set; }
-        public bool AcceptsReturn { get; set; }
         public TextAlignment TextAlignment { get; set; }
     }
 
@@ -290,7 +281,6 @@ namespace System.Windows.Controls
     public class ScrollViewer : ContentControl
     {
         public ScrollBarVisibility VerticalScrollBarVisibility { get; set; }
-        public ScrollBarVisibility HorizontalScrollBarVisibility { get; set; }
     }
 
     public enum ScrollBarVisibility { Disabled, Auto, Hidden, Visible }
@@ -343,7 +333,6 @@ namespace System.Windows.Controls.Primitives
     public abstract class ButtonBase : ContentControl
     {
         public event RoutedEventHandler Click;
-        public ClickMode ClickMode { get; set; }
         /// <summary>Stand-in: a user's click, as the Input class delivers it.</summary>
         internal void PerformClick()
         {
@@ -355,14 +344,10 @@ namespace System.Windows.Controls.Primitives
         }
     }
 
-    public enum ClickMode { Release, Press, Hover }
-
     public class ToggleButton : ButtonBase
     {
         bool? isChecked = false;
         public event RoutedEventHandler Checked;
-        public event RoutedEventHandler Unchecked;
-        public bool IsThreeState { get; set; }
 
         public bool? IsChecked
         {
@@ -377,7 +362,6 @@ namespace System.Windows.Controls.Primitives
                     if (rb != null) rb.UncheckOthers();
                     if (Checked != null) Checked(this, new RoutedEventArgs { OriginalSource = this });
                 }
-                else if (Unchecked != null) Unchecked(this, new RoutedEventArgs { OriginalSource = this });
             }
         }
 

@@ -25,8 +25,6 @@ namespace System.Windows
             if (dp.Metadata != null && dp.Metadata.PropertyChangedCallback != null && !Equals(old, value))
                 dp.Metadata.PropertyChangedCallback(this, new DependencyPropertyChangedEventArgs(old, value));
         }
-
-        public void ClearValue(DependencyProperty dp) { values.Remove(dp); }
     }
 
     public class DependencyProperty

@@ -103,9 +103,6 @@ namespace System.Windows
         public double Width { get { return (double)GetValue(WidthProperty); } set { SetValue(WidthProperty, value); } }
         public double Height { get { return (double)GetValue(HeightProperty); } set { SetValue(HeightProperty, value); } }
         public double MinWidth { get; set; }
-        public double MinHeight { get; set; }
-        public double MaxWidth { get; set; } = double.PositiveInfinity;
-        public double MaxHeight { get; set; } = double.PositiveInfinity;
         public Thickness Margin { get; set; }
         public HorizontalAlignment HorizontalAlignment { get; set; } = HorizontalAlignment.Stretch;
         public VerticalAlignment VerticalAlignment { get; set; } = VerticalAlignment.Stretch;
@@ -116,7 +113,6 @@ namespace System.Windows
         public DependencyObject Parent { get { return parent; } }
 
         public double ActualWidth { get { return MeasureSize().Width; } }
-        public double ActualHeight { get { return MeasureSize().Height; } }
 
         public event RoutedEventHandler Loaded;
         public event SizeChangedEventHandler SizeChanged;

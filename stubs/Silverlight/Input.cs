@@ -20,7 +20,6 @@ namespace System.Windows.Input
         internal KeyEventArgs(Key key) { Key = key; }
         public Key Key { get; private set; }
         public bool Handled { get; set; }
-        public int PlatformKeyCode { get { return (int)Key; } }
     }
 
     public delegate void KeyEventHandler(object sender, KeyEventArgs e);

@@ -94,7 +94,6 @@ namespace System.Windows.Media
     public sealed class RadialGradientBrush : GradientBrush
     {
         public Point Center { get; set; } = new Point(0.5, 0.5);
-        public Point GradientOrigin { get; set; } = new Point(0.5, 0.5);
         public double RadiusX { get; set; } = 0.5;
         public double RadiusY { get; set; } = 0.5;
     }
@@ -140,20 +139,10 @@ namespace System.Windows.Media
 
     public sealed class PlaneProjection : Projection
     {
-        public static readonly DependencyProperty RotationXProperty = DependencyProperty.Of<PlaneProjection, double>("RotationX");
         public static readonly DependencyProperty RotationYProperty = DependencyProperty.Of<PlaneProjection, double>("RotationY");
-        public static readonly DependencyProperty RotationZProperty = DependencyProperty.Of<PlaneProjection, double>("RotationZ");
-        public static readonly DependencyProperty GlobalOffsetXProperty = DependencyProperty.Of<PlaneProjection, double>("GlobalOffsetX");
-        public static readonly DependencyProperty GlobalOffsetYProperty = DependencyProperty.Of<PlaneProjection, double>("GlobalOffsetY");
         public static readonly DependencyProperty GlobalOffsetZProperty = DependencyProperty.Of<PlaneProjection, double>("GlobalOffsetZ");
-        public double RotationX { get { return (double)GetValue(RotationXProperty); } set { SetValue(RotationXProperty, value); } }
         public double RotationY { get { return (double)GetValue(RotationYProperty); } set { SetValue(RotationYProperty, value); } }
-        public double RotationZ { get { return (double)GetValue(RotationZProperty); } set { SetValue(RotationZProperty, value); } }
-        public double GlobalOffsetX { get { return (double)GetValue(GlobalOffsetXProperty); } set { SetValue(GlobalOffsetXProperty, value); } }
-        public double GlobalOffsetY { get { return (double)GetValue(GlobalOffsetYProperty); } set { SetValue(GlobalOffsetYProperty, value); } }
         public double GlobalOffsetZ { get { return (double)GetValue(GlobalOffsetZProperty); } set { SetValue(GlobalOffsetZProperty, value); } }
-        public double CenterOfRotationX { get; set; } = 0.5;
-        public double CenterOfRotationY { get; set; } = 0.5;
     }
 
     public abstract class Geometry : DependencyObject { }
@@ -212,7 +201,6 @@ namespace System.Windows.Media.Effects
     {
         public double BlurRadius { get; set; } = 5;
         public double ShadowDepth { get; set; } = 5;
-        public double Direction { get; set; } = 315;
         public double Opacity { get; set; } = 1;
         public Color Color { get; set; } = Colors.Black;
     }

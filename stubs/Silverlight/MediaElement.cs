@@ -20,10 +20,8 @@ namespace System.Windows.Controls
 
         public double Volume { get; set; } = 0.5;
         public bool AutoPlay { get; set; } = true;
-        public Stretch Stretch { get; set; }
         public MediaElementState CurrentState { get; private set; } = MediaElementState.Closed;
         public event RoutedEventHandler MediaEnded;
-        public event RoutedEventHandler MediaOpened;
 
         public Duration NaturalDuration { get { return new Duration(opened ? ClipLength : TimeSpan.Zero); } }
 
@@ -60,7 +58,6 @@ namespace System.Windows.Controls
             if (g != generation || !decodable) return;
             opened = true;
             CurrentState = MediaElementState.Stopped;
-            if (MediaOpened != null) MediaOpened(this, new RoutedEventArgs { OriginalSource = this });
             if (g == generation && (AutoPlay || playRequested)) Play();
         }
 
