@@ -111,11 +111,9 @@ namespace System.Windows.Controls
             get { return content; }
             set
             {
-                UIElement old = content as UIElement;
-                if (old != null) old.SetParent(null);
+                object old = content;
                 content = value;
-                UIElement e = value as UIElement;
-                if (e != null) e.SetParent(this);
+                ReplaceChild(old as UIElement, value as UIElement);
             }
         }
         internal override IEnumerable<UIElement> VisualChildren
@@ -137,9 +135,9 @@ namespace System.Windows.Controls
             get { return content; }
             set
             {
-                if (content != null) content.SetParent(null);
+                UIElement old = content;
                 content = value;
-                if (value != null) value.SetParent(this);
+                ReplaceChild(old, value);
             }
         }
         internal override IEnumerable<UIElement> VisualChildren
@@ -201,9 +199,9 @@ namespace System.Windows.Controls
             get { return child; }
             set
             {
-                if (child != null) child.SetParent(null);
+                UIElement old = child;
                 child = value;
-                if (value != null) value.SetParent(this);
+                ReplaceChild(old, value);
             }
         }
         public Brush Background { get; set; }

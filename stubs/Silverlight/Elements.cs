@@ -59,6 +59,13 @@ namespace System.Windows
             else if (newParent == null && isLive) GoDead();
         }
 
+        /// <summary>For a single-child property: detaches the old child and adopts the new one (the field already holds it).</summary>
+        internal void ReplaceChild(UIElement old, UIElement value)
+        {
+            if (old != null) old.SetParent(null);
+            if (value != null) value.SetParent(this);
+        }
+
         internal void GoLive()
         {
             isLive = true;
