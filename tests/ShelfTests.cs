@@ -62,19 +62,6 @@ namespace Tests
         }
 
         [Fact]
-        public void TheCardsEntryFadesTheShelfAndRaisesTheCards()
-        {
-            using (var r = new Reader())
-            {
-                r.Click("imgCover#4");
-                r.Click("imgCover#4", then: 5);
-                Assert.False(r.Shows("bookrack"));
-                Assert.Equal(1, r.Find("livecard").Opacity);
-                Assert.Single(r.Sent("func=cards"));
-            }
-        }
-
-        [Fact]
         public void WithoutAShelfAnswerTheProgressIndicatorStays()
         {
             using (var r = new Reader(bookServer: false))

@@ -14,21 +14,19 @@ namespace ButterflyServer
 {
     public static class Program
     {
-        // dotnet run --project stubs/Server -- --local 8107 --http 8080 [--data DIR]
+        // dotnet run --project stubs/Server -- --local 8107 --http 8080
         public static int Main(string[] args)
         {
             int local = 8107, http = 8080;
-            string data = null;
             for (int i = 0; i < args.Length; i += 2)
             {
                 string v = i + 1 < args.Length ? args[i + 1] : null;
                 if (args[i] == "--local" && int.TryParse(v, out local)) continue;
                 if (args[i] == "--http" && int.TryParse(v, out http)) continue;
-                if (args[i] == "--data" && v != null) { data = v; continue; }
-                Console.Error.WriteLine("usage: Server --local PORT --http PORT [--data DIR]");
+                Console.Error.WriteLine("usage: Server --local PORT --http PORT");
                 return 2;
             }
-            using (StandInServer server = StandInServer.Start(local, http, data))
+            using (StandInServer server = StandInServer.Start(local, http))
             {
                 Console.WriteLine("listening local=" + server.LocalUrl + " http=" + server.HttpUrl);
                 Thread.Sleep(Timeout.Infinite); // runs until killed
@@ -94,7 +92,7 @@ namespace ButterflyServer
             }
         }
 
-        // One GET (or HEAD) per connection, answered with Connection: close.
+        // One GET per connection, answered with Connection: close.
         void Serve(TcpClient client, string role)
         {
             using (client)
@@ -115,13 +113,13 @@ namespace ButterflyServer
                     string[] line = text.Substring(0, text.IndexOf("\r\n", StringComparison.Ordinal)).Split(' ');
                     Reply r;
                     if (line.Length < 2) r = new Reply(400, "text/plain", "bad request");
-                    else if (line[0] != "GET" && line[0] != "HEAD") r = new Reply(405, "text/plain", "GET only");
+                    else if (line[0] != "GET") r = new Reply(405, "text/plain", "GET only");
                     else r = Handle(role, line[1]);
                     string status = r.Status == 200 ? "200 OK" : r.Status == 404 ? "404 Not Found" : r.Status + " Error";
                     byte[] hdr = Encoding.ASCII.GetBytes("HTTP/1.1 " + status + "\r\nContent-Type: " + r.Type +
                         "\r\nContent-Length: " + r.Body.Length + "\r\nConnection: close\r\n\r\n");
                     stream.Write(hdr, 0, hdr.Length);
-                    if (line[0] != "HEAD") stream.Write(r.Body, 0, r.Body.Length);
+                    stream.Write(r.Body, 0, r.Body.Length);
                 }
                 catch (IOException) { }
                 catch (SocketException) { }

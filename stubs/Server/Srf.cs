@@ -269,16 +269,10 @@ namespace ButterflyServer
         XElement CharPage(string dec)
         {
             XElement c = Lookup(dec);
-            int code;
-            if (c != null)
-            {
-                XElement p = new XElement(c);
-                p.SetElementValue("other", null);
-                return new XElement("xml", p);
-            }
-            if (!int.TryParse(dec, out code) || code <= 32 || code >= 0xD800) return new XElement("xml");
-            string s = ((char)code).ToString(); // not in the dictionary: pinyin and w1 so play mode works
-            return new XElement("xml", new XElement("page", new XElement("xchar", s), new XElement("pinyin", "?"), new XElement("w1", s)));
+            if (c == null) return new XElement("xml"); // not in the dictionary, or a bad code
+            XElement p = new XElement(c);
+            p.SetElementValue("other", null);
+            return new XElement("xml", p);
         }
 
         XElement Card(User u, string theme)
@@ -405,8 +399,7 @@ namespace ButterflyServer
             string id;
             q.TryGetValue("id", out id);
             return new Reply(200, "text/html; charset=utf-8", "<html><head><meta charset=\"utf-8\"><title>意见</title></head><body>" +
-                "<form action=\"/asisvc/bfadvice.srf\" method=\"get\"><input type=\"hidden\" name=\"id\" value=\"" + WebUtility.HtmlEncode(id ?? "") +
-                "\"><textarea name=\"text\" rows=\"6\" cols=\"40\"></textarea><br><input type=\"submit\" value=\"提交\"></form></body></html>");
+                "<p>User " + WebUtility.HtmlEncode(id ?? "") + "</p></body></html>");
         }
     }
 }

@@ -1,6 +1,6 @@
 // Stand-in of Silverlight's Application, Deployment, MessageBox and the plug-in host object. The
 // browser page's part (InitParams, origin, what the page shows) is done by stubs/Host or the tests
-// through Silverlight.StandIn.Browser.
+// through Silverlight.StandIn.HostPage.
 using System.Collections.Generic;
 using System.IO;
 using System.Windows.Interop;
@@ -43,8 +43,6 @@ namespace System.Windows
         {
             if (Startup != null) Startup(this, new StartupEventArgs(initParams));
         }
-
-        internal void RaiseExit() { if (Exit != null) Exit(this, EventArgs.Empty); }
 
         internal static void ReportUnhandled(Exception ex)
         {
@@ -109,8 +107,6 @@ namespace System.Windows.Interop
     public sealed class Content
     {
         bool fullScreen;
-        public double ActualWidth { get { return 800; } }
-        public double ActualHeight { get { return 480; } }
         public bool IsFullScreen
         {
             get { return fullScreen; }

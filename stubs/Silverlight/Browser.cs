@@ -1,5 +1,5 @@
 // Stand-in of Silverlight's System.Windows.Browser bridge to the hosting page. There is no page:
-// calls are recorded and reported through Silverlight.StandIn.Browser for the host to print, and
+// calls are recorded and reported through Silverlight.StandIn.HostPage for the host to print, and
 // the page's script objects are whatever the host registers there.
 using Silverlight.StandIn;
 

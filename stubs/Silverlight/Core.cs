@@ -178,7 +178,6 @@ namespace System.Windows
 
     public static class FontWeights
     {
-        public static FontWeight Normal { get { return new FontWeight { Weight = 400 }; } }
         public static FontWeight Bold { get { return new FontWeight { Weight = 700 }; } }
     }
 
@@ -203,16 +202,11 @@ namespace System.Windows
 
     public delegate void RoutedEventHandler(object sender, RoutedEventArgs e);
 
-    public class ExceptionRoutedEventArgs : RoutedEventArgs
-    {
-        internal ExceptionRoutedEventArgs(Exception error) { ErrorException = error; }
-        public Exception ErrorException { get; private set; }
-    }
+    public class ExceptionRoutedEventArgs : RoutedEventArgs { }
 
     public class SizeChangedEventArgs : RoutedEventArgs
     {
-        internal SizeChangedEventArgs(Size previous, Size size) { PreviousSize = previous; NewSize = size; }
-        public Size PreviousSize { get; private set; }
+        internal SizeChangedEventArgs(Size size) { NewSize = size; }
         public Size NewSize { get; private set; }
     }
 

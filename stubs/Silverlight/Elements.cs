@@ -22,7 +22,6 @@ namespace System.Windows
 
         public double Opacity { get { return (double)GetValue(OpacityProperty); } set { SetValue(OpacityProperty, value); } }
         public Visibility Visibility { get; set; }
-        public bool IsHitTestVisible { get; set; } = true;
         public Transform RenderTransform { get; set; }
         public Point RenderTransformOrigin { get; set; }
         public Projection Projection { get; set; }
@@ -139,9 +138,8 @@ namespace System.Windows
             Size s = MeasureSize();
             if (SizeChanged != null && (s.Width != lastSize.Width || s.Height != lastSize.Height))
             {
-                Size old = lastSize;
                 lastSize = s;
-                SizeChanged(this, new SizeChangedEventArgs(old, s));
+                SizeChanged(this, new SizeChangedEventArgs(s));
             }
         }
 

@@ -43,10 +43,6 @@ namespace System.Windows.Input
 
     public static class Cursors
     {
-        public static readonly Cursor Arrow = new Cursor("Arrow");
         public static readonly Cursor Hand = new Cursor("Hand");
-        public static readonly Cursor IBeam = new Cursor("IBeam");
-        public static readonly Cursor Wait = new Cursor("Wait");
-        public static readonly Cursor None = new Cursor("None");
     }
 }

@@ -1,21 +1,10 @@
 // Stand-in: Silverlight namespaces that the reader's files import without using a member of them,
 // and the Shapes the views draw with (plain objects, nothing drawn).
-using System.IO;
 using System.Windows.Media;
 
 namespace System.Windows.Automation { public static class AutomationProperties { } }
 namespace System.Windows.Automation.Peers { public abstract class AutomationPeer { } }
 namespace System.Windows.Automation.Provider { public interface IRawElementProviderSimple { } }
-
-namespace System.Windows.Resources
-{
-    public class StreamResourceInfo
-    {
-        public StreamResourceInfo(Stream stream, string contentType) { Stream = stream; ContentType = contentType; }
-        public Stream Stream { get; private set; }
-        public string ContentType { get; private set; }
-    }
-}
 
 namespace System.Windows.Shapes
 {

@@ -17,9 +17,6 @@ namespace System.Windows.Threading
         /// <summary>Stand-in: the UI clock.</summary>
         public static TimeSpan Now { get; private set; }
 
-        /// <summary>Stand-in: requests and downloads still on their way back to the UI thread.</summary>
-        public static int PendingOperations { get { return pending; } }
-
         public void BeginInvoke(Action a) { Post(a); }
 
         internal static void Post(Action a)
