@@ -130,7 +130,6 @@ namespace Tests
                 Jump(r, "天");
                 Assert.Equal("5 -", Spread(r));
                 Assert.Single(r.Sent("func=bookmark&data=literacy_2"));
-                r.Click("上一页");
                 Jump(r, "月");
                 Assert.Equal("5 6", Spread(r));
                 Assert.Single(r.Sent("func=xchar&data=" + (int)'月'));

@@ -245,12 +245,14 @@ namespace Butterfly
                     GotoPage = nt + Convert.ToInt32(strData) - 1;
                     if (GotoPage >= pages.Count) GotoPage = pages.Count - 1;
                     // Sheet s shows list indices 2s-1 (left) and 2s (right). If the target is one
-                    // of these two, it is already visible, so the jump is cancelled by resetting
-                    // GotoPage to the idle value -2.
+                    // of these two, it is on the open spread, so the jump is cancelled by resetting
+                    // GotoPage to the idle value -2, and the sheet is shown again in case the
+                    // target was just appended.
                     if ((GotoPage == animbook.CurrentSheetIndex * 2) ||
                         (GotoPage + 1 == animbook.CurrentSheetIndex * 2))
                     {
                         GotoPage = -2;
+                        animbook.CurrentSheetIndex = animbook.CurrentSheetIndex;
                     }
                     else
                     {
