@@ -3,6 +3,7 @@
 // page's ExitWindow script object, runs the UI thread in real time, prints what the page would show
 // and takes a person's input from the terminal.
 using System;
+using System.Linq;
 using System.Threading;
 using System.Windows;
 using System.Windows.Browser;
@@ -15,19 +16,20 @@ namespace Host
     public static class Program
     {
         const string Help = "commands: tree | click KEY [x,y] | drag KEY x,y x,y | enter KEY | leave | type KEY TEXT | key KEY Enter|Escape|... | wait SECONDS | quit\n"
-            + "KEY is an element's x:Name, its text or its Tag; KEY#n picks the n-th match.";
+            + "KEY is an element's x:Name, its text or its Tag; KEY#n picks the n-th match; KEY/.. the element that holds it.";
 
         public static int Main(string[] args)
         {
-            if (args.Length < 1 || args[0].StartsWith("-"))
+            string http = args.Length < 1 ? null : args[0].Split(',').FirstOrDefault(pair => pair.StartsWith("http="));
+            if (http == null)
             {
-                Console.WriteLine("usage: Host \"port=LOCALPORT,http=http://127.0.0.1:HTTPPORT[,id=USERID]\"\n" + Help);
+                Console.WriteLine("usage: Host \"port=LOCALPORT,http=http://127.0.0.1:HTTPPORT\"\n" + Help);
                 return 2;
             }
-            string initParams = args[0];
+            HostPage.Origin = new Uri(http.Substring(5));
+            // The page's sign-in is not rebuilt: the reader is handed no user id and runs as a trial user.
+            string initParams = string.Join(",", args[0].Split(',').Where(pair => pair.Split('=')[0].Trim() != "id"));
             bool quit = false;
-            foreach (string pair in initParams.Split(','))
-                if (pair.StartsWith("http=")) HostPage.Origin = new Uri(pair.Substring(5));
             HostPage.Shown += line => Console.WriteLine("[page] " + line);
             HostPage.WindowProperties["ExitWindow"] = new ScriptObject(a => { quit = true; return null; });
 
@@ -81,7 +83,7 @@ namespace Host
                         Console.WriteLine("ok");
                         break;
                     case "enter": UserInput.Hover(e); Console.WriteLine("ok"); break;
-                    case "type": UserInput.Type((TextBox)e, w.Length > 2 ? w[2] : ""); Console.WriteLine("ok"); break;
+                    case "type": Console.WriteLine(UserInput.Type((TextBox)e, w.Length > 2 ? w[2] : "") ? "ok" : "disabled"); break;
                     case "key": UserInput.Press(e, (Key)Enum.Parse(typeof(Key), w[2], true)); Console.WriteLine("ok"); break;
                     default: Console.WriteLine(Help); break;
                 }

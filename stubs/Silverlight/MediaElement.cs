@@ -1,6 +1,7 @@
 // Stand-in of Silverlight's MediaElement. Nothing is decoded or heard: a source opens later on the UI
 // thread, lasts a fixed stand-in clip length, and Position runs on the UI clock while it plays;
 // MediaEnded comes once at the end of a play that was not stopped or paused. An empty source never opens.
+// A play that starts is reported to the page ("sound: URI"), which stands in for the speaker.
 using System.IO;
 using System.Windows.Media;
 using System.Windows.Threading;
@@ -13,7 +14,7 @@ namespace System.Windows.Controls
         /// <summary>Stand-in: how long every opened clip lasts.</summary>
         public static readonly TimeSpan ClipLength = TimeSpan.FromSeconds(1);
 
-        Uri source;
+        Uri source, heard;
         bool opened, playRequested;
         long generation;
         TimeSpan position, startedAt;
@@ -30,7 +31,7 @@ namespace System.Windows.Controls
             get { return source; }
             set
             {
-                source = value;
+                source = heard = value;
                 long g = Close();
                 if (value != null)
                     HttpFetch.Get(value, (bytes, error) => { if (g == generation && error == null) Open(bytes.Length > 0, g); });
@@ -40,6 +41,7 @@ namespace System.Windows.Controls
         public void SetSource(Stream stream)
         {
             long g = Close();
+            heard = stream is System.Net.DownloadedStream ? ((System.Net.DownloadedStream)stream).Address : null;
             long length = stream.CanSeek ? stream.Length : 1;
             Dispatcher.Post(() => Open(length > 0, g));
         }
@@ -77,6 +79,7 @@ namespace System.Windows.Controls
         {
             if (!opened) { playRequested = true; return; }
             if (CurrentState == MediaElementState.Playing) position = Position;
+            else HostPage.Report("sound: " + heard); // what a person would hear starting
             if (position >= ClipLength) position = TimeSpan.Zero;
             CurrentState = MediaElementState.Playing;
             startedAt = Dispatcher.Now;

@@ -27,8 +27,15 @@ namespace System.Net
             HttpFetch.Get(address, (bytes, error) =>
             {
                 if (OpenReadCompleted != null)
-                    OpenReadCompleted(this, new OpenReadCompletedEventArgs(bytes != null ? new MemoryStream(bytes, false) : null, error, userState));
+                    OpenReadCompleted(this, new OpenReadCompletedEventArgs(bytes != null ? new DownloadedStream(bytes, address) : null, error, userState));
             });
         }
+    }
+
+    /// <summary>Stand-in: a downloaded body that keeps its address, so a MediaElement can say what it plays.</summary>
+    internal sealed class DownloadedStream : MemoryStream
+    {
+        internal DownloadedStream(byte[] bytes, Uri address) : base(bytes, false) { Address = address; }
+        internal readonly Uri Address;
     }
 }

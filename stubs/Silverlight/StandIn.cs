@@ -11,6 +11,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
+using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 
 namespace Silverlight.StandIn
@@ -194,12 +195,14 @@ namespace Silverlight.StandIn
             Dispatcher.RunPending();
         }
 
-        /// <summary>Types text into a TextBox (replacing what it held).</summary>
-        public static void Type(TextBox box, string text)
+        /// <summary>Types text into a TextBox (replacing what it held). Returns false when the box is read-only or disabled.</summary>
+        public static bool Type(TextBox box, string text)
         {
             Check(box);
+            if (box.IsReadOnly || !Enabled(box)) return false;
             box.Focus();
             box.Text = text;
+            return true;
         }
 
         /// <summary>A key press, raised as KeyDown on element and its ancestors.</summary>
@@ -248,9 +251,14 @@ namespace Silverlight.StandIn
             }).ToList();
         }
 
-        /// <summary>The shown element named "key" or "key#n" (n-th match, from 1), or null.</summary>
+        /// <summary>The shown element named "key" or "key#n" (n-th match, from 1), or the one holding "key/..", or null.</summary>
         public static UIElement Find(string key)
         {
+            if (key.EndsWith("/..", StringComparison.Ordinal))
+            {
+                UIElement child = Find(key.Substring(0, key.Length - 3));
+                return child != null ? child.parent : null;
+            }
             int n = 1, hash = key.LastIndexOf('#');
             if (hash > 0 && int.TryParse(key.Substring(hash + 1), out n)) key = key.Substring(0, hash);
             else n = 1;
@@ -258,7 +266,17 @@ namespace Silverlight.StandIn
             return n >= 1 && n <= all.Count ? all[n - 1] : null;
         }
 
-        /// <summary>One line per shown element that has a name, text or Tag: type, x:Name, text, Tag.</summary>
+        /// <summary>The file name of an Image's picture, or null.</summary>
+        static string Picture(UIElement e)
+        {
+            Image image = e as Image;
+            BitmapImage bitmap = image != null ? image.Source as BitmapImage : null;
+            if (bitmap == null || bitmap.UriSource == null) return null;
+            string s = bitmap.UriSource.OriginalString;
+            return s.Substring(s.LastIndexOf('/') + 1);
+        }
+
+        /// <summary>One line per shown element that has a name, text, Tag or picture: type, x:Name, text, Tag, picture.</summary>
         public static string Dump()
         {
             var sb = new StringBuilder();
@@ -266,11 +284,13 @@ namespace Silverlight.StandIn
             {
                 FrameworkElement fe = (FrameworkElement)e;
                 string text = TextOf(e);
-                if (string.IsNullOrEmpty(fe.Name) && string.IsNullOrEmpty(text) && fe.Tag == null) continue;
+                string picture = Picture(e);
+                if (string.IsNullOrEmpty(fe.Name) && string.IsNullOrEmpty(text) && fe.Tag == null && picture == null) continue;
                 sb.Append(new string(' ', Math.Min(depth, 40))).Append(e.GetType().Name);
                 if (!string.IsNullOrEmpty(fe.Name)) sb.Append(" #").Append(fe.Name);
                 if (!string.IsNullOrEmpty(text)) sb.Append(" \"").Append(text.Replace("\n", " ")).Append('"');
                 if (fe.Tag != null) sb.Append(" tag=").Append(fe.Tag);
+                if (picture != null) sb.Append(" picture=").Append(picture);
                 if (e is System.Windows.Controls.Primitives.ToggleButton) sb.Append(((ToggleButton)e).IsChecked == true ? " [x]" : " [ ]");
                 if (e.Opacity == 0) sb.Append(" (transparent)");
                 sb.AppendLine();
