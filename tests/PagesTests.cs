@@ -261,6 +261,8 @@ namespace Tests
             {
                 r.Click("复读");
                 r.Click("朗读#2", then: 5.5);
+                Assert.DoesNotContain('R', Lit(r.Find("春晓")));
+                r.Run(3);
                 Assert.Contains('R', Lit(r.Find("春晓")));
                 Assert.Single(r.Sent("/books/poem/0002_01.mp3"));
             }

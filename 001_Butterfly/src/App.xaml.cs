@@ -36,6 +36,17 @@ namespace Butterfly
             return bIsInt;
         }
 
+        /// <summary>
+        /// Runs action on the UI thread once ms have passed, leaving the thread free meanwhile.
+        /// </summary>
+        public static void After(int ms, Action action)
+        {
+            System.Windows.Threading.DispatcherTimer timer = new System.Windows.Threading.DispatcherTimer();
+            timer.Interval = TimeSpan.FromMilliseconds(ms);
+            timer.Tick += delegate { timer.Stop(); action(); };
+            timer.Start();
+        }
+
         private void Font_ReadCompleted(object sender, OpenReadCompletedEventArgs e)
         {
             if (e.Error == null)

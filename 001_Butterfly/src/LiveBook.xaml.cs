@@ -896,19 +896,22 @@ namespace Butterfly
             {
                 // On an automatic flip in play mode, the same 2 s gap is kept between two
                 // different stories. The left page of the new spread is then played.
+                int nPause = 0;
                 if (strBookName == "story")
                 {
                     if (animbook.CurrentSheetIndex * 2 - 2 > 0 &&
                         pages[animbook.CurrentSheetIndex * 2 - 2].GetType() == typeof(LivePage_3CP) &&
-                        pages[animbook.CurrentSheetIndex * 2].GetType() == typeof(LivePage_3CP))
+                        pages[animbook.CurrentSheetIndex * 2 - 1].GetType() == typeof(LivePage_3CP))
                     {
                         LivePage_3CP lp1 = (LivePage_3CP)pages[animbook.CurrentSheetIndex * 2 - 2];
-                        LivePage_3CP lp2 = (LivePage_3CP)pages[animbook.CurrentSheetIndex * 2];
+                        LivePage_3CP lp2 = (LivePage_3CP)pages[animbook.CurrentSheetIndex * 2 - 1];
                         if (lp1.PageId.Substring(0, 4) != lp2.PageId.Substring(0, 4))
-                            System.Threading.Thread.Sleep(2000);
+                            nPause = 2000;
                     }
                 }
-                pages[animbook.CurrentSheetIndex * 2 - 1].PlayPage();
+                IPage page = pages[animbook.CurrentSheetIndex * 2 - 1];
+                if (nPause > 0) App.After(nPause, delegate { if (bPlaying) page.PlayPage(); });
+                else page.PlayPage();
             }
             else if(GotoPage != -2)
             {
@@ -1657,7 +1660,10 @@ namespace Butterfly
                             LivePage_3CP lp1 = (LivePage_3CP)sender;
                             LivePage_3CP lp2 = (LivePage_3CP)pages[animbook.CurrentSheetIndex * 2];
                             if (lp1.PageId.Substring(0, 4) != lp2.PageId.Substring(0, 4))
-                                System.Threading.Thread.Sleep(2000);
+                            {
+                                App.After(2000, delegate { if (bPlaying) lp2.PlayPage(); });
+                                return;
+                            }
                         }
                     }
                     pages[animbook.CurrentSheetIndex * 2].PlayPage();

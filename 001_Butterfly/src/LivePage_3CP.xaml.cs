@@ -62,10 +62,10 @@ namespace Butterfly
                 // strictly in order. Page_PlayEnded fires once after the last line.
                 if (PlayingIndex + 1 < lines.Count)
                 {
-                    // Sleep runs on the UI thread, so for English pages the page stays frozen for
-                    // one second between lines.
-                    if (PageName == "english") System.Threading.Thread.Sleep(1000);
-                    PlayOneLine(PlayingIndex + 1);
+                    // English pages pause for one second between lines.
+                    int next = PlayingIndex + 1;
+                    if (PageName == "english") App.After(1000, delegate { if (bPlayAll) PlayOneLine(next); });
+                    else PlayOneLine(next);
                 }
                 else
                 {

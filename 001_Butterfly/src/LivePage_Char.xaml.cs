@@ -213,10 +213,7 @@ namespace Butterfly
 
             if (Page_PlayEnded != null)
             {
-                // This sleep runs on the UI thread, so the page does not respond to input for the
-                // 1.5 s pause.
-                System.Threading.Thread.Sleep(1500);
-                Page_PlayEnded(this, e);
+                App.After(1500, delegate { Page_PlayEnded(this, e); });
                 // bPlaying is cleared only when a Page_PlayEnded handler exists; without one it
                 // stays true, and View_RelativeChar keeps ignoring clicks until Stop is called.
                 bPlaying = false;

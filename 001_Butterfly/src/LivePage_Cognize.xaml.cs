@@ -311,15 +311,14 @@ namespace Butterfly
 
         /// <summary>
         /// Puts the name back to blue and, after a 1.5 second pause, tells the host that playback
-        /// has ended. The Sleep runs on the calling thread.
+        /// has ended.
         /// </summary>
         private void Media_PlayEnded(object sender, RoutedEventArgs e)
         {
             if (tbName != null) tbName.Foreground = new SolidColorBrush(Colors.Blue);
             if (Page_PlayEnded != null)
             {
-                Thread.Sleep(1500);
-                Page_PlayEnded(this, null);
+                App.After(1500, delegate { Page_PlayEnded(this, null); });
             }
         }
 

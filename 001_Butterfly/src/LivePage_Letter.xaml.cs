@@ -56,8 +56,7 @@ namespace Butterfly
                 if (bPlayAll == true)
                 {
                     // One-second gap between the letter audio and the word audio.
-                    System.Threading.Thread.Sleep(1000);
-                    PlayWord();
+                    App.After(1000, delegate { if (bPlayAll) PlayWord(); });
                 }
             }
             else
@@ -71,8 +70,7 @@ namespace Butterfly
                     if (mWordPlayEnd != null)
                     {
                         // 1.5-second pause before the book is told to turn the page.
-                        System.Threading.Thread.Sleep(1500);
-                        mWordPlayEnd(this, null);
+                        App.After(1500, delegate { mWordPlayEnd(this, null); });
                     }
                 }
             }

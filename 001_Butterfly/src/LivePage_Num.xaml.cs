@@ -39,8 +39,7 @@ namespace Butterfly
 
 
         /// <summary>
-        /// Only whole-song play reports the page end. The sleep blocks the UI thread for 1.5 s
-        /// before the container is notified.
+        /// Only whole-song play reports the page end, 1.5 s after the audio ends.
         /// </summary>
         private void NumPlay_Ended(object sender, RoutedEventArgs e)
         {
@@ -48,8 +47,7 @@ namespace Butterfly
             {
                 if (Page_PlayEnded != null)
                 {
-                    Thread.Sleep(1500);
-                    Page_PlayEnded(this, null);
+                    App.After(1500, delegate { Page_PlayEnded(this, null); });
                 }
                 bPlayAll = false;
             }

@@ -110,10 +110,8 @@ namespace Butterfly
                 {
                     if (btnRepeat.IsChecked.HasValue && btnRepeat.IsChecked.Value)  //复读（暂停一段时间后重新开始）
                     {
-                        // Thread.Sleep runs on the UI thread, so the page freezes for the whole
-                        // pause before the repeat and before the end event.
-                        Thread.Sleep(3000);
-                        PlayOneLine(0);
+                        // A pause before the repeat, and another before the end event.
+                        App.After(3000, delegate { if (bPlayAll) PlayOneLine(0); });
                     }
                     else
                     {
@@ -123,8 +121,7 @@ namespace Butterfly
                         SetLineColor(lines[PlayingIndex], 10000); PlayingIndex = -1;
                         if (playEndedHandler != null)
                         {
-                            Thread.Sleep(2000);
-                            playEndedHandler(this, null);  //发出朗读全部结束事件
+                            App.After(2000, delegate { playEndedHandler(this, null); });  //发出朗读全部结束事件
                         }
                     }
                 }

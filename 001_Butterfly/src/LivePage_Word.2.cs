@@ -134,11 +134,9 @@ namespace Butterfly
             {
                 if (nPlayIndex == 0)
                 {
-                    // This blocks the calling thread for one second, giving a pause between the
-                    // word and the sentence.
-                    Thread.Sleep(1000);
+                    // A one-second pause between the word and the sentence.
                     nPlayIndex = 1;
-                    PlaySentence();
+                    App.After(1000, delegate { if (bPlayAll) PlaySentence(); });
                 }
                 else if (nPlayIndex == 1)
                 {
