@@ -201,6 +201,24 @@ namespace Tests
             }
         }
 
+        // P12a, P7a in play mode: a card's page ends 1.5 s after its name is read; a letter's word follows 1 s after it
+        [Fact]
+        public void PlayModePausesOnTheClock()
+        {
+            using (var r = Open(1, "苹果"))
+            {
+                r.Click("播放", then: 2);
+                Assert.Empty(r.Sent("/books/cognize/1001.mp3"));
+                r.Run(1);
+                Assert.Single(r.Sent("/books/cognize/1001.mp3"));
+                r.Run(6.5);
+                Assert.Single(r.Sent("/books/english/a.mp3"));
+                Assert.Empty(r.Sent("/books/english/a_word.mp3"));
+                r.Run(1);
+                Assert.Single(r.Sent("/books/english/a_word.mp3"));
+            }
+        }
+
         // P5a
         [Fact]
         public void PoemIsReadLineByLineWithAHighlight()
