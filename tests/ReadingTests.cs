@@ -166,10 +166,17 @@ namespace Tests
         {
             using (var r = Open(6))
             {
-                r.Click("播放", then: 30);
+                r.Click("播放", then: 3.5);
+                Assert.Single(r.Sent("/books/story/0101_02_01.mp3")); // the same story goes on at once after a turn
+                r.Run(3);
+                Assert.Empty(r.Sent("/books/story/0102_01_01.mp3")); // two stories are 2 s apart
+                r.Run(1);
+                Assert.Single(r.Sent("/books/story/0102_01_01.mp3"));
+                r.Run(30);
                 foreach (string page in new[] { "0101_01", "0101_02", "0102_01" })
                     Assert.Single(r.Sent("/books/story/" + page + "_02.mp3"));
-                Assert.Equal("2 3", Spread(r));
+                Assert.Single(r.Sent("/books/story/0102_02_01.mp3"));
+                Assert.Equal("4 -", Spread(r));
                 Assert.True(r.Shows("播放"));
             }
         }
