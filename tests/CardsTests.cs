@@ -76,6 +76,28 @@ namespace Tests
         }
 
         [Fact]
+        public void C2_ACarouselGivenItsItemsBeforeItsTemplateShowsAndTurnsThem()
+        {
+            using (var r = OpenCards())
+            {
+                var a = new LiveCards_Item { Tag = "x1" };
+                var b = new LiveCards_Item { Tag = "x2" };
+                a.ItemGetFocus += delegate { };
+                b.ItemGetFocus += delegate { };
+                FlyCtrl f = new FlyCtrl();
+                f.Items = new System.Collections.ObjectModel.ObservableCollection<UserControl> { a, b };
+                f.Template = Fly(r).Template;
+                ((Grid)Fly(r).Parent).Children.Add(f);
+                f.LayoutItems();
+                r.Run(2);
+                r.Click("x2");
+                Assert.Same(b, f.FocusedItem);
+                f.Items.Remove(a);
+                Assert.False(r.Shows("x1"));
+            }
+        }
+
+        [Fact]
         public void C3_HoveringTheFocusedThemePeeksAtItsCard()
         {
             using (var r = OpenCards())

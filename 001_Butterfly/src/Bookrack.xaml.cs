@@ -168,6 +168,7 @@ namespace Butterfly
                             }
                         }
                     }
+                    rd.Close();
 
                     // Resetting the tick count gives every load its own full waiting window.
                     TickCount = 0;
@@ -180,6 +181,7 @@ namespace Butterfly
 
                     dispTimer.Start();
                 }
+                sm.Close();
             }
         }
 

@@ -72,9 +72,19 @@ namespace Butterfly
             get { return _items; }
             set 
             {
+                _items.CollectionChanged -= new NotifyCollectionChangedEventHandler(Items_CollectionChanged);
                 _items = value;
-                foreach (UserControl item in _items)
-                    this._flyCanvas.Children.Add(item);
+                _items.CollectionChanged += new NotifyCollectionChangedEventHandler(Items_CollectionChanged);
+                // Before the template is applied OnApplyTemplate places and wires the new items.
+                if (this._flyCanvas != null)
+                {
+                    this._flyCanvas.Children.Clear();
+                    foreach (UserControl item in _items)
+                    {
+                        item.MouseLeftButtonDown += new MouseButtonEventHandler(Item_Click);
+                        this._flyCanvas.Children.Add(item);
+                    }
+                }
             }
         }
         // 获取当前对象
@@ -208,8 +218,8 @@ namespace Butterfly
         }
 
         /// <summary>
-        /// Only items present when the template is applied get the click handler; items added later
-        /// are placed on the canvas but not wired.
+        /// Only items present when the template is applied or given through Items get the click
+        /// handler; items added later are placed on the canvas but not wired.
         /// </summary>
         public override void OnApplyTemplate()
         {

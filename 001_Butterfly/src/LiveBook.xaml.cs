@@ -299,9 +299,8 @@ namespace Butterfly
                     s = "";
                     for (int j = 0; j < 2; j++)
                     {
-                        // The separator is added before the second entry even when the first is
-                        // empty, so the server can always tell the left item from the right one,
-                        // e.g. ";4e00".
+                        // The separator is added only after a first entry, so a right item
+                        // whose left page gave none is sent alone, e.g. "literacy;;5927".
                         if (s.Length > 0) s += ";";
                         // i[] holds 1-based page numbers for the current spread, so pages[i-1] is
                         // indexed. Out-of-range values, such as past the end of the book, are
@@ -647,11 +646,13 @@ namespace Butterfly
                                 break;
                         }
                     }
+                    xmlread.Close();
                     animbook.SetData(this);
                     // After a reload (for example a sort-order change), the sheet the reader was
                     // on is restored instead of going back to the cover.
                     animbook.CurrentSheetIndex = nLastSheetIndex;
                 }
+                str.Close();
             }
             ShowToolBar(true);
         }
@@ -837,7 +838,7 @@ namespace Butterfly
             // the > 0 checks.
             if (Environment.TickCount - nLastTickCount > 4000
                 && nLastLeftPage > 0 && nLastRightPage > 0
-                && nLastLeftPage < pages.Count && nLastRightPage < pages.Count)
+                && nLastLeftPage <= pages.Count && nLastRightPage <= pages.Count)
             {
                 if (pages[nLastLeftPage - 1].GetType() == typeof(LivePage_Char))
                 {

@@ -26,6 +26,7 @@ namespace Butterfly
         private bool _face;
         private Canvas _cvsFace0;
         private Canvas _cvsFace1;
+        private WebClient _wcInfo;
 
         public LiveCards_Card()
         {
@@ -304,7 +305,8 @@ namespace Butterfly
 
         private void XAML_ReadCompleted(object sender, OpenReadCompletedEventArgs e)
         {
-            if (e.Error == null)
+            // A face of a card other than the one last asked for is dropped.
+            if (e.Error == null && (string)e.UserState == _cardId)
             {
                 Stream sm = e.Result;
                 if (sm.Length > 0)
@@ -339,7 +341,7 @@ namespace Butterfly
 
         private void XAML_BackReadCompleted(object sender, OpenReadCompletedEventArgs e)
         {
-            if (e.Error == null)
+            if (e.Error == null && (string)e.UserState == _cardId)
             {
                 Stream sm = e.Result;
                 if (sm.Length > 0)
@@ -355,7 +357,8 @@ namespace Butterfly
 
         private void CardInfo_ReadCompleted(object sender, OpenReadCompletedEventArgs e)
         {
-            if (e.Error == null)
+            // Only the answer to the latest Create is used; an earlier one arriving late is dropped.
+            if (e.Error == null && sender == _wcInfo)
             {
                 Stream sm = e.Result;
                 if (sm.Length > 0)
@@ -381,20 +384,22 @@ namespace Butterfly
                                 break;
                         }
                     }
+                    Reader.Close();
                 }
+                sm.Close();
                 // This is checked even when the stream was empty, but Create resets the id, so no
                 // card is requested in that case.
                 if (_cardId.Length > 0)
                 {
                     WebClient wc1 = new WebClient();
                     wc1.OpenReadCompleted += new OpenReadCompletedEventHandler(XAML_ReadCompleted);
-                    wc1.OpenReadAsync(new Uri(App.HttpUrl + "/books/cards/" + _cardId + ".xaml"));
+                    wc1.OpenReadAsync(new Uri(App.HttpUrl + "/books/cards/" + _cardId + ".xaml"), _cardId);
 
                     if (_twoFace == "1")
                     {
                         WebClient wc2 = new WebClient();
                         wc2.OpenReadCompleted += new OpenReadCompletedEventHandler(XAML_BackReadCompleted);
-                        wc2.OpenReadAsync(new Uri(App.HttpUrl + "/books/cards/" + _cardId + "_.xaml"));
+                        wc2.OpenReadAsync(new Uri(App.HttpUrl + "/books/cards/" + _cardId + "_.xaml"), _cardId);
                     }
                 }
 
@@ -412,6 +417,7 @@ namespace Butterfly
             _twoFace = "";
 
             WebClient wc = new WebClient();
+            _wcInfo = wc;
             wc.OpenReadCompleted += new OpenReadCompletedEventHandler(CardInfo_ReadCompleted);
             // strdata is appended to the query without escaping, so callers pass text already fit
             // for a URL.

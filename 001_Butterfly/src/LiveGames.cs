@@ -41,7 +41,8 @@ namespace Butterfly
         /// </summary>
         void Games_ReadCompleted(object sender, OpenReadCompletedEventArgs e)
         {
-            if (e.Error == null)
+            // An answer after the list is already built is dropped, so no game is added twice.
+            if (e.Error == null && !bCreated)
             {
                 // Marked created even when the stream is empty, so a later ShowGames never asks
                 // the server again.
@@ -92,8 +93,10 @@ namespace Butterfly
                         }
 
                     }
+                    reader.Close();
 
                 }
+                stream.Close();
             }
         }
         /// <summary>
