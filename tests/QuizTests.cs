@@ -143,6 +143,40 @@ namespace Tests
             }
         }
 
+        [Fact]
+        public void Math03DrillDropsTheAnswerPendingWhenItStopsOrTimesOut()
+        {
+            using (var r = Open("测验：加减法"))
+            {
+                r.Click("开始", then: 1);
+                r.Click("tbFunc", then: 1);
+                Key(r, "1"); Key(r, "确定");
+                r.Click("停止", then: 1); // before the answer's half-second fade ends
+                Assert.False(r.Shows("spFunc"));
+                r.Click("开始", then: 1);
+                while (Text(r, "tbTimer") != "0") r.Run(0.1);
+                r.Run(0.5);
+                r.Click("tbFunc", then: 0.1);
+                Key(r, "1"); Key(r, "确定");
+                r.Run(1); // the time runs out during the fade
+                Assert.Equal("开始", Text(r, "btnStart"));
+                Assert.False(r.Shows("spFunc"));
+            }
+        }
+
+        [Fact]
+        public void Math03DrillTakesOneConfirmPerAnswer()
+        {
+            using (var r = Open("测验：加减法"))
+            {
+                r.Click("开始", then: 1);
+                r.Click("tbFunc", then: 1);
+                Key(r, "1"); Key(r, "确定"); Key(r, "确定"); // a double tap
+                r.Run(1);
+                Assert.Single(Get<StackPanel>(r, "spHistory").Children);
+            }
+        }
+
         // The picture whose name the quiz speaks: the last prompt fetched.
         static string Spoken(Reader r) { string s = r.Sent("/books/cognize/1").Last(u => u.EndsWith(".mp3")); return s.Substring(s.Length - 8, 4); }
 

@@ -108,7 +108,9 @@ namespace Butterfly
                                 break;
                         }
                     }
+                    xr.Close();
                 }
+                strm.Close();
 
                 // 测试显示
                 if (arrNum.Count > 0)

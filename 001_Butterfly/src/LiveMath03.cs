@@ -21,6 +21,7 @@ namespace Butterfly
         private int curFunc;
         private IEasingFunction AnimationFunction;
         private DispatcherTimer dispTimer;
+        private Storyboard storyOK;
         private MediaElement eleMedia;
         private string MathType;
         private int nRightCount;
@@ -57,6 +58,7 @@ namespace Butterfly
             else if (btnStart.Content.ToString() != "开始")
             {
                 dispTimer.Stop();
+                if (storyOK != null) storyOK.Stop();
                 InvalidateButton(true);
                 spFunc.Visibility = Visibility.Collapsed;
                 ctlNum.Visibility = Visibility.Collapsed;
@@ -163,7 +165,9 @@ namespace Butterfly
                                 break;
                         }
                     }
+                    reader.Close();
                 }
+                stream.Close();
 
                 // start the time to count
                 InvalidateButton(false);
@@ -266,6 +270,7 @@ namespace Butterfly
                 ctlNum.Visibility = Visibility.Collapsed;
                 curFunc = -1;
                 dispTimer.Stop();
+                if (storyOK != null) storyOK.Stop();
             }
         }
 
@@ -306,6 +311,7 @@ namespace Butterfly
                 story.Completed += new EventHandler(Hide_Completed);
             }
             else ctlNum.Visibility = Visibility.Visible;
+            ctlNum.IsEnabled = bshow;
 
             DoubleAnimation Opacity = new DoubleAnimation() { EasingFunction = AnimationFunction, Duration = TimeSpan.FromSeconds(0.5) };
             Storyboard.SetTarget(Opacity, ctlNum);
@@ -369,7 +375,8 @@ namespace Butterfly
         {
             LivePage_List_Item item = new LivePage_List_Item();
             item.FontSize = 14;
-            if (tbAns.Text.Length == 0 || Convert.ToInt32(tbAns.Text) != Ans[curFunc])
+            int nAns;
+            if (!int.TryParse(tbAns.Text, out nAns) || nAns != Ans[curFunc])
                 item.Foreground = new SolidColorBrush(Colors.Red);
             item.Text = tbFunc.Text + tbAns.Text;
             item.ItemStyle = 16;
@@ -388,6 +395,7 @@ namespace Butterfly
             ShowNumControl(false);
 
             Storyboard story = new Storyboard();
+            storyOK = story;
             story.Completed += new EventHandler(Num_OK2);
 
             DoubleAnimation OpacityHide = new DoubleAnimation() { EasingFunction = AnimationFunction, Duration = TimeSpan.FromSeconds(0.5) };
@@ -413,7 +421,8 @@ namespace Butterfly
                 }
                 else if (o == "确定")
                 {
-                    if (App.IsInt(tbAns.Text) && Convert.ToInt32(tbAns.Text) == Ans[curFunc])
+                    int nAns;
+                    if (int.TryParse(tbAns.Text, out nAns) && nAns == Ans[curFunc])
                     {
                         if (App.StreamRight != null)
                         {

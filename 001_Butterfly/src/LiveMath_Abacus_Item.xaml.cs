@@ -62,9 +62,8 @@ namespace Butterfly
         {
             // 기존 구슬 삭제
             cvsBeads.Children.Clear();
-            // _BeadCount is set directly, so tbNum is not refreshed here. BeadCount updates it,
-            // but this line skips that.
-            _BeadCount = nNum;
+            // Going through the setter also updates tbNum.
+            BeadCount = nNum;
 
             if (nNum > 0)
             {
@@ -236,9 +235,9 @@ namespace Butterfly
         public void TenToOne() // 열개 구슬을 하나로
         {
             Storyboard OneToTenStoryBoard = new Storyboard();
-            // The second phase, TenToOne1_Completed, is attached only when a TenToOne_Completed
-            // handler is set. Without one, the ten beads stay gathered at Y 45.
-            if (TenToOne_Completed != null) OneToTenStoryBoard.Completed += TenToOne1_Completed; // ->기존 구슬은 다시 원점으로.
+            // The second phase, TenToOne1_Completed, always runs; it raises TenToOne_Completed
+            // only when a handler is set.
+            OneToTenStoryBoard.Completed += TenToOne1_Completed; // ->기존 구슬은 다시 원점으로.
 
             for (int i = 0; i < 10; i++)
             {
