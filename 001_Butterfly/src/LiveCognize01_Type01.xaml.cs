@@ -33,6 +33,7 @@ namespace Butterfly
         private int nItemSum, nItemRight;
         private Border bdRight;
         private double bdRightX;
+        private Storyboard sbReveal;//错误作答时正确图块的放大动画
         private bool bEnable;
         private bool bClosed;//界面已退出
         private bool bQuerySnd;
@@ -186,8 +187,10 @@ namespace Butterfly
                                 break;
                         }
                     }
+                    reader.Close();
                 }
                 ViewQuestion();
+                responseStream.Close();
             }
 
 
@@ -480,6 +483,9 @@ namespace Butterfly
                     TranslateTransform tr = (TranslateTransform)bdItem.RenderTransform;
                     if (!bdItem.Equals(bdRight))
                     {
+                        // The slide's end value becomes the tile's own X before the slide is
+                        // stopped below.
+                        tr.X = tr.X;
                         // nVal becomes the largest X among the remaining tiles, so the recycled
                         // tile is placed one tile width (100) behind the rightmost one. For
                         // example, a maximum X of 380 puts it at 480.
@@ -494,6 +500,10 @@ namespace Butterfly
             }
 
             bdRight.BorderThickness = new Thickness(1, 1, 1, 1);
+            // The finished storyboards would hold their end values over the local ones set here
+            // and over the tick's scrolling, so they are stopped; each slid tile keeps its new X.
+            ((Storyboard)sender).Stop();
+            if (sbReveal != null) sbReveal.Stop();
             TranslateTransform tr02 = (TranslateTransform)bdRight.RenderTransform;
             tr02.Y = 0;
             tr02.X = nVal+100;
@@ -549,6 +559,8 @@ namespace Butterfly
         {
             // The correct tile fades to opacity 0 while every tile to its right slides 100 to the
             // left in the same 2 s, closing the gap it leaves.
+            // sender is the reveal storyboard after a wrong answer, or the tile after a right one.
+            sbReveal = sender as Storyboard;
             Storyboard sb = new Storyboard();
             sb.Completed += new EventHandler(ViewRightItem_Completed02);
             DoubleAnimation animation;
