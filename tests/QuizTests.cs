@@ -172,6 +172,11 @@ namespace Tests
                 Assert.Equal(2, r.Sent("data=cognize01").Length);
                 r.Click("imgCtrl"); // back to the tiles, the window stays
                 Assert.True(r.Shows("cvsSortContain") && r.Shows("lvTest"));
+                // closing the window stops the tiles' hover timer
+                var timer = (System.Windows.Threading.DispatcherTimer)typeof(LiveCognize01).GetField("dispTimer", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                    .GetValue(Get<UserControl>(r, "lvTest").Content);
+                r.Click("imgCtrl");
+                Assert.False(r.Shows("lvTest") || timer.IsEnabled);
             }
         }
 
@@ -213,6 +218,39 @@ namespace Tests
                 r.Click("测验：认字");
                 Assert.True(Get<CheckBox>(r, "ctlQType").IsChecked);
             }
+        }
+
+        [Fact]
+        public void Literacy01ScoresByTheNumberOfCharactersAsked()
+        {
+            // a dictionary with distractors for 5 characters only: the server asks 5
+            string dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "literacy-" + System.Guid.NewGuid().ToString("N"));
+            string data = System.IO.Path.Combine(System.AppContext.BaseDirectory, "data");
+            foreach (string f in System.IO.Directory.GetFiles(data, "*", System.IO.SearchOption.AllDirectories))
+            {
+                string to = System.IO.Path.Combine(dir, System.IO.Path.GetRelativePath(data, f));
+                System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(to));
+                System.IO.File.Copy(f, to);
+            }
+            string chars = System.IO.Path.Combine(dir, "srf", "chars.xml");
+            int n = 0;
+            System.IO.File.WriteAllText(chars, System.Text.RegularExpressions.Regex.Replace(System.IO.File.ReadAllText(chars), "<other>[^<]*</other>", m => ++n <= 5 ? m.Value : ""));
+            try
+            {
+                using (var r = new Reader(dataDir: dir))
+                {
+                    r.Click("imgCover2", then: 10);
+                    r.Click("目录页", then: 10);
+                    r.Click("测验：认字");
+                    for (int q = 0; q < 5; q++)
+                    {
+                        UserInput.Click(Get<Canvas>(r, "cvsOptions").Children.Cast<TextBlock>().Single(t => t.Text == Asked(r)));
+                        r.Run(3);
+                    }
+                    Assert.Equal("100分", Text(r, "tbResult"));
+                }
+            }
+            finally { System.IO.Directory.Delete(dir, true); }
         }
 
         static string Cells(Reader r) { return string.Concat(Get<StackPanel>(r, "cvsCharContain").Children.Where(c => c.Visibility == Visibility.Visible).Select(c => ((TextBlock)((Canvas)c).Children[0]).Text)); }

@@ -134,7 +134,13 @@ namespace Butterfly
             else
             {
                 // e is null when the call comes through LCT_Exit.
-                if (o != null) o(sender, (EventArgs)e);
+                if (o != null)
+                {
+                    // The window closes and a later open builds a new one, so the hover timer
+                    // stops here; Loaded starts it again.
+                    dispTimer.Stop();
+                    o(sender, (EventArgs)e);
+                }
             }
         }
 

@@ -108,7 +108,7 @@ namespace Butterfly
                 wc.OpenReadAsync(new Uri(App.HttpUrl + "/asisvc/butterfly.srf?uid=" + App.UserId.ToString() + "&func=charerror&data=" + s));
 
                 // 显示计分
-                tbResult.Text = ( m_nRightCount * 100 / 20).ToString() + "分";
+                tbResult.Text = ( m_nRightCount * 100 / arrChar.Count).ToString() + "分";
                 cvsWin.Visibility = Visibility.Visible;
             }
         }
@@ -163,10 +163,12 @@ namespace Butterfly
                             break;
                     }
                 }
+                xmlr.Close();
 
                 // 生成题目界面
                 nCurChar = 0;
                 ViewQuestion();
+                e.Result.Close();
             }
         }
 
