@@ -225,6 +225,8 @@ namespace Butterfly
                             break;
                     }
                 }
+                xrResult.Close();
+                e.Result.Close();
             }
         }
 
