@@ -72,6 +72,7 @@ namespace Butterfly
             dispTimer.Tick += new EventHandler(DispatchMessage);
 
             strPageNum = "";
+            strChars = "";
             tbCurChar = null;
             eleMedia = new MediaElement();
             eleMedia.Volume = 0.8;
@@ -232,8 +233,7 @@ namespace Butterfly
             if (App.IsInt(strPageNum))
                 tbPageNum.Text = (Convert.ToInt32(strPageNum) + 1).ToString();
 
-            // strChars must already be set. This method runs only after a successful read, and
-            // that read is what fills it.
+            // strChars starts empty, so a first reply with no characters collapses every cell.
             int len = strChars.Length;
 
             int nCount = cvsCharContain.Children.Count;
