@@ -119,6 +119,20 @@ namespace Tests
             }
         }
 
+        // P4c after P4e: writing chosen during the demonstration stops it, and the next one plays in full
+        [Fact]
+        public void StrokeOrderPlaysAgainAfterWritingStoppedIt()
+        {
+            using (var r = Open(1, "生字：大"))
+            {
+                r.Hover("strokcanvas", 2);
+                r.Click("演示", then: 1);
+                r.Click("写");
+                r.Click("演示", then: 8);
+                Assert.Equal(new double[] { 0, 0, 0 }, Strokes(r));
+            }
+        }
+
         // P4d and the ink collector: the strokes show faintly and the child's pen strokes are kept
         [Fact]
         public void TracingTakesInk()

@@ -254,8 +254,13 @@ namespace Butterfly
 
         private void WriteOneStrock()
         {
-            // A menu choice that sets nState to 0 stops the chain at the next stroke.
-            if (nState == 0 || curStrok >= strockImages.Count) return;
+            // A menu choice that sets nState to 0 stops the chain at the next stroke, and curStrok
+            // goes back to 0 so that a later demo or trace starts a new chain.
+            if (nState == 0 || curStrok >= strockImages.Count)
+            {
+                curStrok = 0;
+                return;
+            }
             LinearGradientBrush opacityMask = (LinearGradientBrush)strockImages[curStrok].OpacityMask;
             // curStrok is 1-based here against the order string: stroke 1 reads strStrokOrder[0].
             // A letter not listed below keeps the previous gradient direction.
