@@ -225,7 +225,8 @@ namespace System.Windows.Controls
         public FontFamily FontFamily { get; set; }
         public FontSource FontSource { get; set; }
         public FontWeight FontWeight { get; set; }
-        public Brush Foreground { get; set; }
+        /// <summary>Never null, as in Silverlight (its default is a black brush).</summary>
+        public Brush Foreground { get; set; } = new SolidColorBrush(Colors.Black);
         public TextDecorationCollection TextDecorations { get; set; }
         public TextWrapping TextWrapping { get; set; }
         public TextAlignment TextAlignment { get; set; } = TextAlignment.Left;

@@ -203,7 +203,8 @@ namespace System.Windows.Documents
 {
     public abstract class TextElement : DependencyObject
     {
-        public Brush Foreground { get; set; }
+        /// <summary>Never null, as in Silverlight (its default is a black brush).</summary>
+        public Brush Foreground { get; set; } = new SolidColorBrush(Colors.Black);
         public FontFamily FontFamily { get; set; }
         public double FontSize { get; set; }
         public FontWeight FontWeight { get; set; }
