@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
@@ -12,9 +13,9 @@ namespace Tests
     public class PagesTests
     {
         /// <summary>Opens shelf book n (1 demo, 2 poem, 3 literacy) and clicks item on its contents page.</summary>
-        static Reader Open(int book, string item, string userId = null)
+        static Reader Open(int book, string item, string userId = null, string dataDir = null)
         {
-            var r = new Reader(userId);
+            var r = new Reader(userId, dataDir: dataDir);
             r.Click("imgCover#" + book);
             r.Click("imgCover2", then: 10);
             r.Click("下一页", then: 10);
@@ -286,6 +287,39 @@ namespace Tests
             }
         }
 
+        /// <summary>A copy of the stand-in server's data without the file (under books/), for a test
+        /// that needs it missing; the test deletes the folder.</summary>
+        static string DataWithout(string file)
+        {
+            string data = Path.Combine(System.AppContext.BaseDirectory, "data");
+            string dir = Path.Combine(Path.GetTempPath(), "pages-" + System.Guid.NewGuid().ToString("N"));
+            foreach (string f in Directory.GetFiles(data, "*", SearchOption.AllDirectories))
+            {
+                string to = Path.Combine(dir, Path.GetRelativePath(data, f));
+                Directory.CreateDirectory(Path.GetDirectoryName(to));
+                File.Copy(f, to);
+            }
+            File.Delete(Path.Combine(dir, "books", file));
+            return dir;
+        }
+
+        // P5a: a line whose sound can't be had is passed over and the poem read to its end
+        [Fact]
+        public void PoemReadingGoesPastALineWithoutSound()
+        {
+            string dir = DataWithout("poem/0002_02.mp3");
+            try
+            {
+                using (var r = Open(1, "春晓", dataDir: dir))
+                {
+                    r.Click("朗读#2", then: 8);
+                    Assert.Single(r.Sent("/books/poem/0002_05.mp3"));
+                    Assert.Equal("......", Lit(r.Find("春眠不觉晓，")));
+                }
+            }
+            finally { Directory.Delete(dir, true); }
+        }
+
         // P6a
         [Fact]
         public void ThreeCharacterPageIsReadAloud()
@@ -330,6 +364,24 @@ namespace Tests
                 Assert.Equal("..........", Lit(r.Find("晚上，李白睡不着觉。")));
                 Assert.Single(r.Sent("/books/story/0101_01_01.mp3"));
             }
+        }
+
+        // P6a: a line whose sound can't be had is passed over, and the button reads the page again
+        [Fact]
+        public void ThreeCharacterReadingGoesPastALineWithoutSound()
+        {
+            string dir = DataWithout("3CP/0001_01.mp3");
+            try
+            {
+                using (var r = Open(1, "三字经", dataDir: dir))
+                {
+                    r.Click("朗读#1", then: 3);
+                    Assert.Single(r.Sent("/books/3CP/0001_02.mp3"));
+                    r.Click("朗读#1", then: 3);
+                    Assert.Equal(2, r.Sent("/books/3CP/0001_01.mp3").Length);
+                }
+            }
+            finally { Directory.Delete(dir, true); }
         }
 
         // P7a, P7b
@@ -463,6 +515,24 @@ namespace Tests
             }
         }
 
+        // P9a: a download that fails once is made again on the next click
+        [Fact]
+        public void SongIsDownloadedAgainAfterAFailedDownload()
+        {
+            string dir = DataWithout("songs/s001.mp3");
+            try
+            {
+                using (var r = Open(1, "儿歌：两只老虎", dataDir: dir))
+                {
+                    r.Click("btn1", then: 2);
+                    r.Click("btn1", then: 2);
+                    Assert.Equal(2, r.Sent("/books/songs/s001.mp3").Length);
+                    Assert.Equal("播放", ((TextBlock)r.Find("btn1")).Text);
+                }
+            }
+            finally { Directory.Delete(dir, true); }
+        }
+
         // P10a
         [Fact]
         public void NumberIsSpokenFromTheSpeaker()
@@ -502,6 +572,24 @@ namespace Tests
                 Assert.Single(r.Sent("/books/literacy/py01_"));
                 Assert.Single(r.Sent("/books/literacy/py01_04.mp3"));
             }
+        }
+
+        // P11a: a line whose sound can't be had is passed over, and the label reads the run again
+        [Fact]
+        public void PinyinRunGoesPastALineWithoutSound()
+        {
+            string dir = DataWithout("literacy/py01_02.mp3");
+            try
+            {
+                using (var r = Open(1, "拼音：aoe", dataDir: dir))
+                {
+                    r.Click("朗读", then: 4);
+                    Assert.Single(r.Sent("/books/literacy/py01_03.mp3"));
+                    r.Click("朗读", then: 4);
+                    Assert.Equal(2, r.Sent("/books/literacy/py01_02.mp3").Length);
+                }
+            }
+            finally { Directory.Delete(dir, true); }
         }
 
         // P12a, on a word card and on a section title

@@ -576,6 +576,15 @@ namespace Butterfly
                 snds[DownLoadingIndex] = e.Result;
                 PlayOneLine(DownLoadingIndex);
             }
+            else if (bPlayAll)
+            {
+                // During read-all a line whose sound cannot be had is passed over as if it had
+                // been read, so the lines after it and Page_PlayEnded still come.
+                PlayingIndex = DownLoadingIndex;
+                DownLoadingIndex = -1;
+                Line_PlayEnded(this, null);
+                return;
+            }
             // This is cleared whether or not the download succeeded, so a failed line can be
             // requested again by clicking it.
             DownLoadingIndex = -1;

@@ -483,6 +483,15 @@ namespace Butterfly
                 snds[DownLoadingIndex] = e.Result;
                 PlayOneLine(DownLoadingIndex);
             }
+            else if (bPlayAll)
+            {
+                // During continuous reading a line whose audio cannot be had is passed over as if
+                // it had been read, so the run goes on and Page_PlayEnded still comes.
+                PlayingIndex = DownLoadingIndex;
+                DownLoadingIndex = -1;
+                Line_PlayEnded(this, null);
+                return;
+            }
             // Cleared after a failure too, so the line can be requested again on a later click.
             DownLoadingIndex = -1;
         }

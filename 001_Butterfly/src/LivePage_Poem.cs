@@ -612,6 +612,15 @@ namespace Butterfly
                 snds[DownLoadingIndex] = e.Result;
                 PlayOneLine(DownLoadingIndex);
             }
+            else if (bPlayAll)
+            {
+                // During whole-poem reading a line whose sound cannot be had is passed over as if
+                // it had been read, so the reading goes on and the end event still comes.
+                PlayingIndex = DownLoadingIndex;
+                DownLoadingIndex = -1;
+                Line_PlayEnded(this, null);
+                return;
+            }
             // The index is reset even when the download fails, so a later click can try again. A
             // failed line stays null in snds.
             DownLoadingIndex = -1;

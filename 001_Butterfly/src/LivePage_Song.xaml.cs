@@ -642,8 +642,8 @@ namespace Butterfly
         }
 
         /// <summary>
-        /// On error SongStream stays null and the download flag stays set, so later requests return
-        /// before any new download is made.
+        /// On error SongStream stays null and the download flag is cleared, so a later request
+        /// downloads again; the failed request ends as if the song had been played.
         /// </summary>
         private void Song_ReadCompleted(object sender, OpenReadCompletedEventArgs e)
         {
@@ -652,6 +652,11 @@ namespace Butterfly
                 SongStream = e.Result;
                 meSong.SetSource(SongStream);
                 dispTimer2.Start();
+            }
+            else
+            {
+                bBeginDownload = false;
+                Song_PlayEnded(this, null);
             }
         }
 
