@@ -533,6 +533,21 @@ namespace Tests
             finally { Directory.Delete(dir, true); }
         }
 
+        // P9a through R6: the book's stop ends the song, and the song's button plays it again
+        [Fact]
+        public void SongStoppedFromTheToolbarPlaysAgain()
+        {
+            using (var r = Open(1, "儿歌：两只老虎"))
+            {
+                r.Click("播放#2", then: 0);
+                for (int i = 0; i < 100 && ((TextBlock)r.Find("btn1")).Text != "停止"; i++) r.Run(0.1);
+                r.Click("停止#2", then: 1);
+                Assert.Equal("播放", ((TextBlock)r.Find("btn1")).Text);
+                r.Click("btn1", then: 0);
+                Assert.Equal("0123", Sung(r, 1.2));
+            }
+        }
+
         // P10a
         [Fact]
         public void NumberIsSpokenFromTheSpeaker()

@@ -198,6 +198,9 @@ namespace Butterfly
         {
             bPlayAll = false;
             eleMedia.Stop();
+            // Stop raises no MediaEnded, so the line is ended here: its colours come back and
+            // hover works again.
+            Line_PlayEnded(this, null);
         }
         public string  PageNum
         {

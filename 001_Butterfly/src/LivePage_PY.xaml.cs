@@ -100,6 +100,9 @@ namespace Butterfly
         {
             bPlayAll = false;
             eleMedia.Stop();
+            // Stop raises no MediaEnded, so the line is ended here and gets its colour back.
+            if (PlayingIndex != -1)
+                Line_PlayEnded(this, null);
         }
 
         public string PageNum

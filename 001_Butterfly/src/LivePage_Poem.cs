@@ -194,6 +194,9 @@ namespace Butterfly
         {
             bPlayAll = false;
             eleMedia.Stop();
+            // Stop raises no MediaEnded, so the line is ended here: its colour comes back and
+            // hover works again.
+            Line_PlayEnded(this, null);
         }
 
         public string PageNum

@@ -286,6 +286,14 @@ namespace Butterfly
         {
             bPlayAll = false;
             meSong.Stop();
+            // Stop raises no MediaEnded, so the song is ended here: the line being sung gets its
+            // colour and size back, the button reads "播放" again and the lines take clicks.
+            if (PlayingIndex != -1)
+            {
+                SetLineColor(lines[lines_key_index[PlayingIndex]], 1000);
+                lines[lines_key_index[PlayingIndex]].FontSize = LastPlayingFontSize;
+            }
+            Song_PlayEnded(this, null);
         }
         public String PageNum 
         {
