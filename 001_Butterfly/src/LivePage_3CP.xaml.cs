@@ -279,6 +279,12 @@ namespace Butterfly
             }
             else
             {
+                // A line cut short by this one gets its own colours back, as at its end.
+                if (PlayingIndex >= 0)
+                {
+                    lines[PlayingIndex].Foreground = (PageName == "BJX" || PageName == "english" || PageName == "story") ? new SolidColorBrush(Colors.Black) : new SolidColorBrush(Color.FromArgb(255, 255, 140, 0));
+                    SetLineColor(lines[PlayingIndex], 10000);
+                }
                 // All characters turn red and the line's own Foreground becomes black. Timer_Tick
                 // then uses SetLineColor to move each played character back to black, which is
                 // what makes the highlight advance.
@@ -497,6 +503,7 @@ namespace Butterfly
                     }
                 }
             }
+            else bPageCreated = false; // a failed layout is asked for again when the page is shown again
         }
 
         private void InitLineInfo(object obj)
@@ -604,8 +611,8 @@ namespace Butterfly
 
                btn1.HorizontalAlignment = HorizontalAlignment.Left;
             }
-            // The layout is fetched only on the first Loaded, because Loaded can fire again when
-            // the page is re-inserted into the tree.
+            // The layout is fetched only on the first Loaded (or the first after a failed
+            // download), because Loaded can fire again when the page is re-inserted into the tree.
             if (!bPageCreated)
             {
                 bPageCreated = true;

@@ -296,6 +296,9 @@ namespace Butterfly
                 DownLoadLineSound(nline);
             else
             {
+                // A line cut short by this one gets its own colour back.
+                if (PlayingIndex != -1)
+                    SetLineColor(lines[PlayingIndex], 10000);
                 TextBlock tb = lines[nline];
                 // Sets every character to red before playback. Timer_Tick then repaints the spoken
                 // prefix in the line colour, so red marks the part not yet read.
@@ -460,6 +463,7 @@ namespace Butterfly
                 }
 
             }
+            else bPageCreated = false; // a failed layout is asked for again when the page is shown again
         }
 		/// <summary>
 		/// 下载某一行声音文件
@@ -506,7 +510,7 @@ namespace Butterfly
                 this.LayoutRoot.Background = new SolidColorBrush(Color.FromArgb(255, 250, 250, 248));
             }
             // Loaded can fire each time the page re-enters the tree, so the layout is fetched only
-            // once.
+            // once, unless that download failed.
             if (!bPageCreated)
             {
                 bPageCreated = true;

@@ -297,6 +297,8 @@ namespace Butterfly
             }
             else
             {
+                // A line cut short by this one gets its own colour back.
+                if (PlayingIndex >= 0) SetLineColor(lines[PlayingIndex], 10000);
                 TextBlock tb = lines[nline];
                 for (int k = 0; k < tb.Inlines.Count; k++)
                 {
@@ -586,6 +588,7 @@ namespace Butterfly
 
                 }
             }
+            else bPageCreated = false; // a failed layout is asked for again when the page is shown again
         }
         /// <summary>
         /// 下载某一行语音文件
@@ -642,8 +645,8 @@ namespace Butterfly
                 btnRepeat.HorizontalAlignment = HorizontalAlignment.Left;
                 btnRecite.HorizontalAlignment = HorizontalAlignment.Right;
             }
-            // The layout is downloaded only on the first Loaded, because Loaded can fire again
-            // when the page is shown again.
+            // The layout is downloaded only on the first Loaded (or the first after a failed
+            // download), because Loaded can fire again when the page is shown again.
             if (! bPageCreated)
             {
                 bPageCreated = true;

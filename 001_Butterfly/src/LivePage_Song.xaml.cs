@@ -589,6 +589,7 @@ namespace Butterfly
 
                 }
             }
+            else bPageCompleted = false; // a failed layout is asked for again when the page is shown again
         }
 
         private void LivePage_Song_Loaded(object sender, RoutedEventArgs e)
@@ -609,7 +610,8 @@ namespace Butterfly
 
             if(!dispTimer.IsEnabled) dispTimer.Start();
             
-            // The layout is fetched once; reloading the control only resets playback state.
+            // The layout is fetched once (again only after a failed download); reloading the
+            // control only resets playback state.
             if(!bPageCompleted)
             {
                 WebClient WCLoadText = new WebClient();
