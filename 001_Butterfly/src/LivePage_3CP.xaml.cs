@@ -198,6 +198,9 @@ namespace Butterfly
         {
             bPlayAll = false;
             eleMedia.Stop();
+            // Stop raises no MediaEnded, so the line is ended here: its colours come back and
+            // hover works again.
+            Line_PlayEnded(this, null);
         }
         public string  PageNum
         {
@@ -276,6 +279,12 @@ namespace Butterfly
             }
             else
             {
+                // A line cut short by this one gets its own colours back, as at its end.
+                if (PlayingIndex >= 0)
+                {
+                    lines[PlayingIndex].Foreground = (PageName == "BJX" || PageName == "english" || PageName == "story") ? new SolidColorBrush(Colors.Black) : new SolidColorBrush(Color.FromArgb(255, 255, 140, 0));
+                    SetLineColor(lines[PlayingIndex], 10000);
+                }
                 // All characters turn red and the line's own Foreground becomes black. Timer_Tick
                 // then uses SetLineColor to move each played character back to black, which is
                 // what makes the highlight advance.
@@ -494,6 +503,7 @@ namespace Butterfly
                     }
                 }
             }
+            else bPageCreated = false; // a failed layout is asked for again when the page is shown again
         }
 
         private void InitLineInfo(object obj)
@@ -576,6 +586,15 @@ namespace Butterfly
                 snds[DownLoadingIndex] = e.Result;
                 PlayOneLine(DownLoadingIndex);
             }
+            else if (bPlayAll)
+            {
+                // During read-all a line whose sound cannot be had is passed over as if it had
+                // been read, so the lines after it and Page_PlayEnded still come.
+                PlayingIndex = DownLoadingIndex;
+                DownLoadingIndex = -1;
+                Line_PlayEnded(this, null);
+                return;
+            }
             // This is cleared whether or not the download succeeded, so a failed line can be
             // requested again by clicking it.
             DownLoadingIndex = -1;
@@ -592,8 +611,8 @@ namespace Butterfly
 
                btn1.HorizontalAlignment = HorizontalAlignment.Left;
             }
-            // The layout is fetched only on the first Loaded, because Loaded can fire again when
-            // the page is re-inserted into the tree.
+            // The layout is fetched only on the first Loaded (or the first after a failed
+            // download), because Loaded can fire again when the page is re-inserted into the tree.
             if (!bPageCreated)
             {
                 bPageCreated = true;

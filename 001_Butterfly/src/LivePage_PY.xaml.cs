@@ -100,6 +100,9 @@ namespace Butterfly
         {
             bPlayAll = false;
             eleMedia.Stop();
+            // Stop raises no MediaEnded, so the line is ended here and gets its colour back.
+            if (PlayingIndex != -1)
+                Line_PlayEnded(this, null);
         }
 
         public string PageNum
@@ -293,6 +296,9 @@ namespace Butterfly
                 DownLoadLineSound(nline);
             else
             {
+                // A line cut short by this one gets its own colour back.
+                if (PlayingIndex != -1)
+                    SetLineColor(lines[PlayingIndex], 10000);
                 TextBlock tb = lines[nline];
                 // Sets every character to red before playback. Timer_Tick then repaints the spoken
                 // prefix in the line colour, so red marks the part not yet read.
@@ -457,6 +463,7 @@ namespace Butterfly
                 }
 
             }
+            else bPageCreated = false; // a failed layout is asked for again when the page is shown again
         }
 		/// <summary>
 		/// 下载某一行声音文件
@@ -483,6 +490,15 @@ namespace Butterfly
                 snds[DownLoadingIndex] = e.Result;
                 PlayOneLine(DownLoadingIndex);
             }
+            else if (bPlayAll)
+            {
+                // During continuous reading a line whose audio cannot be had is passed over as if
+                // it had been read, so the run goes on and Page_PlayEnded still comes.
+                PlayingIndex = DownLoadingIndex;
+                DownLoadingIndex = -1;
+                Line_PlayEnded(this, null);
+                return;
+            }
             // Cleared after a failure too, so the line can be requested again on a later click.
             DownLoadingIndex = -1;
         }
@@ -494,7 +510,7 @@ namespace Butterfly
                 this.LayoutRoot.Background = new SolidColorBrush(Color.FromArgb(255, 250, 250, 248));
             }
             // Loaded can fire each time the page re-enters the tree, so the layout is fetched only
-            // once.
+            // once, unless that download failed.
             if (!bPageCreated)
             {
                 bPageCreated = true;

@@ -194,6 +194,9 @@ namespace Butterfly
         {
             bPlayAll = false;
             eleMedia.Stop();
+            // Stop raises no MediaEnded, so the line is ended here: its colour comes back and
+            // hover works again.
+            Line_PlayEnded(this, null);
         }
 
         public string PageNum
@@ -294,6 +297,8 @@ namespace Butterfly
             }
             else
             {
+                // A line cut short by this one gets its own colour back.
+                if (PlayingIndex >= 0) SetLineColor(lines[PlayingIndex], 10000);
                 TextBlock tb = lines[nline];
                 for (int k = 0; k < tb.Inlines.Count; k++)
                 {
@@ -583,6 +588,7 @@ namespace Butterfly
 
                 }
             }
+            else bPageCreated = false; // a failed layout is asked for again when the page is shown again
         }
         /// <summary>
         /// 下载某一行语音文件
@@ -612,6 +618,15 @@ namespace Butterfly
                 snds[DownLoadingIndex] = e.Result;
                 PlayOneLine(DownLoadingIndex);
             }
+            else if (bPlayAll)
+            {
+                // During whole-poem reading a line whose sound cannot be had is passed over as if
+                // it had been read, so the reading goes on and the end event still comes.
+                PlayingIndex = DownLoadingIndex;
+                DownLoadingIndex = -1;
+                Line_PlayEnded(this, null);
+                return;
+            }
             // The index is reset even when the download fails, so a later click can try again. A
             // failed line stays null in snds.
             DownLoadingIndex = -1;
@@ -630,8 +645,8 @@ namespace Butterfly
                 btnRepeat.HorizontalAlignment = HorizontalAlignment.Left;
                 btnRecite.HorizontalAlignment = HorizontalAlignment.Right;
             }
-            // The layout is downloaded only on the first Loaded, because Loaded can fire again
-            // when the page is shown again.
+            // The layout is downloaded only on the first Loaded (or the first after a failed
+            // download), because Loaded can fire again when the page is shown again.
             if (! bPageCreated)
             {
                 bPageCreated = true;

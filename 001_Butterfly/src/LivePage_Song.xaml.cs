@@ -286,6 +286,14 @@ namespace Butterfly
         {
             bPlayAll = false;
             meSong.Stop();
+            // Stop raises no MediaEnded, so the song is ended here: the line being sung gets its
+            // colour and size back, the button reads "播放" again and the lines take clicks.
+            if (PlayingIndex != -1)
+            {
+                SetLineColor(lines[lines_key_index[PlayingIndex]], 1000);
+                lines[lines_key_index[PlayingIndex]].FontSize = LastPlayingFontSize;
+            }
+            Song_PlayEnded(this, null);
         }
         public String PageNum 
         {
@@ -581,6 +589,7 @@ namespace Butterfly
 
                 }
             }
+            else bPageCompleted = false; // a failed layout is asked for again when the page is shown again
         }
 
         private void LivePage_Song_Loaded(object sender, RoutedEventArgs e)
@@ -601,7 +610,8 @@ namespace Butterfly
 
             if(!dispTimer.IsEnabled) dispTimer.Start();
             
-            // The layout is fetched once; reloading the control only resets playback state.
+            // The layout is fetched once (again only after a failed download); reloading the
+            // control only resets playback state.
             if(!bPageCompleted)
             {
                 WebClient WCLoadText = new WebClient();
@@ -642,8 +652,8 @@ namespace Butterfly
         }
 
         /// <summary>
-        /// On error SongStream stays null and the download flag stays set, so later requests return
-        /// before any new download is made.
+        /// On error SongStream stays null and the download flag is cleared, so a later request
+        /// downloads again; the failed request ends as if the song had been played.
         /// </summary>
         private void Song_ReadCompleted(object sender, OpenReadCompletedEventArgs e)
         {
@@ -652,6 +662,11 @@ namespace Butterfly
                 SongStream = e.Result;
                 meSong.SetSource(SongStream);
                 dispTimer2.Start();
+            }
+            else
+            {
+                bBeginDownload = false;
+                Song_PlayEnded(this, null);
             }
         }
 
