@@ -201,6 +201,38 @@ namespace Tests
             }
         }
 
+        // P4h: a character with pinyin but no words (小 here) has no separate pinyin box, and its pinyin
+        // has no sound; play reads it without a request and goes on to the end of the book
+        [Fact]
+        public void PlayModeReadsACharacterWithoutWords()
+        {
+            string dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "chars-" + System.Guid.NewGuid().ToString("N"));
+            string data = System.IO.Path.Combine(System.AppContext.BaseDirectory, "data");
+            foreach (string f in System.IO.Directory.GetFiles(data, "*", System.IO.SearchOption.AllDirectories))
+            {
+                string to = System.IO.Path.Combine(dir, System.IO.Path.GetRelativePath(data, f));
+                System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(to));
+                System.IO.File.Copy(f, to);
+            }
+            string chars = System.IO.Path.Combine(dir, "srf", "chars.xml");
+            System.IO.File.WriteAllText(chars, System.IO.File.ReadAllText(chars).Replace("<w1>大小</w1><w2>小鸟</w2>", ""));
+            try
+            {
+                using (var r = new Reader(dataDir: dir))
+                {
+                    r.Click("imgCover#1");
+                    r.Click("imgCover2", then: 10);
+                    r.Click("下一页", then: 10);
+                    r.Click("生字：大", then: 10);
+                    r.Click("播放", then: 15);
+                    Assert.True(At(r, "5927/idiom") >= 0 && r.Shows("xiǎo"));
+                    Assert.Empty(r.Sent("5c0f/.wav.mp3"));
+                    Assert.True(r.Shows("播放")); // the end of the book ends play mode
+                }
+            }
+            finally { System.IO.Directory.Delete(dir, true); }
+        }
+
         // P5a
         [Fact]
         public void PoemIsReadLineByLineWithAHighlight()

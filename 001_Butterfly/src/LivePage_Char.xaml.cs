@@ -447,12 +447,16 @@ namespace Butterfly
                                     Create(xmlAI);
                                     // Only the first page element is used; the rest of the
                                     // response is ignored.
+                                    xmlAI.Close();
+                                    response.Close();
                                     return;
                                 }
                                 break;
                             default: break;
                         }
                     }
+                    xmlAI.Close();
+                    response.Close();
                 }
             }
         }
@@ -470,9 +474,12 @@ namespace Butterfly
             }
 
             bPlaying = true;
-            // lpciPinyin is only set when the server sent both pinyin and w1; in other cases it is
-            // null here.
-            lpciPinyin.Play();
+            // lpciPinyin is only set when the server sent both pinyin and w1; without it play
+            // starts at the words item, or the idiom, and with neither the page ends as after its
+            // last item.
+            LivePage_Char_Item lpciFirst = lpciPinyin ?? lpciWords ?? lpciIdiom;
+            if (lpciFirst != null) lpciFirst.Play();
+            else Item_PlayEnded(this, null);
         }
 
         public void ClearImage()
@@ -623,8 +630,8 @@ namespace Butterfly
             LivePage_Char_Item lpci;
 
             // With words present, pinyin becomes a narrow separate item that starts the play
-            // chain; without words, pinyin takes the wide words slot itself and the stroke control
-            // shows text only.
+            // chain; without words, pinyin takes the wide words slot itself, where the chain then
+            // starts, and the stroke control shows text only.
             if (_strPinyin.Length > 0)
             {
                 lpci = new LivePage_Char_Item(cXChar);
@@ -645,6 +652,7 @@ namespace Butterfly
                     lpci.SetWidth(316);
                     lpci.SetBackground(Color.FromArgb(255, 221, 238, 255));
                     lpciWords = lpci;
+                    lpci.CharItem_PlayEnded += new RoutedEventHandler(Item_PlayEnded);
 					// A same-pinyin character arrives as exactly four hex digits, such as "4E2D";
 					// any other length is ignored and the pinyin item gets no link key.
 					if (strSamePyChar.Length == 4)

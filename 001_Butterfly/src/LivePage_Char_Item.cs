@@ -49,7 +49,8 @@ namespace Butterfly
 		}
 		private void SetItemColor(int nitem, System.Windows.Media.Color clr)
 		{
-			if (nitem < stkPane.Children.Count)
+			// Only readings with a sound are coloured; one without keeps its plain look.
+			if (nitem < stkPane.Children.Count && eleText[nitem].Length > 0)
 			{
 				if (stkPane.Children[nitem].GetType() == typeof(System.Windows.Controls.TextBlock))
 				{
@@ -60,7 +61,8 @@ namespace Butterfly
 		}
 		private void Sound_DownLoadCompleted(object sender, System.Net.OpenReadCompletedEventArgs e)
 		{
-			// On error the slot stays null, so a later click tries the download again.
+			// On error the slot stays null, so a later click tries the download again, and the
+			// reading goes on as if its sound had ended.
 			if (e.Error == null)
 			{
 				if (nCurLoading != -1)
@@ -71,6 +73,7 @@ namespace Butterfly
 			}
 
 			nCurLoading = -1;
+			if (e.Error != null) Media_PlayEnded(this, null);
 		}
 		/// <summary>
 		/// The clicked TextBlock's position in stkPane is used as the reading index.
@@ -92,12 +95,19 @@ namespace Butterfly
 			// Indices of 4 or more are ignored because the stream and text arrays hold four slots.
 			if (index >= 4)
 				return;
+			// A reading added without a sound name has nothing to download: it ends at once.
+			if (eleText[index].Length == 0)
+			{
+				nCurPlaying = index;
+				Media_PlayEnded(this, null);
+				return;
+			}
 			SetItemColor(index, System.Windows.Media.Colors.Red);
 			bdItem.BorderBrush = new System.Windows.Media.SolidColorBrush (System.Windows.Media.Colors.Red);
 			if (eleStream[index] == null)
 			{
 				// While another download is pending, a request for an uncached reading is dropped,
-				// though it is still highlighted red.
+				// and its red highlight is taken back.
 				if (nCurLoading == -1)
 				{
 					nCurPlaying = index;
@@ -109,6 +119,8 @@ namespace Butterfly
 					string strUrl = App.LocalUrl + "/books/cc/" + System.Convert.ToString(xChar, 16) + "/" + eleText[index] + ".wav.mp3";
 					oWebclient.OpenReadAsync(new System.Uri (strUrl));
 				}
+				else
+					SetItemColor(index, System.Windows.Media.Colors.Blue);
 			}
 			else
 			{
