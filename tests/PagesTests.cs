@@ -391,6 +391,27 @@ namespace Tests
             }
         }
 
+        /// <summary>The sound player of the page that holds e.</summary>
+        static MediaElement Media(UIElement e)
+        {
+            while (!(e is UserControl)) e = (UIElement)VisualTreeHelper.GetParent(e);
+            return ((Panel)((UserControl)e).Content).Children.OfType<MediaElement>().Single();
+        }
+
+        // P7, R6: stopping play mode silences the letter page
+        [Fact]
+        public void LetterStopsWithPlayMode()
+        {
+            using (var r = Open(1, "字母：a"))
+            {
+                r.Click("播放", then: 3);
+                Assert.Single(r.Sent("/books/english/a.mp3"));
+                Assert.Equal(MediaElementState.Playing, Media(r.Find("imgWord")).CurrentState);
+                r.Click("停止", then: 0.1);
+                Assert.NotEqual(MediaElementState.Playing, Media(r.Find("imgWord")).CurrentState);
+            }
+        }
+
         // P8a
         [Fact]
         public void WordIsSpokenFromTheWordOrThePicture()
@@ -434,6 +455,18 @@ namespace Tests
                 UserInput.Leave();
                 r.Run(1);
                 Assert.Equal(0, r.Find("tbSCh").Opacity);
+            }
+        }
+
+        // P8, R6: play mode stopped before the word page begins leaves it silent
+        [Fact]
+        public void WordStaysSilentWhenPlayStopsBeforeItBegins()
+        {
+            using (var r = Open(1, "单词：apple"))
+            {
+                r.Click("播放#2", then: 0.5);
+                r.Click("停止", then: 3);
+                Assert.Empty(r.Sent("/books/english/apple_w.mp3"));
             }
         }
 
@@ -509,6 +542,19 @@ namespace Tests
             }
         }
 
+        // P10, R6: stopping play mode silences the number
+        [Fact]
+        public void NumberStopsWithPlayMode()
+        {
+            using (var r = Open(1, "数字：1"))
+            {
+                r.Click("播放", then: 0.5);
+                Assert.Equal(MediaElementState.Playing, Media(r.Find("imgSpeaker")).CurrentState);
+                r.Click("停止", then: 0.1);
+                Assert.NotEqual(MediaElementState.Playing, Media(r.Find("imgSpeaker")).CurrentState);
+            }
+        }
+
         // P11a: reading goes on through the lines tagged 2 and 3 and stops before the next run
         [Fact]
         public void PinyinRunIsReadAloud()
@@ -549,6 +595,20 @@ namespace Tests
                 Assert.Equal(Colors.Blue, Fg(r.Find("苹果")));
                 r.Click("tbName#1");
                 Assert.Single(r.Sent("/books/cognize/1000.mp3"));
+            }
+        }
+
+        // P12, R6: stopping play mode silences the section title, which takes back its dark orange
+        [Fact]
+        public void TitleStopsWithPlayMode()
+        {
+            using (var r = Open(1, "苹果"))
+            {
+                r.Click("播放", then: 0.5);
+                Assert.Equal(Colors.Red, Fg(r.Find("tbName#1")));
+                r.Click("停止", then: 0.1);
+                Assert.NotEqual(MediaElementState.Playing, Media(r.Find("tbName#1")).CurrentState);
+                Assert.Equal(Color.FromArgb(255, 255, 140, 0), Fg(r.Find("tbName#1")));
             }
         }
     }

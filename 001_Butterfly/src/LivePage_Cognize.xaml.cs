@@ -74,6 +74,9 @@ namespace Butterfly
         
         public void Stop()
         {
+            // The clip stops and the name takes back its own colour.
+            eleMedia.Stop();
+            if (tbName != null) tbName.Foreground = new SolidColorBrush(strCurTitle.Length == 0 ? Colors.Blue : Color.FromArgb(255, 255, 140, 0));
         }
 
         public string PageNum
@@ -310,12 +313,12 @@ namespace Butterfly
         }
 
         /// <summary>
-        /// Puts the name back to blue and, after a 1.5 second pause, tells the host that playback
-        /// has ended.
+        /// Puts the name back to its own colour (blue on a card, dark orange on a title) and, after
+        /// a 1.5 second pause, tells the host that playback has ended.
         /// </summary>
         private void Media_PlayEnded(object sender, RoutedEventArgs e)
         {
-            if (tbName != null) tbName.Foreground = new SolidColorBrush(Colors.Blue);
+            if (tbName != null) tbName.Foreground = new SolidColorBrush(strCurTitle.Length == 0 ? Colors.Blue : Color.FromArgb(255, 255, 140, 0));
             if (Page_PlayEnded != null)
             {
                 App.After(1500, delegate { Page_PlayEnded(this, null); });
@@ -350,8 +353,8 @@ namespace Butterfly
         }
 
         /// <summary>
-        /// Failed downloads are dropped without notice, so a click that fails leaves the page
-        /// silent and will try again next time.
+        /// A failed download leaves the page silent and is tried again next time; it counts as
+        /// ended, so a whole-page play goes on.
         /// </summary>
         private void Snd_ReadCompleted(object sender, OpenReadCompletedEventArgs e)
         {
@@ -360,6 +363,7 @@ namespace Butterfly
                 sndStream = e.Result;
                 PlayPage();
             }
+            else Media_PlayEnded(this, null);
         }
 
         private void LivePage_Cognize_Loaded(object sender, RoutedEventArgs e)

@@ -104,9 +104,10 @@ namespace Butterfly
         /// </summary>
         public void Stop()
         {
-            // Only clears the whole-page flag. The clip keeps playing, but no word follows it and
-            // no page turn is signalled.
+            // Clears the whole-page flag and stops the clip, so no word follows it and no page
+            // turn is signalled.
             bPlayAll = false;
+            mewav.Stop();
         }
 
         public string PageNum
@@ -221,8 +222,8 @@ namespace Butterfly
         /// </summary>
         void Word_DownLoadCompleted(object sender, OpenReadCompletedEventArgs e)
         {
-            // The stream is kept so later plays skip the download. On error nothing plays and
-            // MediaEnded never comes, so a whole-page play stops without the page-turn event.
+            // The stream is kept so later plays skip the download. On error nothing plays and the
+            // word counts as ended, so a whole-page play still signals the page turn.
             if (e.Error == null)
             {
                 streamWord = e.Result;
@@ -230,6 +231,7 @@ namespace Butterfly
                 mewav.Stop();
                 mewav.Play();
             }
+            else ItemPlay_Ended(this, null);
         }
 
         /// <summary>
@@ -259,6 +261,7 @@ namespace Butterfly
         /// </summary>
         void Letter_DownLoadCompleted(object sender, OpenReadCompletedEventArgs e)
         {
+            // On error nothing plays and the letter counts as ended, so a whole-page play goes on.
             if (e.Error == null)
             {
                 streamLetter = e.Result;
@@ -266,6 +269,7 @@ namespace Butterfly
                 mewav.Stop();
                 mewav.Play();
             }
+            else ItemPlay_Ended(this, null);
         }
 
         /// <summary>

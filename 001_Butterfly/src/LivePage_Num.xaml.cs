@@ -68,6 +68,7 @@ namespace Butterfly
         public void Stop()
         {
             bPlayAll = false;
+            mewav.Stop();
         }
         public String PageNum
         {
@@ -134,7 +135,7 @@ namespace Butterfly
         }
         /// <summary>
         /// The stream is kept so later plays skip the download; failed downloads leave it null and
-        /// the next play tries again.
+        /// the next play tries again, and count as ended so a whole-page play goes on.
         /// </summary>
         private void Num_DownLoadCompleted(object sender, OpenReadCompletedEventArgs e)
         {
@@ -145,6 +146,7 @@ namespace Butterfly
                 mewav.Stop();
                 mewav.Play();
             }
+            else NumPlay_Ended(this, null);
         }
         
         void PlayNum()

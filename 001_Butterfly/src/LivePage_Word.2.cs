@@ -183,9 +183,10 @@ namespace Butterfly
         public void Stop()
         {
             // Clear bPlayAll before stopping the media. Any later MediaEnded handling then stays
-            // in single-clip mode.
+            // in single-clip mode. A start still waiting on the timer is cancelled too.
             bPlayAll = false;
             mewav.Stop();
+            dispTimer.Stop();
         }
 
         //--------------------------------------------------------------------
@@ -385,7 +386,8 @@ namespace Butterfly
             if (e.Error == null)
             {
                 // Keep the downloaded stream so later plays use it instead of downloading again.
-                // On error nothing plays and nPlayIndex keeps its old value.
+                // On error nothing plays and nPlayIndex keeps its old value; an automatic run
+                // (which set it to 0) goes on as if the word had ended.
                 streamWord = e.Result;
                 mewav.SetSource(e.Result);
                 // Stop before Play so that playback starts from the beginning.
@@ -396,6 +398,7 @@ namespace Butterfly
                 // Sound_MediaEnded recognise the end of the word clip.
                 nPlayIndex = 0;
             }
+            else if (bPlayAll) Sound_MediaEnded(this, null);
         }
 
         //----------------------------------------------------------------
@@ -425,6 +428,7 @@ namespace Butterfly
         //--------------------------------------------------------------------
         private void Sentence_DownLoadCompleted(object sender, OpenReadCompletedEventArgs e)
         {
+            // On error the sentence counts as ended: its border goes and an automatic run ends.
             if (e.Error == null)
             {
                 streamSentence = e.Result;
@@ -432,6 +436,7 @@ namespace Butterfly
                 mewav.Stop();
                 mewav.Play();
             }
+            else Sound_MediaEnded(this, null);
         }
 
         //----------------------------------------------------
