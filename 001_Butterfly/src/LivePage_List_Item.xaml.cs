@@ -46,9 +46,8 @@ namespace Butterfly
             set
             {
                 nItemStyle = value;
-                // Only exactly 0x11 draws the gray border here, but Item_MouseLeave tests the
-                // bits, so values such as 0x31 lose the border now and gain it after a hover.
-                if (nItemStyle == 0x11)
+                // Any value with both 0x11 bits draws the gray border, as Item_MouseLeave restores it.
+                if ((nItemStyle & 0x11) == 0x11)
                 {
                     itemButton.BorderThickness = new Thickness(1.0, 1.0, 1.0, 1.0);
                     itemButton.BorderBrush = new SolidColorBrush(Colors.Gray);
