@@ -136,14 +136,7 @@ namespace Tests
         [Fact]
         public void C4_ACardTheServerHasNoXamlForShowsOnlyItsButtons()
         {
-            string dir = Path.Combine(Path.GetTempPath(), "cards-" + Guid.NewGuid().ToString("N"));
-            string data = Path.Combine(AppContext.BaseDirectory, "data");
-            foreach (string f in Directory.GetFiles(data, "*", SearchOption.AllDirectories))
-            {
-                string to = Path.Combine(dir, Path.GetRelativePath(data, f));
-                Directory.CreateDirectory(Path.GetDirectoryName(to));
-                File.Copy(f, to);
-            }
+            string dir = Reader.CopyData();
             File.Delete(Path.Combine(dir, "books", "cards", "c0301.xaml"));
             try
             {

@@ -234,6 +234,31 @@ namespace Tests
             }
         }
 
+        // P4h: a character with pinyin but no words (小 here) has no separate pinyin box, and its pinyin
+        // has no sound; play reads it without a request and goes on to the end of the book
+        [Fact]
+        public void PlayModeReadsACharacterWithoutWords()
+        {
+            string dir = Reader.CopyData();
+            string chars = System.IO.Path.Combine(dir, "srf", "chars.xml");
+            System.IO.File.WriteAllText(chars, System.IO.File.ReadAllText(chars).Replace("<w1>大小</w1><w2>小鸟</w2>", ""));
+            try
+            {
+                using (var r = new Reader(dataDir: dir))
+                {
+                    r.Click("imgCover#1");
+                    r.Click("imgCover2", then: 10);
+                    r.Click("下一页", then: 10);
+                    r.Click("生字：大", then: 10);
+                    r.Click("播放", then: 15);
+                    Assert.True(At(r, "5927/idiom") >= 0 && r.Shows("xiǎo"));
+                    Assert.Empty(r.Sent("5c0f/.wav.mp3"));
+                    Assert.True(r.Shows("播放")); // the end of the book ends play mode
+                }
+            }
+            finally { System.IO.Directory.Delete(dir, true); }
+        }
+
         // P5a
         [Fact]
         public void PoemIsReadLineByLineWithAHighlight()
@@ -323,14 +348,7 @@ namespace Tests
         /// that needs it missing; the test deletes the folder.</summary>
         static string DataWithout(string file)
         {
-            string data = Path.Combine(System.AppContext.BaseDirectory, "data");
-            string dir = Path.Combine(Path.GetTempPath(), "pages-" + System.Guid.NewGuid().ToString("N"));
-            foreach (string f in Directory.GetFiles(data, "*", SearchOption.AllDirectories))
-            {
-                string to = Path.Combine(dir, Path.GetRelativePath(data, f));
-                Directory.CreateDirectory(Path.GetDirectoryName(to));
-                File.Copy(f, to);
-            }
+            string dir = Reader.CopyData();
             File.Delete(Path.Combine(dir, "books", file));
             return dir;
         }
@@ -443,6 +461,27 @@ namespace Tests
             }
         }
 
+        /// <summary>The sound player of the page that holds e.</summary>
+        static MediaElement Media(UIElement e)
+        {
+            while (!(e is UserControl)) e = (UIElement)VisualTreeHelper.GetParent(e);
+            return ((Panel)((UserControl)e).Content).Children.OfType<MediaElement>().Single();
+        }
+
+        // P7, R6: stopping play mode silences the letter page
+        [Fact]
+        public void LetterStopsWithPlayMode()
+        {
+            using (var r = Open(1, "字母：a"))
+            {
+                r.Click("播放", then: 3);
+                Assert.Single(r.Sent("/books/english/a.mp3"));
+                Assert.Equal(MediaElementState.Playing, Media(r.Find("imgWord")).CurrentState);
+                r.Click("停止", then: 0.1);
+                Assert.NotEqual(MediaElementState.Playing, Media(r.Find("imgWord")).CurrentState);
+            }
+        }
+
         // P8a
         [Fact]
         public void WordIsSpokenFromTheWordOrThePicture()
@@ -486,6 +525,18 @@ namespace Tests
                 UserInput.Leave();
                 r.Run(1);
                 Assert.Equal(0, r.Find("tbSCh").Opacity);
+            }
+        }
+
+        // P8, R6: play mode stopped before the word page begins leaves it silent
+        [Fact]
+        public void WordStaysSilentWhenPlayStopsBeforeItBegins()
+        {
+            using (var r = Open(1, "单词：apple"))
+            {
+                r.Click("播放#2", then: 0.5);
+                r.Click("停止", then: 3);
+                Assert.Empty(r.Sent("/books/english/apple_w.mp3"));
             }
         }
 
@@ -594,6 +645,19 @@ namespace Tests
             }
         }
 
+        // P10, R6: stopping play mode silences the number
+        [Fact]
+        public void NumberStopsWithPlayMode()
+        {
+            using (var r = Open(1, "数字：1"))
+            {
+                r.Click("播放", then: 0.5);
+                Assert.Equal(MediaElementState.Playing, Media(r.Find("imgSpeaker")).CurrentState);
+                r.Click("停止", then: 0.1);
+                Assert.NotEqual(MediaElementState.Playing, Media(r.Find("imgSpeaker")).CurrentState);
+            }
+        }
+
         // P11a: reading goes on through the lines tagged 2 and 3 and stops before the next run
         [Fact]
         public void PinyinRunIsReadAloud()
@@ -652,6 +716,20 @@ namespace Tests
                 Assert.Equal(Colors.Blue, Fg(r.Find("苹果")));
                 r.Click("tbName#1");
                 Assert.Single(r.Sent("/books/cognize/1000.mp3"));
+            }
+        }
+
+        // P12, R6: stopping play mode silences the section title, which takes back its dark orange
+        [Fact]
+        public void TitleStopsWithPlayMode()
+        {
+            using (var r = Open(1, "苹果"))
+            {
+                r.Click("播放", then: 0.5);
+                Assert.Equal(Colors.Red, Fg(r.Find("tbName#1")));
+                r.Click("停止", then: 0.1);
+                Assert.NotEqual(MediaElementState.Playing, Media(r.Find("tbName#1")).CurrentState);
+                Assert.Equal(Color.FromArgb(255, 255, 140, 0), Fg(r.Find("tbName#1")));
             }
         }
     }

@@ -258,14 +258,7 @@ namespace Tests
         public void Literacy01ScoresByTheNumberOfCharactersAsked()
         {
             // a dictionary with distractors for 5 characters only: the server asks 5
-            string dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "literacy-" + System.Guid.NewGuid().ToString("N"));
-            string data = System.IO.Path.Combine(System.AppContext.BaseDirectory, "data");
-            foreach (string f in System.IO.Directory.GetFiles(data, "*", System.IO.SearchOption.AllDirectories))
-            {
-                string to = System.IO.Path.Combine(dir, System.IO.Path.GetRelativePath(data, f));
-                System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(to));
-                System.IO.File.Copy(f, to);
-            }
+            string dir = Reader.CopyData();
             string chars = System.IO.Path.Combine(dir, "srf", "chars.xml");
             int n = 0;
             System.IO.File.WriteAllText(chars, System.Text.RegularExpressions.Regex.Replace(System.IO.File.ReadAllText(chars), "<other>[^<]*</other>", m => ++n <= 5 ? m.Value : ""));

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Windows;
@@ -44,6 +45,20 @@ namespace Tests
             App = new App();
             HostPage.Start(App, "port=" + port + ",http=" + (bookServer ? Server.HttpUrl : "http://127.0.0.1:1") + (userId != null ? ",id=" + userId : ""));
             Run(10);
+        }
+
+        /// <summary>A copy of the stand-in server's data in a temporary folder, for a test to change.</summary>
+        public static string CopyData()
+        {
+            string data = Path.Combine(AppContext.BaseDirectory, "data");
+            string dir = Path.Combine(Path.GetTempPath(), "data-" + Guid.NewGuid().ToString("N"));
+            foreach (string f in Directory.GetFiles(data, "*", SearchOption.AllDirectories))
+            {
+                string to = Path.Combine(dir, Path.GetRelativePath(data, f));
+                Directory.CreateDirectory(Path.GetDirectoryName(to));
+                File.Copy(f, to);
+            }
+            return dir;
         }
 
         public MainPage Main { get { return (MainPage)App.RootVisual; } }
