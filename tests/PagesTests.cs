@@ -416,19 +416,21 @@ namespace Tests
             }
         }
 
-        // P6a: a line whose sound can't be had is passed over, and the button reads the page again
-        [Fact]
-        public void ThreeCharacterReadingGoesPastALineWithoutSound()
+        // P6a, P11a: a line whose sound can't be had is passed over, and the button reads the page again
+        [Theory]
+        [InlineData("三字经", "朗读#1", "3CP/0001_01.mp3", "3CP/0001_02.mp3", 3)]
+        [InlineData("拼音：aoe", "朗读", "literacy/py01_02.mp3", "literacy/py01_03.mp3", 4)]
+        public void ReadingGoesPastALineWithoutSound(string item, string button, string missing, string next, double seconds)
         {
-            string dir = DataWithout("3CP/0001_01.mp3");
+            string dir = DataWithout(missing);
             try
             {
-                using (var r = Open(1, "三字经", dataDir: dir))
+                using (var r = Open(1, item, dataDir: dir))
                 {
-                    r.Click("朗读#1", then: 3);
-                    Assert.Single(r.Sent("/books/3CP/0001_02.mp3"));
-                    r.Click("朗读#1", then: 3);
-                    Assert.Equal(2, r.Sent("/books/3CP/0001_01.mp3").Length);
+                    r.Click(button, then: seconds);
+                    Assert.Single(r.Sent("/books/" + next));
+                    r.Click(button, then: seconds);
+                    Assert.Equal(2, r.Sent("/books/" + missing).Length);
                 }
             }
             finally { Directory.Delete(dir, true); }
@@ -683,24 +685,6 @@ namespace Tests
                 Assert.Single(r.Sent("/books/literacy/py01_"));
                 Assert.Single(r.Sent("/books/literacy/py01_04.mp3"));
             }
-        }
-
-        // P11a: a line whose sound can't be had is passed over, and the label reads the run again
-        [Fact]
-        public void PinyinRunGoesPastALineWithoutSound()
-        {
-            string dir = DataWithout("literacy/py01_02.mp3");
-            try
-            {
-                using (var r = Open(1, "拼音：aoe", dataDir: dir))
-                {
-                    r.Click("朗读", then: 4);
-                    Assert.Single(r.Sent("/books/literacy/py01_03.mp3"));
-                    r.Click("朗读", then: 4);
-                    Assert.Equal(2, r.Sent("/books/literacy/py01_02.mp3").Length);
-                }
-            }
-            finally { Directory.Delete(dir, true); }
         }
 
         // P12a, on a word card and on a section title
