@@ -1,6 +1,6 @@
 // Stand-in of the Silverlight build's XAML code-generation step: for every .xaml file (AdditionalFiles)
 // whose root carries x:Class, emit the partial class half holding one internal field per x:Name and
-// InitializeComponent(), in the shape of the generated files the original build left (e.g. LivePage.cs).
+// InitializeComponent(), in the shape of the generated files the original build left (e.g. LivePage.g.cs).
 using System;
 using System.Collections.Generic;
 using System.IO;
