@@ -89,13 +89,11 @@ namespace Butterfly
                 // answered the probe.
                 WebClient webClient1 = new WebClient();
                 webClient1.OpenReadCompleted += new OpenReadCompletedEventHandler(Wrong_DownLoadCompleted);
-                string str1 = LocalUrl + "/books/error.mp3";
-                webClient1.OpenReadAsync(new Uri(str1, UriKind.Absolute));
+                webClient1.OpenReadAsync(new Uri(LocalUrl + "/books/error.mp3", UriKind.Absolute));
 
                 WebClient webClient2 = new WebClient();
                 webClient2.OpenReadCompleted += new OpenReadCompletedEventHandler(Right_DownLoadCompleted);
-                string str2 = LocalUrl + "/books/right.mp3";
-                webClient2.OpenReadAsync(new Uri(str2, UriKind.Absolute));
+                webClient2.OpenReadAsync(new Uri(LocalUrl + "/books/right.mp3", UriKind.Absolute));
 
             // The main page is created without waiting for the font or sounds. fsSimsun,
             // StreamRight and StreamWrong may still be null when it first uses them.
@@ -152,7 +150,7 @@ namespace Butterfly
         {
             if (e.Error == null)
             {
-                StreamRight = (Stream)e.Result;
+                StreamRight = e.Result;
             }
         }
 
@@ -160,7 +158,7 @@ namespace Butterfly
         {
             if (e.Error == null)
             {
-                StreamWrong = (Stream)e.Result;
+                StreamWrong = e.Result;
             }
         }
 
