@@ -132,11 +132,11 @@ namespace Butterfly
             bool bPort = false;
             if (e.InitParams.ContainsKey("port"))
             {                
-                string str = e.InitParams["port"];
-                if (str.Length > 0)
+                string strPort = e.InitParams["port"];
+                if (strPort.Length > 0)
                 {
                     bPort = true;
-                    LocalUrl = LocalUrl + ":" + str;
+                    LocalUrl = LocalUrl + ":" + strPort;
                 }
             }
             if (!bPort)
