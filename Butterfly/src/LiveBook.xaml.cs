@@ -184,7 +184,6 @@ namespace Butterfly
             if (!bTbarDrag) return;
             if (sender.GetType() == typeof(Canvas))
             {
-                Canvas cvs = (Canvas)sender;
                 if (e != null)
                 {
                     Point p = e.GetPosition(LayoutRoot);
