@@ -163,8 +163,7 @@ namespace Butterfly
                             // Toolbar images are numbered by position: child ix loads
                             // btn0(ix+1).png. A failed load retries with the same file, so the
                             // toolbar order in the XAML must match these file names.
-                            BitmapImage bi = new BitmapImage(new Uri(App.LocalUrl + "/books/btn0" + (ix+1).ToString() + ".png"));
-                            img.Source = bi;
+                            img.Source = new BitmapImage(new Uri(App.LocalUrl + "/books/btn0" + (ix+1).ToString() + ".png"));
                         }
                     }
                 }
@@ -332,8 +331,7 @@ namespace Butterfly
                     {
                         WebClient wc = new WebClient();
                         wc.OpenReadCompleted += new OpenReadCompletedEventHandler(RelStory_ReadCompleted);
-                        string ss = @"/asisvc/butterfly.srf?func=relstory&data="+strBookName + ";;" + s;
-                        wc.OpenReadAsync(new Uri(App.HttpUrl + ss));
+                        wc.OpenReadAsync(new Uri(App.HttpUrl + @"/asisvc/butterfly.srf?func=relstory&data="+strBookName + ";;" + s));
                     }
                 }
             }
@@ -1109,8 +1107,7 @@ namespace Butterfly
 
             this.Visibility = Visibility.Collapsed;
 
-            MainPage mp = GetMainPage();
-            mp.CloseBook();
+            GetMainPage().CloseBook();
 
         }
         private int nShowTestActive;
@@ -1623,8 +1620,7 @@ namespace Butterfly
                 }
             }
             WebClient wc = new WebClient();
-            string s = @"/asisvc/butterfly.srf?uid=" + App.UserId + "&func=bookmark&data=" + strBookName + "_" + nmark;
-            wc.OpenReadAsync(new Uri(s, UriKind.Relative));
+            wc.OpenReadAsync(new Uri(@"/asisvc/butterfly.srf?uid=" + App.UserId + "&func=bookmark&data=" + strBookName + "_" + nmark, UriKind.Relative));
             imgBookMark.Tag = nmark;
             if (nmark == 0)
             {
@@ -1741,8 +1737,7 @@ namespace Butterfly
                     sc += ((int)txtUserName.Text[i]).ToString();
                 }
                 WebClient wc = new WebClient();
-                string s = @"/asisvc/butterfly.srf?uid=" + App.UserId + "&func=username&data=" + sc;
-                wc.OpenReadAsync(new Uri(s, UriKind.Relative));
+                wc.OpenReadAsync(new Uri(@"/asisvc/butterfly.srf?uid=" + App.UserId + "&func=username&data=" + sc, UriKind.Relative));
             }
         }
 
