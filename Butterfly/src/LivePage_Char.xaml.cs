@@ -156,8 +156,7 @@ namespace Butterfly
             {
                 // A character already in the buffer is not added again, so each one appears at
                 // most once per batch.
-                int findIndex = s_strVisited.IndexOf(chr);
-                if (findIndex >= 0) return;
+                if (s_strVisited.IndexOf(chr) >= 0) return;
                 s_strVisited += chr.ToString();
             }
             // Visited characters are buffered and sent in one request once more than four are
