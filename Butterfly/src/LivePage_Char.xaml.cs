@@ -556,7 +556,7 @@ namespace Butterfly
             string strSamePyChar = "";
 
             string curTag = "";
-            bool   strObtainTag = false;
+            bool   bObtainTag = false;
             while (xmlread.Read())
             {
                 XmlNodeType nType = xmlread.NodeType;
@@ -593,14 +593,14 @@ namespace Butterfly
                         else if (curTag == "samepy1") strSamePyChar = xmlread.Value;
                         break;
                     case XmlNodeType.EndElement:
-                        if (xmlread.Name == "page") strObtainTag = true;
+                        if (xmlread.Name == "page") bObtainTag = true;
                         break;
                     case XmlNodeType.Attribute: break;
                     default: break;
                 }
                 // Reading stops at the closing page element, leaving the reader positioned for the
                 // caller.
-                if (strObtainTag == true) break;
+                if (bObtainTag == true) break;
             }
 
             // The local picture is loaded only when the page has a picture flag of "1" and either
