@@ -616,9 +616,7 @@ namespace Butterfly
             {
                 WebClient WCLoadText = new WebClient();
                 WCLoadText.OpenReadCompleted += new OpenReadCompletedEventHandler(XAML_ReadCompleted);
-                string strbook = "";
-                strbook = App.HttpUrl + "/books/" + PageName + "/" + PageId + ".xaml";
-                WCLoadText.OpenReadAsync(new Uri(strbook));
+                WCLoadText.OpenReadAsync(new Uri(App.HttpUrl + "/books/" + PageName + "/" + PageId + ".xaml"));
 
                 //防止页码和文字重叠
                 Canvas.SetZIndex(pgNum, 3);
