@@ -156,8 +156,7 @@ namespace Butterfly
             {
                 // A character already in the buffer is not added again, so each one appears at
                 // most once per batch.
-                int findIndex = s_strVisited.IndexOf(chr);
-                if (findIndex >= 0) return;
+                if (s_strVisited.IndexOf(chr) >= 0) return;
                 s_strVisited += chr.ToString();
             }
             // Visited characters are buffered and sent in one request once more than four are
@@ -557,7 +556,7 @@ namespace Butterfly
             string strSamePyChar = "";
 
             string curTag = "";
-            bool   strObtainTag = false;
+            bool   bObtainTag = false;
             while (xmlread.Read())
             {
                 XmlNodeType nType = xmlread.NodeType;
@@ -594,14 +593,14 @@ namespace Butterfly
                         else if (curTag == "samepy1") strSamePyChar = xmlread.Value;
                         break;
                     case XmlNodeType.EndElement:
-                        if (xmlread.Name == "page") strObtainTag = true;
+                        if (xmlread.Name == "page") bObtainTag = true;
                         break;
                     case XmlNodeType.Attribute: break;
                     default: break;
                 }
                 // Reading stops at the closing page element, leaving the reader positioned for the
                 // caller.
-                if (strObtainTag == true) break;
+                if (bObtainTag == true) break;
             }
 
             // The local picture is loaded only when the page has a picture flag of "1" and either
