@@ -359,7 +359,7 @@ namespace Butterfly
             // 处理页面背景
             if (nPageIndex == 0 || nPageIndex % 2 == 0)
             {
-                LayoutRoot.Background = new SolidColorBrush(Color.FromArgb((byte)255, (byte)250, (byte)250, (byte)248));
+                LayoutRoot.Background = new SolidColorBrush(Color.FromArgb(255, 250, 250, 248));
             }
         }
 
