@@ -127,14 +127,14 @@ namespace Butterfly
         {
             // ReadInnerXml takes the page element's children as raw markup and moves the reader
             // past that element.
-            string strString = xmlread.ReadInnerXml();                                  
+            string strXaml = xmlread.ReadInnerXml();                                  
             // The content is wrapped in a Canvas that declares the presentation namespace. Without
             // that namespace, XamlReader cannot resolve the element names in the page.
-            strString = "<Canvas xmlns=\"http://schemas.microsoft.com/winfx/2006/xaml/presentation\" Margin=\"20,20,20,20\" Width=\"320\">" + strString + "</Canvas>";
+            strXaml = "<Canvas xmlns=\"http://schemas.microsoft.com/winfx/2006/xaml/presentation\" Margin=\"20,20,20,20\" Width=\"320\">" + strXaml + "</Canvas>";
 
             // The cast needs the root to be a Canvas. Malformed content makes XamlReader.Load
             // throw rather than return null.
-            Canvas p = (Canvas)XamlReader.Load(strString);
+            Canvas p = (Canvas)XamlReader.Load(strXaml);
 
             if (p != null)
             {
