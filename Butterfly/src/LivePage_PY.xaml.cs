@@ -60,16 +60,16 @@ namespace Butterfly
 
         private bool bPageCreated;
 
-        private RoutedEventHandler ac = null;
+        private RoutedEventHandler playEndedHandler = null;
         public event RoutedEventHandler Page_PlayEnded
         {
             add
             {
-                ac += value;
+                playEndedHandler += value;
             }
             remove
             {
-                ac -= value;
+                playEndedHandler -= value;
             }
         }
 
@@ -88,8 +88,8 @@ namespace Butterfly
             {
                 bPlayAll = false;
                 PlayingIndex = -1;
-                if (ac != null)
-                    ac(this, null);
+                if (playEndedHandler != null)
+                    playEndedHandler(this, null);
             }
         }
         public void ClearImage()
@@ -151,7 +151,7 @@ namespace Butterfly
             snds = new List<System.IO.Stream>();
             nPageIndex = -1;
             nPageType = 0;
-            ac = null;
+            playEndedHandler = null;
             PageId = "";
             PageName = "literacy";
 
@@ -201,8 +201,8 @@ namespace Butterfly
 				{
 					bPlayAll = false;
 					PlayingIndex = -1;
-                    if (ac != null)
-                        ac(this,null);
+                    if (playEndedHandler != null)
+                        playEndedHandler(this,null);
 				}
 			}
 			else
