@@ -399,12 +399,12 @@ namespace Butterfly
                     Object ob = canvs.FindName("imgX");
                     if (ob != null && ob.GetType() == typeof(Image))
                     {
-                        Image x = (Image)ob;
-                        x.Source = s_4linegrid;
+                        Image img = (Image)ob;
+                        img.Source = s_4linegrid;
                         ScaleTransform st = new ScaleTransform();
                         // Stretches the grid image 15 times horizontally.
                         st.ScaleX = 15;
-                        x.RenderTransform = st;
+                        img.RenderTransform = st;
                     }
                     for (int a = 0; a < canvs.Children.Count; a++)
                     {
