@@ -435,10 +435,10 @@ namespace Butterfly
                                 // Each character is split into its own Run so the timer can colour
                                 // the line one character at a time.
                                 tb.Inlines.Clear();
-                                for (int a1 = 0; a1 < strText.Length; a1++)
+                                for (int i = 0; i < strText.Length; i++)
                                 {
                                     Run r = new Run();
-                                    r.Text = strText.Substring(a1, 1);
+                                    r.Text = strText.Substring(i, 1);
 									r.FontFamily = tb.FontFamily;
                                     tb.Inlines.Add(r);
                                 }
