@@ -247,7 +247,7 @@ namespace Butterfly
         public bool Create(XmlReader xmlread)
         {
             string nodename = "";
-            bool nReadMark = false;
+            bool bReadMark = false;
             string strEng = "";
 
             // Reads forward from the current reader position and stops at the first </page> end
@@ -336,7 +336,7 @@ namespace Butterfly
                     // 读取页面结尾
                     case XmlNodeType.EndElement:
                         if (xmlread.Name == "page")
-                            nReadMark = true;
+                            bReadMark = true;
                         break;
 
                     default:
@@ -344,7 +344,7 @@ namespace Butterfly
                 }
 
                 // 完成读取
-                if (nReadMark)
+                if (bReadMark)
                     break;
             }
             // This always returns true. Missing elements simply leave their controls empty.
