@@ -60,16 +60,16 @@ namespace Butterfly
 
         private bool bPageCreated;
 
-        private RoutedEventHandler ac = null;
+        private RoutedEventHandler playEndedHandler = null;
         public event RoutedEventHandler Page_PlayEnded
         {
             add
             {
-                ac += value;
+                playEndedHandler += value;
             }
             remove
             {
-                ac -= value;
+                playEndedHandler -= value;
             }
         }
 
@@ -88,8 +88,8 @@ namespace Butterfly
             {
                 bPlayAll = false;
                 PlayingIndex = -1;
-                if (ac != null)
-                    ac(this, null);
+                if (playEndedHandler != null)
+                    playEndedHandler(this, null);
             }
         }
         public void ClearImage()
@@ -151,7 +151,7 @@ namespace Butterfly
             snds = new List<System.IO.Stream>();
             nPageIndex = -1;
             nPageType = 0;
-            ac = null;
+            playEndedHandler = null;
             PageId = "";
             PageName = "literacy";
 
@@ -201,8 +201,8 @@ namespace Butterfly
 				{
 					bPlayAll = false;
 					PlayingIndex = -1;
-                    if (ac != null)
-                        ac(this,null);
+                    if (playEndedHandler != null)
+                        playEndedHandler(this,null);
 				}
 			}
 			else
@@ -399,12 +399,12 @@ namespace Butterfly
                     Object ob = canvs.FindName("imgX");
                     if (ob != null && ob.GetType() == typeof(Image))
                     {
-                        Image x = (Image)ob;
-                        x.Source = s_4linegrid;
+                        Image img = (Image)ob;
+                        img.Source = s_4linegrid;
                         ScaleTransform st = new ScaleTransform();
                         // Stretches the grid image 15 times horizontally.
                         st.ScaleX = 15;
-                        x.RenderTransform = st;
+                        img.RenderTransform = st;
                     }
                     for (int a = 0; a < canvs.Children.Count; a++)
                     {
@@ -435,10 +435,10 @@ namespace Butterfly
                                 // Each character is split into its own Run so the timer can colour
                                 // the line one character at a time.
                                 tb.Inlines.Clear();
-                                for (int a1 = 0; a1 < strText.Length; a1++)
+                                for (int i = 0; i < strText.Length; i++)
                                 {
                                     Run r = new Run();
-                                    r.Text = strText.Substring(a1, 1);
+                                    r.Text = strText.Substring(i, 1);
 									r.FontFamily = tb.FontFamily;
                                     tb.Inlines.Add(r);
                                 }
