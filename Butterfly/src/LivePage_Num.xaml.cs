@@ -23,7 +23,7 @@ namespace Butterfly
         string PageId;
         bool bPlayAll;
         MediaElement mewav;
-        Stream streamLetter;
+        Stream streamNum;
 
         public event RoutedEventHandler Page_PlayEnded;
 
@@ -141,7 +141,7 @@ namespace Butterfly
         {
             if (e.Error == null)
             {
-                streamLetter = e.Result;
+                streamNum = e.Result;
                 mewav.SetSource(e.Result);
                 mewav.Stop();
                 mewav.Play();
@@ -151,7 +151,7 @@ namespace Butterfly
         
         void PlayNum()
         {
-            if (streamLetter == null)
+            if (streamNum == null)
             {
                 WebClient WC = new WebClient();
                 WC.OpenReadCompleted += new OpenReadCompletedEventHandler(Num_DownLoadCompleted);
@@ -160,7 +160,7 @@ namespace Butterfly
             else
             {
                 // The source is reset before each play so playback starts from the beginning.
-                mewav.SetSource(streamLetter);
+                mewav.SetSource(streamNum);
                 mewav.Stop();
                 mewav.Play();
             }
