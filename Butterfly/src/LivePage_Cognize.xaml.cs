@@ -191,7 +191,7 @@ namespace Butterfly
                                     backgroundbrush = new SolidColorBrush(Color.FromArgb(255, 255,250,205)); 
                                     // If the page background is a gradient, only stops 3 and 4 are
                                     // recoloured, so the gradient needs at least five stops.
-                                    if( ( (Brush) LayoutRoot.Background).GetType() == typeof(LinearGradientBrush) )
+                                    if( LayoutRoot.Background.GetType() == typeof(LinearGradientBrush) )
                                     {
                                         LinearGradientBrush b = (LinearGradientBrush)LayoutRoot.Background;
                                         if (b != null)
