@@ -204,17 +204,17 @@ namespace Butterfly
                                 }
                                 else if (nPID >= 1200 && nPID < 1300 && ((nFind = PageName.IndexOf('（')) > 0) )
                                 {
-                                    string str1 = XamlText(PageName.Substring(0, nFind));
-                                    string str2 = XamlText(PageName.Substring(nFind, PageName.Length-nFind));
+                                    string xamlWord = XamlText(PageName.Substring(0, nFind));
+                                    string xamlNote = XamlText(PageName.Substring(nFind, PageName.Length-nFind));
                                     strLoaded += "<StackPanel Width=\"316\" Margin=\"0,44,4,0\">" +
                                     "<TextBlock FontFamily=\"Simsun\" FontWeight=\"Bold\" FontSize=\"18\" Foreground=\"DarkOrange\" TextAlignment=\"Center\">" +
                                     xamlPY +
                                     "</TextBlock>" +
                                     "<TextBlock x:Name=\"tbName\" FontFamily=\"Simsun\" FontWeight=\"Bold\" FontSize=\"28\" Cursor=\"Hand\" Foreground=\"Blue\" TextAlignment=\"Center\">" +
-                                    str1 +
+                                    xamlWord +
                                     "</TextBlock>" +
                                     "<TextBlock FontFamily=\"Simsun\" FontWeight=\"Bold\" FontSize=\"28\" Foreground=\"Blue\" TextAlignment=\"Center\">" +
-                                    str2 +
+                                    xamlNote +
                                     "</TextBlock>" +
                                     "<Image HorizontalAlignment=\"Center\" Source=\"" + App.LocalUrl + "/books/cognize/" + xamlId + ".jpg\" Margin=\"0,0,0,0\" Width=\"240\" Height=\"240\">" +
                                     "<Image.OpacityMask>" +
