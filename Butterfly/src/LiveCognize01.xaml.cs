@@ -26,7 +26,7 @@ namespace Butterfly
         /// Backing delegate for Test_Close; it is raised only when closing while no exercise is
         /// open.
         /// </summary>
-        private EventHandler o;
+        private EventHandler mTestClose;
         private DispatcherTimer dispTimer;
         private Canvas cvsCurrentSort;
         private int nCurrentSortKey;
@@ -35,11 +35,11 @@ namespace Butterfly
         {
             add
             {
-                o += value;
+                mTestClose += value;
             }
             remove
             {
-                o -= value;
+                mTestClose -= value;
             }
         }
 
@@ -134,12 +134,12 @@ namespace Butterfly
             else
             {
                 // e is null when the call comes through LCT_Exit.
-                if (o != null)
+                if (mTestClose != null)
                 {
                     // The window closes and a later open builds a new one, so the hover timer
                     // stops here; Loaded starts it again.
                     dispTimer.Stop();
-                    o(sender, (EventArgs)e);
+                    mTestClose(sender, (EventArgs)e);
                 }
             }
         }
