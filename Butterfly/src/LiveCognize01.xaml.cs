@@ -139,7 +139,7 @@ namespace Butterfly
                     // The window closes and a later open builds a new one, so the hover timer
                     // stops here; Loaded starts it again.
                     dispTimer.Stop();
-                    mTestClose(sender, (EventArgs)e);
+                    mTestClose(sender, e);
                 }
             }
         }
