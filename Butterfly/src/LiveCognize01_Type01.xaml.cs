@@ -147,7 +147,7 @@ namespace Butterfly
             ArrName.Clear(); ArrId.Clear();
             if (e.Error == null)
             {
-                Stream responseStream = e.Result as Stream;
+                Stream responseStream = e.Result;
                 // An empty response leaves both lists cleared, and ViewQuestion then returns
                 // without showing a question.
                 if (responseStream.Length > 0)
@@ -248,7 +248,7 @@ namespace Butterfly
         {
             if (e.Error == null)
             {
-                QuestStream = e.Result as Stream;
+                QuestStream = e.Result;
             }
         }
         #endregion
@@ -285,7 +285,7 @@ namespace Butterfly
         {
             if (e.Error == null)
             {
-                RightStream = e.Result as Stream;
+                RightStream = e.Result;
                 eleMedia.SetSource(RightStream); eleMedia.Play();
             }
         }
@@ -311,7 +311,7 @@ namespace Butterfly
         {
             if (e.Error == null)
             {
-                ErrorStream = e.Result as Stream;
+                ErrorStream = e.Result;
                 eleMedia.SetSource(ErrorStream); eleMedia.Play();
             }
         }
@@ -493,7 +493,7 @@ namespace Butterfly
 
                         if (i == Index)
                         {
-                            strCurId = (((Image)(Image)bdItem.Child).Tag).ToString();
+                            strCurId = ((Image)bdItem.Child).Tag.ToString();
                         }
                     }
                 }
