@@ -42,7 +42,7 @@ namespace Butterfly
         /// view.
         /// </summary>
         private static Boolean bQueryType = false;//true-关闭问音；false-正常启用
-        private System.EventHandler y;/// The EventHandler for Exit_Command
+        private System.EventHandler mExitCommand;/// The EventHandler for Exit_Command
         /// <summary>
         /// This is shared by all instances and loaded only on the first construction.
         /// </summary>
@@ -52,12 +52,12 @@ namespace Butterfly
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
             add
             {
-                this.y += value;
+                this.mExitCommand += value;
             }
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
             remove
             {
-                this.y -= value;
+                this.mExitCommand -= value;
             }
         }
 
@@ -94,7 +94,7 @@ namespace Butterfly
             // App.LocalUrl serves the static images and sounds, while App.HttpUrl serves the
             // question list and the score report.
             if (s_imgLCBk == null) s_imgLCBk = new System.Windows.Media.Imaging.BitmapImage(new Uri(App.LocalUrl + "/books/cognize/bg_cognize01.jpg"));
-            y = null;
+            mExitCommand = null;
         }
         #region 动画处理
         /// <summary>
@@ -645,7 +645,7 @@ namespace Butterfly
         private void Click_Exit(object sender, RoutedEventArgs e)
         {
             cvsWin.Visibility = Visibility.Collapsed;
-            if (null != y) y(this, null);
+            if (null != mExitCommand) mExitCommand(this, null);
         }
 
         private void TB_RePlay(object sender, MouseButtonEventArgs e)
