@@ -163,8 +163,8 @@ namespace Butterfly
                                     // An item is kept only when both nm and id are non-empty.
                                     // Duplicate ids are kept as separate entries.
                                     string nm = ""; string id = "";
-                                    Boolean flg = reader.MoveToFirstAttribute();
-                                    while (flg)
+                                    Boolean bAttr = reader.MoveToFirstAttribute();
+                                    while (bAttr)
                                     {
                                         if (reader.Name == "nm")
                                         {
@@ -174,7 +174,7 @@ namespace Butterfly
                                         {
                                             id = reader.Value;
                                         }
-                                        flg = reader.MoveToNextAttribute();
+                                        bAttr = reader.MoveToNextAttribute();
                                     }
                                     if (nm.Length > 0 && id.Length > 0)
                                     {
