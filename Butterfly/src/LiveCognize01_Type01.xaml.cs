@@ -474,7 +474,7 @@ namespace Butterfly
             // recycled one. If the index lands on the recycled tile, strCurId stays empty and the
             // fallback below makes the new image the target.
             int Index = new Random().Next() % nSum;
-            double nVal = 0;
+            double nMaxX = 0;
             for (int i = 0; i < nSum; i++)
             {
                 if (cvsImageContain.Children[i].GetType() == typeof(Border))
@@ -486,10 +486,10 @@ namespace Butterfly
                         // The slide's end value becomes the tile's own X before the slide is
                         // stopped below.
                         tr.X = tr.X;
-                        // nVal becomes the largest X among the remaining tiles, so the recycled
+                        // nMaxX becomes the largest X among the remaining tiles, so the recycled
                         // tile is placed one tile width (100) behind the rightmost one. For
                         // example, a maximum X of 380 puts it at 480.
-                        if (nVal < tr.X) nVal = tr.X;
+                        if (nMaxX < tr.X) nMaxX = tr.X;
 
                         if (i == Index)
                         {
@@ -506,7 +506,7 @@ namespace Butterfly
             if (sbReveal != null) sbReveal.Stop();
             TranslateTransform tr02 = (TranslateTransform)bdRight.RenderTransform;
             tr02.Y = 0;
-            tr02.X = nVal+100;
+            tr02.X = nMaxX+100;
             // These restore the 100 x 100 size and full opacity that the reveal and fade
             // animations changed.
             bdRight.Width = 100; bdRight.Height = 100;
