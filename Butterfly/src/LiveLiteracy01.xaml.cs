@@ -235,8 +235,7 @@ namespace Butterfly
             if ( chr != '\0' )
             {
                 // 判断是否已经存在
-                int n = m_strCharRight.IndexOf(chr);
-                if ( n >= 0 )
+                if ( m_strCharRight.IndexOf(chr) >= 0 )
                     return;
 
                 m_strCharRight += chr.ToString();
