@@ -241,7 +241,7 @@ namespace Butterfly
             {
                 if (cvsCharContain.Children[i].GetType() == typeof(Canvas))
                 {
-                    Canvas chmain = (Canvas)(cvsCharContain.Children[i]);
+                    Canvas chmain = (Canvas)cvsCharContain.Children[i];
                     // The child index i matches the character index. Any non-Canvas child still
                     // uses up an index, so it shifts which canvas shows which character. Cells
                     // past the end of the string are collapsed.
@@ -252,7 +252,7 @@ namespace Butterfly
                         {
                             if (chmain.Children[0].GetType() == typeof(TextBlock))
                             {
-                                TextBlock tbMain = (TextBlock)(chmain.Children[0]);
+                                TextBlock tbMain = (TextBlock)chmain.Children[0];
                                 tbMain.Text = strChars.Substring(i, 1);
                                 // The old selection turns black again, because its cell now holds
                                 // a new character from the new page.
@@ -371,13 +371,13 @@ namespace Butterfly
             {
                 if (cvsCharContain.Children[i].GetType() == typeof(Canvas))
                 {
-                    Canvas chmain = (Canvas)(cvsCharContain.Children[i]);
+                    Canvas chmain = (Canvas)cvsCharContain.Children[i];
                     chmain.Background = new ImageBrush() { ImageSource = imgCharBG };
                     if (chmain.Children.Count > 0)
                     {
                         if (chmain.Children[0].GetType() == typeof(TextBlock))
                         {
-                            TextBlock tbMain = (TextBlock)(chmain.Children[0]);
+                            TextBlock tbMain = (TextBlock)chmain.Children[0];
                             if (App.fsSimsun != null)
                                 tbMain.FontSource = App.fsSimsun;
                             // The family is set even when no font source is loaded, so it falls
@@ -407,12 +407,12 @@ namespace Butterfly
             {
                 if (cvsCharContain.Children[j].GetType() == typeof(Canvas))
                 {
-                    Canvas chmain = (Canvas)(cvsCharContain.Children[j]);
+                    Canvas chmain = (Canvas)cvsCharContain.Children[j];
                     if (chmain.Children.Count > 0)
                     {
                         if (chmain.Children[0].GetType() == typeof(TextBlock))
                         {
-                            TextBlock tbMain = (TextBlock)(chmain.Children[0]);
+                            TextBlock tbMain = (TextBlock)chmain.Children[0];
                             // Only the cell whose TextBlock raised the click is selected. Clicks
                             // on other elements find no match and do nothing.
                             if (tbMain.Equals(sender))
