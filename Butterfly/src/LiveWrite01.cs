@@ -124,8 +124,7 @@ namespace Butterfly
                     XmlReader reader = XmlReader.Create(e.Result);
                     while (reader.Read())
                     {
-                        XmlNodeType nType = reader.NodeType;
-                        if (nType == XmlNodeType.Element)
+                        if (reader.NodeType == XmlNodeType.Element)
                         {
                             // Only attributes of elements named "xml" are read. w1 is the word
                             // text and strok is the stroke data. If the "xml" element appears more
