@@ -131,10 +131,10 @@ namespace Butterfly
                             // than once, each copy rebuilds the strokes and the last one wins.
                             if (reader.Name == "xml")
                             {
-                                bool b = reader.MoveToFirstAttribute();
+                                bool bAttr = reader.MoveToFirstAttribute();
                                 string strW1 = "";
                                 string strStrok = "";
-                                while (b)
+                                while (bAttr)
                                 {
                                     if (reader.Name == "w1")
                                     {
@@ -144,7 +144,7 @@ namespace Butterfly
                                     {
                                         strStrok = reader.Value;
                                     }
-                                    b = reader.MoveToNextAttribute();
+                                    bAttr = reader.MoveToNextAttribute();
                                 }
                                 // With no word, the word label and its sound button are both
                                 // collapsed, so Word_Play cannot be clicked for a character that
