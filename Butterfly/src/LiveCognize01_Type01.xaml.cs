@@ -42,7 +42,7 @@ namespace Butterfly
         /// view.
         /// </summary>
         private static Boolean bQueryType = false;//true-关闭问音；false-正常启用
-        private System.EventHandler y;/// The EventHandler for Exit_Command
+        private System.EventHandler mExitCommand;/// The EventHandler for Exit_Command
         /// <summary>
         /// This is shared by all instances and loaded only on the first construction.
         /// </summary>
@@ -52,12 +52,12 @@ namespace Butterfly
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
             add
             {
-                this.y += value;
+                this.mExitCommand += value;
             }
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
             remove
             {
-                this.y -= value;
+                this.mExitCommand -= value;
             }
         }
 
@@ -94,7 +94,7 @@ namespace Butterfly
             // App.LocalUrl serves the static images and sounds, while App.HttpUrl serves the
             // question list and the score report.
             if (s_imgLCBk == null) s_imgLCBk = new System.Windows.Media.Imaging.BitmapImage(new Uri(App.LocalUrl + "/books/cognize/bg_cognize01.jpg"));
-            y = null;
+            mExitCommand = null;
         }
         #region 动画处理
         /// <summary>
@@ -147,7 +147,7 @@ namespace Butterfly
             ArrName.Clear(); ArrId.Clear();
             if (e.Error == null)
             {
-                Stream responseStream = e.Result as Stream;
+                Stream responseStream = e.Result;
                 // An empty response leaves both lists cleared, and ViewQuestion then returns
                 // without showing a question.
                 if (responseStream.Length > 0)
@@ -163,8 +163,8 @@ namespace Butterfly
                                     // An item is kept only when both nm and id are non-empty.
                                     // Duplicate ids are kept as separate entries.
                                     string nm = ""; string id = "";
-                                    Boolean flg = reader.MoveToFirstAttribute();
-                                    while (flg)
+                                    Boolean bAttr = reader.MoveToFirstAttribute();
+                                    while (bAttr)
                                     {
                                         if (reader.Name == "nm")
                                         {
@@ -174,7 +174,7 @@ namespace Butterfly
                                         {
                                             id = reader.Value;
                                         }
-                                        flg = reader.MoveToNextAttribute();
+                                        bAttr = reader.MoveToNextAttribute();
                                     }
                                     if (nm.Length > 0 && id.Length > 0)
                                     {
@@ -248,7 +248,7 @@ namespace Butterfly
         {
             if (e.Error == null)
             {
-                QuestStream = e.Result as Stream;
+                QuestStream = e.Result;
             }
         }
         #endregion
@@ -285,7 +285,7 @@ namespace Butterfly
         {
             if (e.Error == null)
             {
-                RightStream = e.Result as Stream;
+                RightStream = e.Result;
                 eleMedia.SetSource(RightStream); eleMedia.Play();
             }
         }
@@ -311,7 +311,7 @@ namespace Butterfly
         {
             if (e.Error == null)
             {
-                ErrorStream = e.Result as Stream;
+                ErrorStream = e.Result;
                 eleMedia.SetSource(ErrorStream); eleMedia.Play();
             }
         }
@@ -474,7 +474,7 @@ namespace Butterfly
             // recycled one. If the index lands on the recycled tile, strCurId stays empty and the
             // fallback below makes the new image the target.
             int Index = new Random().Next() % nSum;
-            double nVal = 0;
+            double nMaxX = 0;
             for (int i = 0; i < nSum; i++)
             {
                 if (cvsImageContain.Children[i].GetType() == typeof(Border))
@@ -486,14 +486,14 @@ namespace Butterfly
                         // The slide's end value becomes the tile's own X before the slide is
                         // stopped below.
                         tr.X = tr.X;
-                        // nVal becomes the largest X among the remaining tiles, so the recycled
+                        // nMaxX becomes the largest X among the remaining tiles, so the recycled
                         // tile is placed one tile width (100) behind the rightmost one. For
                         // example, a maximum X of 380 puts it at 480.
-                        if (nVal < tr.X) nVal = tr.X;
+                        if (nMaxX < tr.X) nMaxX = tr.X;
 
                         if (i == Index)
                         {
-                            strCurId = (((Image)(Image)bdItem.Child).Tag).ToString();
+                            strCurId = ((Image)bdItem.Child).Tag.ToString();
                         }
                     }
                 }
@@ -506,7 +506,7 @@ namespace Butterfly
             if (sbReveal != null) sbReveal.Stop();
             TranslateTransform tr02 = (TranslateTransform)bdRight.RenderTransform;
             tr02.Y = 0;
-            tr02.X = nVal+100;
+            tr02.X = nMaxX+100;
             // These restore the 100 x 100 size and full opacity that the reveal and fade
             // animations changed.
             bdRight.Width = 100; bdRight.Height = 100;
@@ -645,7 +645,7 @@ namespace Butterfly
         private void Click_Exit(object sender, RoutedEventArgs e)
         {
             cvsWin.Visibility = Visibility.Collapsed;
-            if (null != y) y(this, null);
+            if (null != mExitCommand) mExitCommand(this, null);
         }
 
         private void TB_RePlay(object sender, MouseButtonEventArgs e)
