@@ -164,22 +164,22 @@ namespace Butterfly
             if (sender.GetType() == typeof(LiveMath01_Num))
             {
                 LiveMath01_Num obj = (LiveMath01_Num)sender;
-                Image obj2 = null;
+                Image imgNewStar = null;
                 // Star count tracks questions seen: when it is not above nCurNum this is the first
                 // tap on this question. Stars sit 32 pixels apart starting at x = 8.
                 if (cvsStar.Children.Count <= nCurNum)
                 {
-                    obj2 = new Image();
-                    obj2.Source = imgStar;
-                    cvsStar.Children.Add(obj2);
-                    Canvas.SetLeft(obj2, 8 + 32 * (cvsStar.Children.Count - 1));
+                    imgNewStar = new Image();
+                    imgNewStar.Source = imgStar;
+                    cvsStar.Children.Add(imgNewStar);
+                    Canvas.SetLeft(imgNewStar, 8 + 32 * (cvsStar.Children.Count - 1));
                 }
 
                 // The tapped number is right when it equals the number of pictures currently on
                 // cvsObj.
                 if (Convert.ToInt32(obj.Text) == cvsObj.Children.Count)
                 {
-                    if (obj2 != null)
+                    if (imgNewStar != null)
                         nRightCount ++;
 
                     // The round ends after index arrNum.Count - 2, so the last list entry is never
@@ -190,9 +190,9 @@ namespace Butterfly
                         // a used number cannot be picked again.
                         for (int i = 0; i < cvsNum.Children.Count; i ++)
                         {
-                            LiveMath01_Num obj3 = (LiveMath01_Num)(cvsNum.Children[i]);
-                            if (obj3.Text == obj.Text)
-                                obj3.Visibility = Visibility.Collapsed;
+                            LiveMath01_Num item = (LiveMath01_Num)cvsNum.Children[i];
+                            if (item.Text == obj.Text)
+                                item.Visibility = Visibility.Collapsed;
                         }
                         nCurNum ++;
                         dispTimer2.Start();
@@ -228,8 +228,8 @@ namespace Butterfly
                 {
                     // A wrong first answer lifts that question's star out of view at -32, leaving
                     // the slot used but unseen.
-                    if (obj2 != null)
-                        Canvas.SetTop(obj2, -32);
+                    if (imgNewStar != null)
+                        Canvas.SetTop(imgNewStar, -32);
 
                     // 播放错误音频
                     if (App.StreamWrong != null)
@@ -323,15 +323,15 @@ namespace Butterfly
         private void LiveMath01_Loaded(object sender, RoutedEventArgs e)
         {
             Random rt = new Random();
-            int num = rt.Next() % 5 + 1;
+            int nTheme = rt.Next() % 5 + 1;
             imgStar = new BitmapImage(new Uri(App.LocalUrl + "/books/star.png"));
-            imgObj = new BitmapImage(new Uri(App.LocalUrl + "/books/math/obj0" + num.ToString() + ".png"));
+            imgObj = new BitmapImage(new Uri(App.LocalUrl + "/books/math/obj0" + nTheme.ToString() + ".png"));
 
             WebClient wc2 = new WebClient();
             wc2.OpenReadCompleted += new OpenReadCompletedEventHandler(Query_DownLoadCompleted);
-            string sUrl = App.LocalUrl + "/books/math/obj0" + num.ToString() + ".mp3";
+            string sUrl = App.LocalUrl + "/books/math/obj0" + nTheme.ToString() + ".mp3";
             wc2.OpenReadAsync(new Uri(sUrl));
-            imgRole.Source = new BitmapImage(new Uri(App.LocalUrl + "/books/math/role0" + num.ToString() + ".png"));
+            imgRole.Source = new BitmapImage(new Uri(App.LocalUrl + "/books/math/role0" + nTheme.ToString() + ".png"));
 
             dispTimer.Start();
         }
