@@ -46,7 +46,7 @@ namespace Butterfly
             // The mouse event args are passed on as plain EventArgs, so handlers must not rely on
             // the button data.
             if (Test_Close != null)
-                Test_Close(sender, (EventArgs)e);
+                Test_Close(sender, e);
         }
 
         private void LiveMath02_Loaded(object sender, RoutedEventArgs e)
