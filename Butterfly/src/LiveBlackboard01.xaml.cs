@@ -243,7 +243,7 @@ namespace Butterfly
             {
                 if ( strval[i] > 127 )
                 {
-                    strcode += string.Format( "{0,2:X2}{1,2:X2}", (int)(strval[i]>>8), (int)(strval[i]&0xFF) );
+                    strcode += string.Format( "{0,2:X2}{1,2:X2}", strval[i]>>8, strval[i]&0xFF );
                 }
                 else
                     strcode += strval.Substring( i, 1 );
