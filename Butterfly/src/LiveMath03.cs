@@ -232,20 +232,20 @@ namespace Butterfly
             Storyboard story = new Storyboard();
             spFunc.Visibility = Visibility.Visible;
 
-            DoubleAnimation axs = new DoubleAnimation() { EasingFunction = AnimationFunction, Duration = TimeSpan.FromSeconds(0.5) };
-            Storyboard.SetTarget(axs, spFunc.RenderTransform);
-            Storyboard.SetTargetProperty(axs, new PropertyPath(TranslateTransform.YProperty));
-            axs.From = -120;
-            axs.To = 0;
+            DoubleAnimation da1 = new DoubleAnimation() { EasingFunction = AnimationFunction, Duration = TimeSpan.FromSeconds(0.5) };
+            Storyboard.SetTarget(da1, spFunc.RenderTransform);
+            Storyboard.SetTargetProperty(da1, new PropertyPath(TranslateTransform.YProperty));
+            da1.From = -120;
+            da1.To = 0;
 
-            DoubleAnimation ays = new DoubleAnimation() { EasingFunction = AnimationFunction, Duration = TimeSpan.FromSeconds(0.5) };
-            Storyboard.SetTarget(ays, spFunc);
-            Storyboard.SetTargetProperty(ays, new PropertyPath(Canvas.OpacityProperty));
-            ays.From = 0;
-            ays.To = 1;
+            DoubleAnimation da2 = new DoubleAnimation() { EasingFunction = AnimationFunction, Duration = TimeSpan.FromSeconds(0.5) };
+            Storyboard.SetTarget(da2, spFunc);
+            Storyboard.SetTargetProperty(da2, new PropertyPath(Canvas.OpacityProperty));
+            da2.From = 0;
+            da2.To = 1;
 
-            story.Children.Add(axs);
-            story.Children.Add(ays);
+            story.Children.Add(da1);
+            story.Children.Add(da2);
             story.Begin();
         }
 
@@ -413,13 +413,13 @@ namespace Butterfly
             if (sender.GetType() == typeof(Button))
             {
                 Button b = (Button)sender;
-                string o = b.Content.ToString();
+                string strKey = b.Content.ToString();
 
-                if (o == "清除")
+                if (strKey == "清除")
                 {
                     tbAns.Text = "";
                 }
-                else if (o == "确定")
+                else if (strKey == "确定")
                 {
                     int nAns;
                     if (int.TryParse(tbAns.Text, out nAns) && nAns == Ans[curFunc])
@@ -445,7 +445,7 @@ namespace Butterfly
                 }
                 else
                 {
-                    tbAns.Text += o;
+                    tbAns.Text += strKey;
                 }
             }
         }
