@@ -234,10 +234,10 @@ namespace Butterfly
 
         public void TenToOne() // 열개 구슬을 하나로
         {
-            Storyboard OneToTenStoryBoard = new Storyboard();
+            Storyboard TenToOneStoryBoard = new Storyboard();
             // The second phase, TenToOne1_Completed, always runs; it raises TenToOne_Completed
             // only when a handler is set.
-            OneToTenStoryBoard.Completed += TenToOne1_Completed; // ->기존 구슬은 다시 원점으로.
+            TenToOneStoryBoard.Completed += TenToOne1_Completed; // ->기존 구슬은 다시 원점으로.
 
             for (int i = 0; i < 10; i++)
             {
@@ -245,17 +245,17 @@ namespace Butterfly
                 Storyboard.SetTarget(yBeadAnimation, (cvsBeads.Children[i] as Image).RenderTransform);
                 Storyboard.SetTargetProperty(yBeadAnimation, new PropertyPath(TranslateTransform.YProperty));
                 yBeadAnimation.To = 90-90+45; // 위로 전부 이동시킨다.
-                OneToTenStoryBoard.Children.Add(yBeadAnimation);
+                TenToOneStoryBoard.Children.Add(yBeadAnimation);
             }
 
-            OneToTenStoryBoard.Begin();
+            TenToOneStoryBoard.Begin();
         }
 
 
         public void AddLastTenToOne() // 마지막 열개를 일개로
         {
-            Storyboard OneToTenStoryBoard = new Storyboard();
-            if (AddLastTenToOne_Completed != null) OneToTenStoryBoard.Completed += AddLastTenToOne_Completed; // 안붙인다. (가운데 구슬-십의자리에서 실행됨)
+            Storyboard TenToOneStoryBoard = new Storyboard();
+            if (AddLastTenToOne_Completed != null) TenToOneStoryBoard.Completed += AddLastTenToOne_Completed; // 안붙인다. (가운데 구슬-십의자리에서 실행됨)
 
             Image Bead = new Image();
             Bead.Source = imgBead;
@@ -280,11 +280,11 @@ namespace Butterfly
             Storyboard.SetTarget(xBead2Animation, transLateBead);
             Storyboard.SetTargetProperty(xBead2Animation, new PropertyPath(TranslateTransform.XProperty));
             xBead2Animation.To = 0;
-            OneToTenStoryBoard.Children.Add(yBeadAnimation);
-            OneToTenStoryBoard.Children.Add(xBead2Animation);
+            TenToOneStoryBoard.Children.Add(yBeadAnimation);
+            TenToOneStoryBoard.Children.Add(xBead2Animation);
 
 
-            OneToTenStoryBoard.Begin();
+            TenToOneStoryBoard.Begin();
 
 
             // This is counted when the animation starts, for the one bead just added.
@@ -327,11 +327,11 @@ namespace Butterfly
                 yBeadAnimation.To = yTransform1.Y - ( 11 - cvsBeads.Children.Count + nCnt ) * 10;
                 TakeOffStoryBoard.Children.Add(yBeadAnimation);
 
-                var yBead2Animation = new DoubleAnimation { EasingFunction = AnimationFunction, Duration = TimeSpan.FromSeconds(2 * RunSpeed) };
-                Storyboard.SetTarget(yBead2Animation, (cvsBeads.Children[cvsBeads.Children.Count - i]as Image));
-                Storyboard.SetTargetProperty(yBead2Animation, new PropertyPath(Image.OpacityProperty));
-                yBead2Animation.To = 0.3;
-                TakeOffStoryBoard.Children.Add(yBead2Animation);
+                var opacityBeadAnimation = new DoubleAnimation { EasingFunction = AnimationFunction, Duration = TimeSpan.FromSeconds(2 * RunSpeed) };
+                Storyboard.SetTarget(opacityBeadAnimation, (cvsBeads.Children[cvsBeads.Children.Count - i]as Image));
+                Storyboard.SetTargetProperty(opacityBeadAnimation, new PropertyPath(Image.OpacityProperty));
+                opacityBeadAnimation.To = 0.3;
+                TakeOffStoryBoard.Children.Add(opacityBeadAnimation);
             }
 
 
