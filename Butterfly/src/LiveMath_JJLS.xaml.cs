@@ -36,23 +36,23 @@ namespace Butterfly
             arrNum2[1].Text = (nNum2 / 10 % 10).ToString();
             arrNum2[2].Text = ( nNum2 / 100 % 10).ToString();
 
-            int n = 0;
+            int nResult = 0;
             if ( badd )
             {
                 tbSign.Text = "+";
-                n = nNum1 + nNum2;
+                nResult = nNum1 + nNum2;
             }
             else
             {
                 tbSign.Text = "-";
                 // A negative result yields negative remainders in C#, so 3 - 15 would show "-2"
                 // and "-1" in the slots.
-                n = nNum1 - nNum2;
+                nResult = nNum1 - nNum2;
             }
 
-            arrNum3[0].Text = ( n % 10).ToString();
-            arrNum3[1].Text = (n / 10 % 10).ToString();
-            arrNum3[2].Text = ( n / 100 % 10).ToString();
+            arrNum3[0].Text = ( nResult % 10).ToString();
+            arrNum3[1].Text = (nResult / 10 % 10).ToString();
+            arrNum3[2].Text = ( nResult / 100 % 10).ToString();
 
             int i;
             for ( i = 0;  i < 3;  i ++ )
