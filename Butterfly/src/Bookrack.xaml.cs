@@ -218,7 +218,7 @@ namespace Butterfly
             for (int index = 0; index < books.Items.Count; index++)
             {
                 // Every item must be a BookCover, because it is cast to one right below.
-                FrameworkElement item = ((object)books.Items[index] as FrameworkElement);
+                FrameworkElement item = books.Items[index] as FrameworkElement;
                 item.Width = width;
                 item.Height = height;
 
@@ -234,7 +234,7 @@ namespace Butterfly
                 var absDistance = Math.Abs(distance);
                 // The focused cover gets Z index 0 and every other cover gets a negative value, so
                 // nearer covers are drawn over farther ones.
-                Canvas.SetZIndex(item, -(int)absDistance);
+                Canvas.SetZIndex(item, -absDistance);
 
                 // OpenBook and CloseBook leave a ScaleTransform on the cover, so it is swapped
                 // back to a TranslateTransform before the X offset is animated.

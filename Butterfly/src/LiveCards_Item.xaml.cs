@@ -133,7 +133,7 @@ namespace Butterfly
 
             // Expects RenderTransform to be a TransformGroup whose first child is a
             // ScaleTransform, as set up in the XAML.
-            ScaleTransform st = (ScaleTransform)(((TransformGroup)this.RenderTransform).Children[0]);
+            ScaleTransform st = (ScaleTransform)((TransformGroup)this.RenderTransform).Children[0];
             st.ScaleX = scaleval;
             st.ScaleY = scaleval;
 

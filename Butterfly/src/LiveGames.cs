@@ -195,7 +195,7 @@ namespace Butterfly
         /// </summary>
         MainPage GetMainPage()
         {
-            DependencyObject parent = (DependencyObject)System.Windows.Media.VisualTreeHelper.GetParent(this);
+            DependencyObject parent = System.Windows.Media.VisualTreeHelper.GetParent(this);
             while (parent != null)
             {
                 if (parent.GetType() == typeof(MainPage))
@@ -219,7 +219,7 @@ namespace Butterfly
             if (uc != null)
             {
                 // The tag holds the game id set when the item was built.
-                String GID = (String)uc.Tag.ToString();
+                String GID = uc.Tag.ToString();
                 HtmlPage.Window.Navigate(new Uri(App.HttpUrl + "/asisvc/game.srf?gid=" + GID), "_blank", "location=0,status=0,menubar=0,resizable=1,scrollbars=0");
             }
         }
