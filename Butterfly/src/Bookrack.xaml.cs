@@ -110,8 +110,7 @@ namespace Butterfly
                     int nFocusedIndex = -1;
                     while (rd.Read())
                     {
-                        XmlNodeType nType = rd.NodeType;
-                        if (nType != XmlNodeType.Element)
+                        if (rd.NodeType != XmlNodeType.Element)
                             continue;
 
                         if (rd.Name == "xml")
