@@ -406,11 +406,11 @@ namespace Butterfly
 
         public void OpenBook()
         {
-            var INPUT = (BookCover)books.Items[FocusedItemIndex];
+            var item = (BookCover)books.Items[FocusedItemIndex];
             OpeningItemIndex = FocusedItemIndex;
             // Cards and games do not get the zoom; the rack fades out and SB_OpenCompleted opens
             // them when the fade ends.
-            if ((INPUT.BookName == "cards") || (INPUT.BookName == "games"))
+            if ((item.BookName == "cards") || (item.BookName == "games"))
             {
                 ShowBookrack(false, true);
                 return;
@@ -421,14 +421,14 @@ namespace Butterfly
             var storyboard = new Storyboard();
             storyboard.Completed += SB_OpenCompleted;
 
-            var browser = GetMainPage();
-            browser.BeginningOpenBook(INPUT.ForelName);
+            var mpg = GetMainPage();
+            mpg.BeginningOpenBook(item.ForelName);
 
 //  make the animation effect and body bound
             Point middle = new Point(brCanvs.Width / 2, brCanvs.Height / 2);
             
-            INPUT.RenderTransform = new ScaleTransform();
-            var itemTransform = (ScaleTransform)INPUT.RenderTransform;
+            item.RenderTransform = new ScaleTransform();
+            var itemTransform = (ScaleTransform)item.RenderTransform;
             itemTransform.CenterX = ItemWidth/2;
             // The scale centre is horizontally centred and about 91 px down from the top for a 500
             // px tall item (500 / 5.5), so the zoom grows outward from near the top of the cover.
@@ -453,7 +453,7 @@ namespace Butterfly
             Storyboard.SetTargetProperty(yAnimation, new PropertyPath(ScaleTransform.ScaleYProperty));
             yAnimation.To = 2.2;
 
-            var projection = (PlaneProjection)INPUT.Projection;
+            var projection = (PlaneProjection)item.Projection;
             DoubleAnimation zTranslationAnimation = new DoubleAnimation
             {
                 EasingFunction = AnimationFunction,
