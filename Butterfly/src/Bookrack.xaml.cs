@@ -454,20 +454,20 @@ namespace Butterfly
             yAnimation.To = 2.2;
 
             var projection = (PlaneProjection)item.Projection;
-            DoubleAnimation zTranslationAnimation = new DoubleAnimation
+            DoubleAnimation yRotationAnimation = new DoubleAnimation
             {
                 EasingFunction = AnimationFunction,
                 Duration = TimeSpan.FromSeconds(2.0)
             };
-            Storyboard.SetTarget(zTranslationAnimation, projection);
-            Storyboard.SetTargetProperty(zTranslationAnimation, new PropertyPath(PlaneProjection.RotationYProperty));
-            // Despite its name, this animation turns the cover about Y to 89.9 degrees, nearly
+            Storyboard.SetTarget(yRotationAnimation, projection);
+            Storyboard.SetTargetProperty(yRotationAnimation, new PropertyPath(PlaneProjection.RotationYProperty));
+            // This animation turns the cover about Y to 89.9 degrees, nearly
             // edge-on, while it scales up.
-            zTranslationAnimation.To = 89.9;
+            yRotationAnimation.To = 89.9;
             
             storyboard.Children.Add(xAnimation);
             storyboard.Children.Add(yAnimation);
-            storyboard.Children.Add(zTranslationAnimation);
+            storyboard.Children.Add(yRotationAnimation);
 
             storyboard.Begin();
         }
@@ -517,19 +517,19 @@ namespace Butterfly
             yAnimation.To = 1.0;
 
             var projection = (PlaneProjection)item.Projection;
-            DoubleAnimation zTranslationAnimation = new DoubleAnimation
+            DoubleAnimation yRotationAnimation = new DoubleAnimation
             {
                 EasingFunction = AnimationFunction,
                 Duration = TimeSpan.FromSeconds(2.0)
             };
-            Storyboard.SetTarget(zTranslationAnimation, projection);
-            Storyboard.SetTargetProperty(zTranslationAnimation, new PropertyPath(PlaneProjection.RotationYProperty));
+            Storyboard.SetTarget(yRotationAnimation, projection);
+            Storyboard.SetTargetProperty(yRotationAnimation, new PropertyPath(PlaneProjection.RotationYProperty));
             // The rotation goes back from edge-on to facing front.
-            zTranslationAnimation.To = 0;
+            yRotationAnimation.To = 0;
 
             storyboard.Children.Add(xAnimation);
             storyboard.Children.Add(yAnimation);
-            storyboard.Children.Add(zTranslationAnimation);
+            storyboard.Children.Add(yRotationAnimation);
 
             storyboard.Begin();
             // Selection is allowed again right away, without waiting for the 2-second close
