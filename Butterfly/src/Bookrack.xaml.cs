@@ -110,8 +110,7 @@ namespace Butterfly
                     int nFocusedIndex = -1;
                     while (rd.Read())
                     {
-                        XmlNodeType nType = rd.NodeType;
-                        if (nType != XmlNodeType.Element)
+                        if (rd.NodeType != XmlNodeType.Element)
                             continue;
 
                         if (rd.Name == "xml")
@@ -218,7 +217,7 @@ namespace Butterfly
             for (int index = 0; index < books.Items.Count; index++)
             {
                 // Every item must be a BookCover, because it is cast to one right below.
-                FrameworkElement item = ((object)books.Items[index] as FrameworkElement);
+                FrameworkElement item = books.Items[index] as FrameworkElement;
                 item.Width = width;
                 item.Height = height;
 
@@ -234,7 +233,7 @@ namespace Butterfly
                 var absDistance = Math.Abs(distance);
                 // The focused cover gets Z index 0 and every other cover gets a negative value, so
                 // nearer covers are drawn over farther ones.
-                Canvas.SetZIndex(item, -(int)absDistance);
+                Canvas.SetZIndex(item, -absDistance);
 
                 // OpenBook and CloseBook leave a ScaleTransform on the cover, so it is swapped
                 // back to a TranslateTransform before the X offset is animated.
@@ -407,11 +406,11 @@ namespace Butterfly
 
         public void OpenBook()
         {
-            var INPUT = (BookCover)books.Items[FocusedItemIndex];
+            var item = (BookCover)books.Items[FocusedItemIndex];
             OpeningItemIndex = FocusedItemIndex;
             // Cards and games do not get the zoom; the rack fades out and SB_OpenCompleted opens
             // them when the fade ends.
-            if ((INPUT.BookName == "cards") || (INPUT.BookName == "games"))
+            if ((item.BookName == "cards") || (item.BookName == "games"))
             {
                 ShowBookrack(false, true);
                 return;
@@ -422,14 +421,14 @@ namespace Butterfly
             var storyboard = new Storyboard();
             storyboard.Completed += SB_OpenCompleted;
 
-            var browser = GetMainPage();
-            browser.BeginningOpenBook(INPUT.ForelName);
+            var mpg = GetMainPage();
+            mpg.BeginningOpenBook(item.ForelName);
 
 //  make the animation effect and body bound
             Point middle = new Point(brCanvs.Width / 2, brCanvs.Height / 2);
             
-            INPUT.RenderTransform = new ScaleTransform();
-            var itemTransform = (ScaleTransform)INPUT.RenderTransform;
+            item.RenderTransform = new ScaleTransform();
+            var itemTransform = (ScaleTransform)item.RenderTransform;
             itemTransform.CenterX = ItemWidth/2;
             // The scale centre is horizontally centred and about 91 px down from the top for a 500
             // px tall item (500 / 5.5), so the zoom grows outward from near the top of the cover.
@@ -454,21 +453,21 @@ namespace Butterfly
             Storyboard.SetTargetProperty(yAnimation, new PropertyPath(ScaleTransform.ScaleYProperty));
             yAnimation.To = 2.2;
 
-            var projection = (PlaneProjection)INPUT.Projection;
-            DoubleAnimation zTranslationAnimation = new DoubleAnimation
+            var projection = (PlaneProjection)item.Projection;
+            DoubleAnimation yRotationAnimation = new DoubleAnimation
             {
                 EasingFunction = AnimationFunction,
                 Duration = TimeSpan.FromSeconds(2.0)
             };
-            Storyboard.SetTarget(zTranslationAnimation, projection);
-            Storyboard.SetTargetProperty(zTranslationAnimation, new PropertyPath(PlaneProjection.RotationYProperty));
-            // Despite its name, this animation turns the cover about Y to 89.9 degrees, nearly
+            Storyboard.SetTarget(yRotationAnimation, projection);
+            Storyboard.SetTargetProperty(yRotationAnimation, new PropertyPath(PlaneProjection.RotationYProperty));
+            // This animation turns the cover about Y to 89.9 degrees, nearly
             // edge-on, while it scales up.
-            zTranslationAnimation.To = 89.9;
+            yRotationAnimation.To = 89.9;
             
             storyboard.Children.Add(xAnimation);
             storyboard.Children.Add(yAnimation);
-            storyboard.Children.Add(zTranslationAnimation);
+            storyboard.Children.Add(yRotationAnimation);
 
             storyboard.Begin();
         }
@@ -518,19 +517,19 @@ namespace Butterfly
             yAnimation.To = 1.0;
 
             var projection = (PlaneProjection)item.Projection;
-            DoubleAnimation zTranslationAnimation = new DoubleAnimation
+            DoubleAnimation yRotationAnimation = new DoubleAnimation
             {
                 EasingFunction = AnimationFunction,
                 Duration = TimeSpan.FromSeconds(2.0)
             };
-            Storyboard.SetTarget(zTranslationAnimation, projection);
-            Storyboard.SetTargetProperty(zTranslationAnimation, new PropertyPath(PlaneProjection.RotationYProperty));
+            Storyboard.SetTarget(yRotationAnimation, projection);
+            Storyboard.SetTargetProperty(yRotationAnimation, new PropertyPath(PlaneProjection.RotationYProperty));
             // The rotation goes back from edge-on to facing front.
-            zTranslationAnimation.To = 0;
+            yRotationAnimation.To = 0;
 
             storyboard.Children.Add(xAnimation);
             storyboard.Children.Add(yAnimation);
-            storyboard.Children.Add(zTranslationAnimation);
+            storyboard.Children.Add(yRotationAnimation);
 
             storyboard.Begin();
             // Selection is allowed again right away, without waiting for the 2-second close
