@@ -1,4 +1,4 @@
-using Shapes;
+using System.Windows.Shapes;
 using System.Windows;
 using InkPointErase;
 using System.Windows.Controls;

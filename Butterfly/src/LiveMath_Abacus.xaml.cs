@@ -5,7 +5,7 @@ using System.Windows.Ink;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Imaging;
-using Shapes;
+using System.Windows.Shapes;
 using InkPointErase;
 using System.Windows.Controls.Primitives;
 using System.Windows.Threading;
