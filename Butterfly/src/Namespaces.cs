@@ -1,14 +1,5 @@
-// Namespaces that IPage.cs, LiveMath_Abacus.xaml.cs (Shapes), LiveCards.xaml.cs
-// (Butterfly.BasicControl) and several views (System.Windows.Resources) import; nothing in them
-// is used, so they stay empty.
-namespace Shapes
-{
-}
-
+// The namespace that LiveCards.xaml.cs imports (Butterfly.BasicControl); nothing in it is used, so
+// it stays empty.
 namespace Butterfly.BasicControl
-{
-}
-
-namespace System.Windows.Resources
 {
 }

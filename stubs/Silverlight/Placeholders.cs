@@ -5,6 +5,7 @@ using System.Windows.Media;
 namespace System.Windows.Automation { public static class AutomationProperties { } }
 namespace System.Windows.Automation.Peers { public abstract class AutomationPeer { } }
 namespace System.Windows.Automation.Provider { public interface IRawElementProviderSimple { } }
+namespace System.Windows.Resources { public class StreamResourceInfo { } }
 
 namespace System.Windows.Shapes
 {
